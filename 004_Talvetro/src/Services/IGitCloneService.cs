@@ -1,0 +1,10 @@
+namespace Talvetro.Services;
+
+/// <summary>Clones a repository into a local folder.</summary>
+public interface IGitCloneService
+{
+    /// <summary>
+    /// Branch is required here; the contract gives no default branch to clone.
+    /// </summary>
+    Task<CloneResult> CloneAsync(string cloneUrl, string destDir, string branch, CancellationToken ct = default);
+}

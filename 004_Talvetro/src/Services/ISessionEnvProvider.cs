@@ -1,0 +1,10 @@
+namespace Talvetro.Services;
+
+/// <summary>Supplies the environment a session is spawned with.</summary>
+public interface ISessionEnvProvider
+{
+    /// <summary>
+    /// Returns variable names mapped to values, read-only to the caller.
+    /// </summary>
+    IReadOnlyDictionary<string, string> GetSpawnEnvironment(SessionEnvContext context);
+}

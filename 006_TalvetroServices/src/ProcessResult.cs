@@ -1,0 +1,14 @@
+using Talvetro.Application.Contracts.Features.Hosts;
+using Talvetro.Application.Contracts.Features.Sessions;
+
+namespace Talvetro.Services;
+
+/// <summary>
+/// Outcome of one external command; TimedOut and Truncated flag incomplete results.
+/// </summary>
+internal sealed record ProcessResult(
+    int ExitCode,
+    string StdOut,
+    string StdErr,
+    bool TimedOut,
+    bool Truncated);

@@ -1,0 +1,1 @@
+namespace Talvetro.Ui.State;

@@ -1,0 +1,10 @@
+namespace Talvetro.Ui
+{
+    public class _Imports
+    {
+        /// <summary>
+        /// Empty body: calling Execute has no effect.
+        /// </summary>
+        protected void Execute() { }
+    }
+}
