@@ -12,3 +12,19 @@ public interface IFieldRenameService
 
     Task<RenameApplyResult> ApplyAsync(string folder, CancellationToken ct = default);
 }
+
+public sealed record RenameAvailability(bool Available, string? Reason = null);
+
+public sealed record RenameTarget(string Type, string Field, string NewName, string? File);
+
+public sealed record RenamePlan(int Count, IReadOnlyList<RenameTarget> Targets, string? Error = null);
+
+public sealed record RenameApplyResult(int Renamed, int Failed, VerifyReport? Verify, string? Error = null);
+
+/// <summary>What a build and a shadow scan found after a rename was applied.</summary>
+public sealed record VerifyReport(bool BuildOk, IReadOnlyList<RenameDiagnostic> Diagnostics, IReadOnlyList<ShadowSite> ShadowSites);
+
+public sealed record RenameDiagnostic(string Code, string File, int Line, string Message);
+
+/// <summary>A method where a local or parameter hides a field of the same name.</summary>
+public sealed record ShadowSite(string File, int Line, string Type, string Method, string Field);

@@ -20,3 +20,6 @@ public interface IFolderService
     /// <summary>Whether <paramref name="path"/> is inside the allowed <paramref name="root"/>.</summary>
     bool IsWithinRoot(string path, string root);
 }
+
+/// <summary>One folder: its full path and display name.</summary>
+public sealed record FolderEntry(string Path, string Name);

@@ -8,3 +8,6 @@ public interface IGitCloneService
     /// </summary>
     Task<CloneResult> CloneAsync(string cloneUrl, string destDir, string branch, CancellationToken ct = default);
 }
+
+/// <summary>Whether a clone succeeded; <c>Error</c> carries git's message when it did not.</summary>
+public sealed record CloneResult(bool Ok, string? Error = null);

@@ -44,3 +44,19 @@ public interface IGitService
     /// <returns>The ignored entries under <paramref name="folder"/>.</returns>
     Task<IReadOnlySet<string>> GetIgnoredEntriesAsync(string folder, CancellationToken ct = default);
 }
+
+/// <summary>Working-tree status: branch, commits ahead of upstream, changed files, and the nested repositories.</summary>
+public sealed record GitStatus(string? Branch, int Ahead, IReadOnlyList<GitFileStatus> Files, IReadOnlyList<GitRepoStatus> Repos);
+
+public sealed record GitFileStatus(string Path, GitChange Change, int Adds, int Dels);
+
+/// <summary>One repository under a folder that holds several; <c>Path</c> is relative to the folder.</summary>
+public sealed record GitRepoStatus(string Path, string Branch, int Ahead);
+
+public sealed record FileDiff(GitChange Change, int Adds, int Dels, IReadOnlyList<DiffLine> Lines);
+
+public sealed record DiffLine(DiffLineKind Kind, int? OldLine, int? NewLine, string Text, IReadOnlyList<HiToken>? Tokens);
+
+public sealed record CommitLog(IReadOnlyList<CommitInfo> Commits);
+
+public sealed record CommitInfo(string Sha, string Subject, string Author, DateTimeOffset When);

@@ -33,3 +33,9 @@ public interface IHighlighter
 {
     IReadOnlyList<HiLine> Highlight(string relativePath, IReadOnlyList<string> lines);
 }
+
+/// <summary>One highlighted line; its tokens cover the whole line.</summary>
+public sealed record HiLine(IReadOnlyList<HiToken> Tokens);
+
+/// <summary>A run of text; <c>Kind</c> is one of <see cref="HiKinds"/>, or null for plain text.</summary>
+public sealed record HiToken(string? Kind, string Text);

@@ -22,3 +22,6 @@ public interface IPreviewStore
 
     void Remove(string id);
 }
+
+/// <summary>A preview slot: a DNS label under the preview domain, optionally bound to a folder's port.</summary>
+public sealed record PreviewSlot(string Id, string Label, int? Port, string Name, bool Enabled, string? BoundFolder);

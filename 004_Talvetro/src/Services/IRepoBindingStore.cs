@@ -12,3 +12,6 @@ public interface IRepoBindingStore
 
     void Clear(string folder);
 }
+
+/// <summary>The forge repository a workspace folder is bound to.</summary>
+public sealed record RepoBinding(string Provider, string Owner, string Name);

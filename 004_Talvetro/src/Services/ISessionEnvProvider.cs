@@ -8,3 +8,5 @@ public interface ISessionEnvProvider
     /// </summary>
     IReadOnlyDictionary<string, string> GetSpawnEnvironment(SessionEnvContext context);
 }
+
+public sealed record SessionEnvContext(string SessionId, string WorkingDir, string AgentId, string? RepoRoot, string? WorktreePath);

@@ -35,3 +35,11 @@ public interface ISessionManager
     IReadOnlyList<RunningSession> ListForFolder(string folder);
     IReadOnlyList<RunningSession> ListForRepo(string repoRoot);
 }
+
+/// <summary>A live session as the lists show it.</summary>
+public sealed record RunningSession(
+    string SessionId, string Folder, string AgentId, string WorktreePath, string? RepoRoot, SessionKind Kind,
+    string? CommandLabel, string? CommandTarget, string? Description, int? ExitCode, SessionActivity Activity);
+
+/// <summary>The session a start returned, and whether it was already running.</summary>
+public sealed record SessionStartResult(IPtySession Session, bool WasAlreadyRunning);

@@ -46,3 +46,9 @@ public interface IStateStore
     DotnetPrefs GetWorkspaceDotnetPrefs(string path);
     void SetWorkspaceDotnetPrefs(string path, DotnetPrefs prefs);
 }
+
+public sealed record RecentFolder(string Path, DateTimeOffset LastUsed, string? AgentId, bool Exists);
+
+public sealed record RecentKey(string Path, string? AgentId);
+
+public sealed record WorktreeRecord(string RepoRoot, string Path, string Branch, string? AgentId, DateTimeOffset CreatedUtc);

@@ -17,3 +17,5 @@ public interface IUserSecretsStore
     /// Writes entries to secrets.json.
     void Write(string userSecretsId, IReadOnlyList<UserSecret> entries);
 }
+
+public sealed record UserSecret(string Key, string Value);

@@ -34,3 +34,8 @@ public interface IWorkspaceFiles
     string NextUploadName(string folder, string destDirRel, string name);
     Task<string> SaveUploadAsync(string folder, string destDirRel, string relName, Stream content, bool overwrite, CancellationToken cancellationToken = default);
 }
+
+/// <summary>A file or folder of a workspace tree; paths are '/'-separated and relative to the workspace.</summary>
+public sealed record FileNode(string Path, string Name, bool IsDirectory, IReadOnlyList<FileNode> Children);
+
+public sealed record FileStat(long SizeBytes, bool IsBinary);

@@ -15,3 +15,6 @@ public interface IWorkspaceSnapshotCache
     // Drops the entry (next RefreshAsync recomputes).
     void Invalidate(string folder);
 }
+
+/// The tree with ignored entries pruned, and the git status (null outside a repository).
+public sealed record WorkspaceSnapshot(FileNode PrunedTree, GitStatus? Status);

@@ -20,3 +20,5 @@ public interface IWorktreeService
     Task<WorktreeRemoveResult> RemoveAsync(string repoRoot, string worktreePath, bool force, bool deleteBranch, CancellationToken ct = default);
     Task PruneAsync(string repoRoot, CancellationToken ct = default);
 }
+
+public sealed record WorktreeInfo(string Path, string Branch, string RepoRoot, bool IsPrimary, bool IsTalvetroOwned, bool HasChanges);

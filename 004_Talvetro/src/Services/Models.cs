@@ -8,4 +8,8 @@ namespace Talvetro.Services
     /// </summary>
     public enum McpCapabilityId { Db, Rename }
     public enum McpTier { Read, Write }
+
+    public sealed record UpdateState(
+        UpdateStatus Status, string CurrentVersion, string? LatestVersion, int ProgressPercent, string? Error,
+        DateTimeOffset? LastChecked, string Rid);
 }

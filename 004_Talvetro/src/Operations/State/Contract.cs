@@ -43,3 +43,8 @@ public sealed record RemoveRecentFolderCommand(string Path, string? AgentId = nu
 /// Picks the screen shown at startup, returned as an InitialRoute.
 /// </summary>
 public sealed record ResolveInitialRouteQuery : IRequest<InitialRoute>;
+
+/// <summary>
+/// The screen to open at startup: the last used folder's session when it still exists.
+/// </summary>
+public sealed record InitialRoute(bool ResumeSession, string? SessionPath, string? AgentId);
