@@ -17,6 +17,6 @@ public sealed class GetDotnetWorkspaceQueryHandler : IQueryHandler<GetDotnetWork
         ArgumentNullException.ThrowIfNull(query);
 
         // A null project file leaves the choice of project to the reader.
-        return this.workspaces.ReadAsync(query.Folder, projectFile: null, ct);
+        return this.workspaces.ReadAsync(query.Folder, preferredSolution: null, ct);
     }
 }

@@ -62,7 +62,7 @@ public sealed class RunDotnetActionCommandHandler : ICommandHandler<RunDotnetAct
         string executable = "dotnet";
         // Only a legacy plan looks for MSBuild, so a missing MSBuild never blocks a workspace that
         // the dotnet CLI can handle.
-        if (plan.Toolchain == DotnetToolchain.LegacyMsBuild)
+        if (plan.Toolchain == DotnetToolchain.MsBuild)
         {
             var msbuild = await this.msbuild.FindAsync(ct).ConfigureAwait(false);
             if (msbuild is null)
@@ -114,8 +114,8 @@ public sealed class RunDotnetActionCommandHandler : ICommandHandler<RunDotnetAct
 
         // A run path that matches no App project falls back to the first App project instead of
         // failing.
-        var runProject = workspace.Projects.FirstOrDefault(p => p.Kind == DotnetProjectKind.App && string.Equals(p.Path, runProjectPath, StringComparison.Ordinal))
-            ?? workspace.Projects.FirstOrDefault(p => p.Kind == DotnetProjectKind.App);
+        var runProject = workspace.Projects.FirstOrDefault(p => p.Kind == DotnetProjectKind.Runnable && string.Equals(p.Path, runProjectPath, StringComparison.Ordinal))
+            ?? workspace.Projects.FirstOrDefault(p => p.Kind == DotnetProjectKind.Runnable);
         var buildProject = buildProjectPath is null
             ? null
             : workspace.Projects.FirstOrDefault(p => string.Equals(p.Path, buildProjectPath, StringComparison.Ordinal));
@@ -127,11 +127,11 @@ public sealed class RunDotnetActionCommandHandler : ICommandHandler<RunDotnetAct
         // follow the run project; anything else follows the workspace's RequiresMsBuild flag.
         var toolchain = (action, buildProject, runProject) switch
         {
-            (DotnetAction.Build or DotnetAction.Clean, var p, _) when p is not null => p.IsLegacy ? DotnetToolchain.LegacyMsBuild : DotnetToolchain.DotnetCli,
-            (DotnetAction.Run or DotnetAction.Watch, _, var p) => p?.IsLegacy == true ? DotnetToolchain.LegacyMsBuild : DotnetToolchain.DotnetCli,
-            _ => workspace.RequiresMsBuild ? DotnetToolchain.LegacyMsBuild : DotnetToolchain.DotnetCli
+            (DotnetAction.Build or DotnetAction.Clean, var p, _) when p is not null => p.IsLegacy ? DotnetToolchain.MsBuild : DotnetToolchain.Sdk,
+            (DotnetAction.Run or DotnetAction.Watch, _, var p) => p?.IsLegacy == true ? DotnetToolchain.MsBuild : DotnetToolchain.Sdk,
+            _ => workspace.RequiresMsBuild ? DotnetToolchain.MsBuild : DotnetToolchain.Sdk
         };
-        if (toolchain == DotnetToolchain.LegacyMsBuild)
+        if (toolchain == DotnetToolchain.MsBuild)
         {
             return action switch
             {
@@ -272,7 +272,7 @@ public sealed class RunDotnetActionCommandHandler : ICommandHandler<RunDotnetAct
         var label = buildProject is not null && action is DotnetAction.Build or DotnetAction.Clean
             ? buildProject.Name
             : RunDotnetActionCommandHandler.SolutionLabel(workspace, root);
-        return new RunPlan(args, label, null, DotnetToolchain.LegacyMsBuild);
+        return new RunPlan(args, label, null, DotnetToolchain.MsBuild);
     }
 
     private static string SolutionLabel(DotnetWorkspace workspace, string root) =>
@@ -291,7 +291,7 @@ public sealed class RunDotnetActionCommandHandler : ICommandHandler<RunDotnetAct
         return Path.GetFullPath(path).StartsWith(fullRoot, StringComparison.Ordinal);
     }
 
-    internal sealed record RunPlan(IReadOnlyList<string> Args, string TargetLabel, string? Error, DotnetToolchain Toolchain = DotnetToolchain.DotnetCli)
+    internal sealed record RunPlan(IReadOnlyList<string> Args, string TargetLabel, string? Error, DotnetToolchain Toolchain = DotnetToolchain.Sdk)
     {
         /// <summary>
         /// A failed plan has no args and an empty label; callers must check Error before reading

@@ -35,8 +35,8 @@ public sealed class GetFileDiffQueryHandler : IQueryHandler<GetFileDiffQuery, Fi
             var l = diff.Lines[i];
             var tokens = l.Kind switch
             {
-                DiffLineKind.Added or DiffLineKind.Context => LineTokens(newHi, l.NewLine),
-                DiffLineKind.Removed => LineTokens(oldHi, l.OldLine),
+                DiffLineKind.Add or DiffLineKind.Context => LineTokens(newHi, l.NewLine),
+                DiffLineKind.Remove => LineTokens(oldHi, l.OldLine),
                 _ => null,
             };
             lines[i] = l with { Tokens = tokens };

@@ -24,7 +24,7 @@ public sealed class GetFilePreviewInfoQueryHandler : IQueryHandler<GetFilePrevie
         if (stat is null)
         {
             // Nothing on disk → zero size, not binary, readable.
-            return Task.FromResult(new FilePreviewInfo(0, Binary: false, Readable: true));
+            return Task.FromResult(new FilePreviewInfo(0, IsBinary: false, CanPreview: true));
         }
 
         // Binary files are never readable whatever their size; a text file of exactly 5 MiB

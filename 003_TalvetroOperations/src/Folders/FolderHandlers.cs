@@ -61,7 +61,7 @@ public sealed class ListFolderChildrenQueryHandler(
         // the listing agree.
         var resolved = folders.Canonicalize(path, root);
         var listing = new FolderListing(
-            Path: resolved,
+            CanonicalPath: resolved,
             Breadcrumbs: folders.Breadcrumbs(resolved, root),
             Children: folders.ListChildren(resolved, root));
         return Task.FromResult(listing);

@@ -36,7 +36,7 @@ public sealed class DispatchRepoWorkflowCommandHandler(IGiteaClient gitea, IGite
     if (connection is null) {
       // No stored connection is reported as not authenticated rather than invalid, so the user is
       // steered to sign in.
-      return RepoDispatchResult.Failed(RepoWriteFailureKind.NotAuthenticated);
+      return RepoDispatchResult.Failed(RepoWriteFailureKind.Unauthorized);
     }
 
     // Before the write: a file that cannot be read just skips the check.
@@ -54,9 +54,9 @@ public sealed class DispatchRepoWorkflowCommandHandler(IGiteaClient gitea, IGite
     } catch (GiteaApiException ex) {
       return new RepoDispatchResult(false, new RepoWriteFailure(RepoDispatch.Classify(ex), ex.ForgeMessage));
     } catch (HttpRequestException ex) {
-      return RepoDispatchResult.Failed(RepoWriteFailureKind.ServerUnreachable, ex.Message);
+      return RepoDispatchResult.Failed(RepoWriteFailureKind.Network, ex.Message);
     } catch (Exception ex) {
-      return RepoDispatchResult.Failed(RepoWriteFailureKind.Other, ex.Message);
+      return RepoDispatchResult.Failed(RepoWriteFailureKind.ForgeError, ex.Message);
     }
 
     return RepoDispatchResult.Ok;
@@ -112,23 +112,23 @@ internal static class RepoDispatch {
     }
 
     if (Mentions(message, "input")) {
-      return RepoWriteFailureKind.BadInputs;
+      return RepoWriteFailureKind.NeedsInputs;
     }
 
     // Arm order matters: the first matching 403 guard wins, so "disabled" beats a plain message,
     // which beats the scope fallback.
     return ex.StatusCode switch {
-      401 => RepoWriteFailureKind.NotAuthenticated, // a clean 401; transport failures fail to connect instead
+      401 => RepoWriteFailureKind.Unauthorized, // a clean 401; transport failures fail to connect instead
       403 when Mentions(message, "disabled") => RepoWriteFailureKind.NotDispatchable,
-      403 when message.Length > 0 && !Mentions(message, "scope") => RepoWriteFailureKind.Protected,
-      403 => RepoWriteFailureKind.NeedsScope,
+      403 when message.Length > 0 && !Mentions(message, "scope") => RepoWriteFailureKind.RepoRoleRefused,
+      403 => RepoWriteFailureKind.ScopeRefused,
       404 or 422 when MentionsWord(message, "ref") || Mentions(message, "branch") =>
-        RepoWriteFailureKind.UnknownRef,
-      404 => RepoWriteFailureKind.UnknownWorkflow,
-      422 => RepoWriteFailureKind.Other,
-      410 => RepoWriteFailureKind.UnknownWorkflow, // Gone
-      402 => RepoWriteFailureKind.Other,
-      _ => RepoWriteFailureKind.Other,
+        RepoWriteFailureKind.RefGone,
+      404 => RepoWriteFailureKind.Gone,
+      422 => RepoWriteFailureKind.ForgeError,
+      410 => RepoWriteFailureKind.Gone, // Gone
+      402 => RepoWriteFailureKind.ForgeError,
+      _ => RepoWriteFailureKind.ForgeError,
     };
   }
 

@@ -63,7 +63,7 @@ public sealed class ListRepoRunJobsQueryHandler(
     /// detail omits finished_at.</summary>
     private static RepoRun? DetailRun(GitLabPipelineDetail? detail) => detail is null ? null : new RepoRun(
         detail.Id, detail.Id, null, "", "", "", "", detail.Actor ?? "",
-        RepoRunOutcome.Unknown, false, "", null,
+        RepoRunOutcome.Quiet, false, "", null,
         detail.StartedAt,
         detail.FinishedAt ?? (detail.Duration is { } seconds ? detail.StartedAt?.AddSeconds(seconds) : null),
         "");

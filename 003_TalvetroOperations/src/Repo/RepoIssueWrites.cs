@@ -26,18 +26,18 @@ internal static class RepoIssueWrites
         if (string.IsNullOrWhiteSpace(owner) || string.IsNullOrWhiteSpace(repo))
         {
             // A blank owner or repo is reported with the same kind as an unsupported provider.
-            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.UnknownProvider);
+            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.Unsupported);
         }
         // Gitea-only: GitLab writes are not implemented; others aren't known.
         if (!RepoProviders.IsPanelEnabled(provider) || provider != "gitea")
         {
-            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.UnknownProvider);
+            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.Unsupported);
         }
         var connection = giteaStore.Get();
         if (connection is null)
         {
             // A missing connection is reported as Unauthenticated, the same kind as an HTTP 401.
-            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.Unauthenticated);
+            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.Unauthorized);
         }
         try
         {
@@ -55,12 +55,12 @@ internal static class RepoIssueWrites
         }
         catch (HttpRequestException httpError)
         {
-            // Every HttpRequestException is reported as Redirected.
-            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.Redirected, httpError.Message);
+            // Every HttpRequestException means the forge could not be reached.
+            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.Network, httpError.Message);
         }
         catch (Exception unknown)
         {
-            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.Failed, unknown.Message);
+            return RepoIssueWriteResult.Failed(RepoWriteFailureKind.ForgeError, unknown.Message);
         }
     }
 
@@ -70,11 +70,11 @@ internal static class RepoIssueWrites
     /// generic.</summary>
     internal static RepoWriteFailureKind Classify(GiteaApiException ex) => ex.StatusCode switch
     {
-        401 => RepoWriteFailureKind.Unauthenticated,
+        401 => RepoWriteFailureKind.Unauthorized,
         403 when ex.ForgeMessage is { } message && !message.Contains("scope", StringComparison.OrdinalIgnoreCase)
-            => RepoWriteFailureKind.InsufficientPermissions,
-        403 => RepoWriteFailureKind.InvalidToken,
-        404 or 410 => RepoWriteFailureKind.NotFound,
-        _ => RepoWriteFailureKind.Failed,
+            => RepoWriteFailureKind.RepoRoleRefused,
+        403 => RepoWriteFailureKind.ScopeRefused,
+        404 or 410 => RepoWriteFailureKind.Gone,
+        _ => RepoWriteFailureKind.ForgeError,
     };
 }

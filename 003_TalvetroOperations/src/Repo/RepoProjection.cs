@@ -40,10 +40,10 @@ public static class RepoProjection {
     var running = string.Equals(r.Status, "running", StringComparison.OrdinalIgnoreCase);
     // Anything not completed counts as active; a completed run with an unrecognised conclusion is
     // neutral.
-    var outcome = !completed ? RepoRunOutcome.Active : r.Conclusion switch {
+    var outcome = !completed ? RepoRunOutcome.InFlight : r.Conclusion switch {
       "success" => RepoRunOutcome.Passed,
       "failure" => RepoRunOutcome.Failed,
-      _ => RepoRunOutcome.Neutral,
+      _ => RepoRunOutcome.Quiet,
     };
     var label = !completed ? (running ? "Running" : "Queued") : r.Conclusion switch {
       "success" => "Passed",
@@ -53,7 +53,7 @@ public static class RepoProjection {
     };
     return new RepoRun(
       r.Id, r.RunNumber, r.WorkflowName, r.DisplayTitle, r.HeadBranch, r.Event, r.HeadSha, r.Actor,
-      outcome, running, label, outcome == RepoRunOutcome.Neutral ? r.Conclusion : null,
+      outcome, running, label, outcome == RepoRunOutcome.Quiet ? r.Conclusion : null,
       r.StartedAt, r.CompletedAt, r.HtmlUrl);
   }
 
@@ -83,10 +83,10 @@ public static class RepoProjection {
   public static RepoJob FromGitea(GiteaActionJob j) {
     var completed = string.Equals(j.Status, "completed", StringComparison.OrdinalIgnoreCase);
     var running = string.Equals(j.Status, "running", StringComparison.OrdinalIgnoreCase);
-    var outcome = !completed ? RepoRunOutcome.Active : j.Conclusion switch {
+    var outcome = !completed ? RepoRunOutcome.InFlight : j.Conclusion switch {
       "success" => RepoRunOutcome.Passed,
       "failure" => RepoRunOutcome.Failed,
-      _ => RepoRunOutcome.Neutral,
+      _ => RepoRunOutcome.Quiet,
     };
     var label = !completed ? (running ? "Running" : "Queued") : j.Conclusion switch {
       "success" => "Passed",
@@ -113,7 +113,7 @@ public static class RepoProjection {
     var (outcome, running, label, note) = MapPipelineStatus(p.Status);
     return new RepoRun(
       p.Id, p.Id, p.Name, "", p.Ref, p.Source, p.Sha, "",
-      outcome, running, label, note, p.CreatedAt, outcome != RepoRunOutcome.Active ? p.UpdatedAt : null, p.WebUrl);
+      outcome, running, label, note, p.CreatedAt, outcome != RepoRunOutcome.InFlight ? p.UpdatedAt : null, p.WebUrl);
   }
 
   public static RepoJob FromGitLab(GitLabJob j) {
@@ -148,17 +148,17 @@ public static class RepoProjection {
   /// </summary>
   private static (RepoRunOutcome Outcome, bool Running, string Label, string? Note) MapPipelineStatus(string? status) =>
     status?.ToLowerInvariant() switch {
-      "created" or "pending" or "preparing" => (RepoRunOutcome.Active, false, "Pending", null),
-      "running" => (RepoRunOutcome.Active, true, "Running", null),
+      "created" or "pending" or "preparing" => (RepoRunOutcome.InFlight, false, "Pending", null),
+      "running" => (RepoRunOutcome.InFlight, true, "Running", null),
       "success" => (RepoRunOutcome.Passed, false, "Passed", null),
       "failed" => (RepoRunOutcome.Failed, false, "Failed", null),
-      "canceled" => (RepoRunOutcome.Neutral, false, "Canceled", "canceled"),
-      "skipped" => (RepoRunOutcome.Neutral, false, "Skipped", "skipped"),
-      "manual" => (RepoRunOutcome.Neutral, false, "Manual", "awaiting release"),
-      "scheduled" => (RepoRunOutcome.Neutral, false, "Scheduled", "scheduled"),
-      "waiting_for_resource" => (RepoRunOutcome.Neutral, false, "Waiting", "waiting for capacity"),
-      null or "" => (RepoRunOutcome.Neutral, false, "Unknown", null),
-      var other => (RepoRunOutcome.Neutral, false, Capitalise(other), other),
+      "canceled" => (RepoRunOutcome.Quiet, false, "Canceled", "canceled"),
+      "skipped" => (RepoRunOutcome.Quiet, false, "Skipped", "skipped"),
+      "manual" => (RepoRunOutcome.Quiet, false, "Manual", "awaiting release"),
+      "scheduled" => (RepoRunOutcome.Quiet, false, "Scheduled", "scheduled"),
+      "waiting_for_resource" => (RepoRunOutcome.Quiet, false, "Waiting", "waiting for capacity"),
+      null or "" => (RepoRunOutcome.Quiet, false, "Unknown", null),
+      var other => (RepoRunOutcome.Quiet, false, Capitalise(other), other),
     };
 
   /// <summary>

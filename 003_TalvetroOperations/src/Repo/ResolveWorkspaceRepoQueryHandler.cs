@@ -55,7 +55,7 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
             {
                 // The binding survives (host-independent; clearing is the user's
                 // deliberate act), but the provider panel can't use it.
-                return Built(RepoUnresolvedReason.ProviderDisabled, remoteUrlRaw);
+                return Built(RepoUnresolvedReason.UnknownProvider, remoteUrlRaw);
             }
             // Null here means the binding's provider is enabled but has no connection.
             var bindingHost = HostFor(stored.Provider, giteaHost, gitlabHost);
@@ -63,13 +63,13 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
             {
                 // Binding survives; its provider is enabled but NOT configured — say
                 // nothing resolves rather than a plausible false answer.
-                return Built(RepoUnresolvedReason.ProviderNotConfigured, remoteUrlRaw, remoteProvider: stored.Provider);
+                return Built(RepoUnresolvedReason.OtherForge, remoteUrlRaw, remoteProvider: stored.Provider);
             }
             // RemoteProvider stays null on success; it is only filled in to name the forge of an
             // unconfigured remote.
             return new WorkspaceRepoResolution(
-                stored, RepoBindingSource.Override, remoteUrlRaw, bindingHost, IsConfigured: true, RepoUnresolvedReason.Resolved,
-                RemoteProvider: null, HasGitea: gitea is not null, HasGitLab: gitlab is not null);
+                stored, RepoBindingSource.Override, remoteUrlRaw, bindingHost, IsConfigured: true, RepoUnresolvedReason.None,
+                RemoteProvider: null, GiteaConnected: gitea is not null, GitLabConnected: gitlab is not null);
         }
 
         var remoteUrl = await git.GetRemoteUrlAsync(query.Folder, ct).ConfigureAwait(false);
@@ -86,14 +86,14 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
         if (giteaHost is not null && string.Equals(remote.Host, giteaHost, StringComparison.OrdinalIgnoreCase))
         {
             return new WorkspaceRepoResolution(
-                new RepoBinding("gitea", remote.Owner, remote.Name), RepoBindingSource.RemoteUrl, remoteUrl, giteaHost, true, RepoUnresolvedReason.Resolved,
-                null, HasGitea: gitea is not null, HasGitLab: gitlab is not null);
+                new RepoBinding("gitea", remote.Owner, remote.Name), RepoBindingSource.Derived, remoteUrl, giteaHost, true, RepoUnresolvedReason.None,
+                null, GiteaConnected: gitea is not null, GitLabConnected: gitlab is not null);
         }
         if (gitlabHost is not null && string.Equals(remote.Host, gitlabHost, StringComparison.OrdinalIgnoreCase))
         {
             return new WorkspaceRepoResolution(
-                new RepoBinding("gitlab", remote.Owner, remote.Name), RepoBindingSource.RemoteUrl, remoteUrl, gitlabHost, true, RepoUnresolvedReason.Resolved,
-                null, HasGitea: gitea is not null, HasGitLab: gitlab is not null);
+                new RepoBinding("gitlab", remote.Owner, remote.Name), RepoBindingSource.Derived, remoteUrl, gitlabHost, true, RepoUnresolvedReason.None,
+                null, GiteaConnected: gitea is not null, GitLabConnected: gitlab is not null);
         }
 
         // Connected panel(s) exist and the remote is known, but its host isn't this
@@ -103,9 +103,9 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
         // connection; any other host falls to NotForge.
         if (remoteForge is not null && HostFor(remoteForge, giteaHost, gitlabHost) is null)
         {
-            return Built(RepoUnresolvedReason.ProviderNotConfigured, remoteUrl, remoteProvider: remoteForge);
+            return Built(RepoUnresolvedReason.OtherForge, remoteUrl, remoteProvider: remoteForge);
         }
-        return Built(RepoUnresolvedReason.NotForge, remoteUrl);
+        return Built(RepoUnresolvedReason.UnknownHost, remoteUrl);
     }
 
     /// <summary>The connected/configured host of <paramref name="provider"/> (a

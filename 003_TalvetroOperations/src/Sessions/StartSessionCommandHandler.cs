@@ -27,7 +27,7 @@ public sealed class StartSessionCommandHandler(
         string? branch = null;
 
         IPtySession session;
-        bool created;
+        bool alreadyRunning;
 
         var reattach = command.WorktreePath;
         // Reattaching to an existing worktree takes precedence over creating a new one and ignores
@@ -39,7 +39,7 @@ public sealed class StartSessionCommandHandler(
             // empty branch.
             branch = state.GetWorktrees(repoRoot).FirstOrDefault(w => string.Equals(w.Path, reattach!, StringComparison.Ordinal))?.Branch;
             session = await sessions.StartAsync(command.Folder, agent.Id, agent.Exec, reattach!, repoRoot, ct).ConfigureAwait(false);
-            created = false;
+            alreadyRunning = false;
             state.RecordWorktree(repoRoot, reattach!, branch ?? string.Empty, agent.Id);
         }
         else if (useWorktree)
@@ -50,25 +50,24 @@ public sealed class StartSessionCommandHandler(
             worktreePath = wt.Path;
             branch = wt.Branch;
             session = await sessions.StartAsync(command.Folder, agent.Id, agent.Exec, wt.Path, repoRoot, ct).ConfigureAwait(false);
-            created = false;
+            alreadyRunning = false;
             state.RecordWorktree(repoRoot!, wt.Path, wt.Branch, agent.Id);
         }
         else if (command.New)
         {
             session = await sessions.StartAsync(command.Folder, agent.Id, agent.Exec, worktreePath: null, repoRoot, ct).ConfigureAwait(false);
-            created = false;
+            alreadyRunning = false;
         }
         else
         {
             var result = await sessions.GetOrStartAsync(command.Folder, agent.Id, agent.Exec, worktreePath: null, repoRoot, ct).ConfigureAwait(false);
             session = result.Session;
-            // Whatever the name suggests, the handle's flag carries whether the session was
-            // already running; every other path reports false.
-            created = result.WasAlreadyRunning;
+            // Only this path can find a running session; every other path started a new one.
+            alreadyRunning = result.WasAlreadyRunning;
         }
 
         // Recorded for every start path, including reattach and new worktrees.
         state.RecordUsed(command.Folder, agent.Id);
-        return new SessionHandle(session.Id, command.Folder, agent.Id, agent.Name, agent.Exec, created, agent.DarkOnly, worktreePath, repoRoot, branch, session.Description);
+        return new SessionHandle(session.Id, command.Folder, agent.Id, agent.Name, agent.Exec, alreadyRunning, agent.DarkOnly, worktreePath, repoRoot, branch, session.Description);
     }
 }

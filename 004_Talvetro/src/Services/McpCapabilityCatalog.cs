@@ -33,3 +33,30 @@ public static class McpGrantKey
     public static string For(McpCapabilityId capability, McpTier tier)
         => $"{capability.ToString().ToLowerInvariant()}.{tier.ToString().ToLowerInvariant()}";
 }
+
+/// <summary>The user-facing text of each MCP capability and tier.</summary>
+public static class McpCapabilityCatalog
+{
+    /// <summary>The capability's display name and the command-line tool behind it.</summary>
+    public static (string Name, string Cli) Describe(McpCapabilityId capability) => capability switch
+    {
+        McpCapabilityId.Db => ("Database", "talvetro-db"),
+        McpCapabilityId.Rename => ("C# field rename", "talvetro-rename"),
+        _ => (capability.ToString(), ""),
+    };
+
+    /// <summary>What the tier lets an agent touch.</summary>
+    public static string Scope(McpCapabilityId capability, McpTier tier) => (capability, tier) switch
+    {
+        (McpCapabilityId.Db, McpTier.Read) => "listing this workspace's connections, their schema, and pages of rows (db_list_connections, db_schema, db_page).",
+        (McpCapabilityId.Db, McpTier.Write) => "inserting, updating and deleting single rows by primary key (db_insert, db_update, db_delete).",
+        (McpCapabilityId.Rename, McpTier.Read) => "planning the rename of non-public _underscore fields without changing files (rename_fields_plan).",
+        (McpCapabilityId.Rename, McpTier.Write) => "renaming those fields across the workspace's projects and rebuilding to verify (rename_fields_apply).",
+        _ => "",
+    };
+
+    /// <summary>The line shown before the user grants the tier.</summary>
+    public static string Consequence(McpCapabilityId capability, McpTier tier) => tier == McpTier.Read
+        ? $"Agents in this workspace can read through {Describe(capability).Name}; nothing is changed."
+        : $"Agents in this workspace can change data through {Describe(capability).Name} without asking you first.";
+}

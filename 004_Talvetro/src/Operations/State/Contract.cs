@@ -48,3 +48,9 @@ public sealed record ResolveInitialRouteQuery : IRequest<InitialRoute>;
 /// The screen to open at startup: the last used folder's session when it still exists.
 /// </summary>
 public sealed record InitialRoute(bool ResumeSession, string? SessionPath, string? AgentId);
+
+/// <summary>Replaces the environment variables injected into a workspace's sessions.</summary>
+public sealed record SetWorkspaceEnvCommand(string Path, IReadOnlyDictionary<string, string>? Env);
+
+/// <summary>Turns the MCP server on or off.</summary>
+public sealed record SetMcpEnabledCommand(bool Enabled);

@@ -1,0 +1,29 @@
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+
+namespace Talvetro.Cqrs;
+
+public static class CqrsServiceCollectionExtensions
+{
+    private static readonly Type[] HandlerInterfaces = [typeof(ICommandHandler<>), typeof(ICommandHandler<,>), typeof(IQueryHandler<,>)];
+
+    /// <summary>
+    /// Registers every command and query handler the assemblies hold (transient), and the
+    /// <see cref="IDispatcher"/> (scoped, so handlers resolve in the circuit or request scope).
+    /// </summary>
+    public static IServiceCollection AddCqrs(this IServiceCollection services, params Assembly[] assemblies)
+    {
+        foreach (var type in assemblies.SelectMany(a => a.GetTypes()))
+        {
+            if (!type.IsClass || type.IsAbstract || type.IsGenericTypeDefinition) continue;
+            foreach (var handler in type.GetInterfaces())
+            {
+                if (handler.IsGenericType && HandlerInterfaces.Contains(handler.GetGenericTypeDefinition()))
+                    services.AddTransient(handler, type);
+            }
+        }
+        services.TryAddScoped<IDispatcher, Dispatcher>();
+        return services;
+    }
+}

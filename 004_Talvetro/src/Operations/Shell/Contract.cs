@@ -1,0 +1,4 @@
+namespace Talvetro.Operations.Shell;
+
+/// <summary>Opens a URL with the platform's browser.</summary>
+public sealed record OpenExternalUrlCommand(string Url);
