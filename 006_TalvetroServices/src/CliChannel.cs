@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Talvetro.Application.Contracts;
 
 namespace Talvetro.Services;
 

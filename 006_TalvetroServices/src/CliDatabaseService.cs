@@ -358,7 +358,7 @@ public sealed class CliDatabaseService : IDatabaseService, IAsyncDisposable
 
     private static DbPage EmptyPage(string? error)
         => new(Array.Empty<DbColumn>(), Array.Empty<IReadOnlyList<string?>>(),
-               TotalRows: 0, HasPrimaryKey: false, Error: error);
+               Total: 0, HasPk: false, Error: error);
 
     public async ValueTask DisposeAsync()
     {

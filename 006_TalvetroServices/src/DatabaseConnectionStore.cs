@@ -95,7 +95,7 @@ public sealed class DatabaseConnectionStore : IDatabaseConnectionStore
 
             // A blank password on edit keeps the old cipher, so clearing a saved password through
             // this path is not possible; a non-PostgreSQL engine always drops it.
-            string? protectedPassword = draft.Engine is DbEngine.PostgreSql
+            string? protectedPassword = draft.Engine is DbEngine.Postgres
                 ? string.IsNullOrEmpty(draft.Password)
                     ? existing?.ProtectedPassword
                     : protector.Protect(draft.Password)
@@ -107,10 +107,10 @@ public sealed class DatabaseConnectionStore : IDatabaseConnectionStore
                 Id: existing?.Id ?? NewId(name),
                 Name: name,
                 Engine: draft.Engine,
-                Host: draft.Engine is DbEngine.PostgreSql ? draft.Host?.Trim() : null,
-                Port: draft.Engine is DbEngine.PostgreSql ? draft.Port : null,
-                Database: draft.Engine is DbEngine.PostgreSql ? draft.Database?.Trim() : null,
-                User: draft.Engine is DbEngine.PostgreSql ? draft.User?.Trim() : null,
+                Host: draft.Engine is DbEngine.Postgres ? draft.Host?.Trim() : null,
+                Port: draft.Engine is DbEngine.Postgres ? draft.Port : null,
+                Database: draft.Engine is DbEngine.Postgres ? draft.Database?.Trim() : null,
+                User: draft.Engine is DbEngine.Postgres ? draft.User?.Trim() : null,
                 ProtectedPassword: protectedPassword,
                 File: draft.Engine is DbEngine.Sqlite ? draft.File?.Trim() : null,
                 Folder: draft.Folder,
@@ -175,7 +175,7 @@ public sealed class DatabaseConnectionStore : IDatabaseConnectionStore
         {
             // Only a PostgreSQL draft with a blank password falls back to the stored cipher; a
             // typed password always wins, and a draft without an Id has nothing to reuse.
-            var cipher = draft.Engine is DbEngine.PostgreSql && string.IsNullOrEmpty(draft.Password)
+            var cipher = draft.Engine is DbEngine.Postgres && string.IsNullOrEmpty(draft.Password)
                 ? draft.Id is null
                     ? null
                     : connections.FirstOrDefault(x => x.Id == draft.Id)?.ProtectedPassword
@@ -197,7 +197,7 @@ public sealed class DatabaseConnectionStore : IDatabaseConnectionStore
                 Folder: draft.Folder,
                 Enabled: draft.Enabled);
 
-            var plainPassword = draft.Engine is DbEngine.PostgreSql && !string.IsNullOrEmpty(draft.Password)
+            var plainPassword = draft.Engine is DbEngine.Postgres && !string.IsNullOrEmpty(draft.Password)
                 ? draft.Password
                 : null;
 
@@ -248,7 +248,7 @@ public sealed class DatabaseConnectionStore : IDatabaseConnectionStore
 
     private static DbConnection ToPublic(StoredDbConnection c) =>
         new(c.Id, c.Name, c.Engine, c.Host, c.Port, c.Database, c.User, c.File, c.Folder, c.Enabled,
-            HasPassword: !string.IsNullOrEmpty(c.ProtectedPassword));
+            HasSecret: !string.IsNullOrEmpty(c.ProtectedPassword));
 
     private string NewId(string name)
     {

@@ -1,5 +1,3 @@
-using Talvetro.Application;
-
 namespace Talvetro.Services;
 
 /// <summary>
@@ -103,7 +101,7 @@ public sealed class DemoDatabaseService : IDatabaseService
     /// Always succeeds, whatever the draft holds.
     /// </summary>
     public Task<DbTestResult> TestAsync(DbConnectionDraft draft, CancellationToken ct = default)
-        => Task.FromResult(new DbTestResult(Success: true));
+        => Task.FromResult(new DbTestResult(Ok: true));
 
     public Task<DbSchema> GetSchemaAsync(string connId, CancellationToken ct = default)
     {

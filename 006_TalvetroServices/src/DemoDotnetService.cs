@@ -1,5 +1,3 @@
-using Talvetro.Application;
-
 namespace Talvetro.Services;
 
 /// <summary>
@@ -13,7 +11,7 @@ public sealed class DemoDotnetService : IDotnetService
     public const string DotnetFolder = "/workspace/atlas-api";
 
     /// <summary>
-    /// The same path appears as the only entry in OtherSolutions.
+    /// The same path appears as the only entry in Candidates.
     /// </summary>
     private const string SolutionPath = DotnetFolder + "/Atlas.Api.sln";
 
@@ -23,14 +21,14 @@ public sealed class DemoDotnetService : IDotnetService
         Projects:
         [
             new("Atlas.Api", DotnetFolder + "/src/Atlas.Api/Atlas.Api.csproj",
-                DotnetProjectKind.WebApi, Guid: "8f3a1c6e-1d47-4a2b-9c05-b2f7e1d3a940"),
-            new("Atlas.Worker", DotnetFolder + "/src/Atlas.Worker/Atlas.Worker.csproj", DotnetProjectKind.WebApi),
-            new("Atlas.Domain", DotnetFolder + "/src/Atlas.Domain/Atlas.Domain.csproj", DotnetProjectKind.Sdk),
-            new("Atlas.Infrastructure", DotnetFolder + "/src/Atlas.Infrastructure/Atlas.Infrastructure.csproj", DotnetProjectKind.Sdk),
-            new("Atlas.Api.Tests", DotnetFolder + "/tests/Atlas.Api.Tests/Atlas.Api.Tests.csproj", DotnetProjectKind.Test),
+                DotnetProjectKind.Runnable, UserSecretsId: "8f3a1c6e-1d47-4a2b-9c05-b2f7e1d3a940", IsLegacy: false),
+            new("Atlas.Worker", DotnetFolder + "/src/Atlas.Worker/Atlas.Worker.csproj", DotnetProjectKind.Runnable, null, false),
+            new("Atlas.Domain", DotnetFolder + "/src/Atlas.Domain/Atlas.Domain.csproj", DotnetProjectKind.Library, null, false),
+            new("Atlas.Infrastructure", DotnetFolder + "/src/Atlas.Infrastructure/Atlas.Infrastructure.csproj", DotnetProjectKind.Library, null, false),
+            new("Atlas.Api.Tests", DotnetFolder + "/tests/Atlas.Api.Tests/Atlas.Api.Tests.csproj", DotnetProjectKind.Test, null, false),
         ],
         Configurations: ["Debug", "Release", "Release-Portable", "CI"],
-        OtherSolutions:
+        Candidates:
         [
             new(DotnetFolder + "/Atlas.Api.sln", "Atlas.Api.sln", "Atlas.Api.sln"),
         ]);

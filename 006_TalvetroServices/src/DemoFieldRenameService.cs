@@ -1,5 +1,3 @@
-using Talvetro.Application;
-
 namespace Talvetro.Services;
 
 /// <summary>

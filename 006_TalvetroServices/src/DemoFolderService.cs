@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Talvetro.Application;
 
 namespace Talvetro.Services;
 

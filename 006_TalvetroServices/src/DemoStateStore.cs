@@ -1,6 +1,3 @@
-using Talvetro.Data;
-using Talvetro.Models;
-
 namespace Talvetro.Services;
 
 /// <summary>In-memory stand-in for demo runs. RecordUsed mutates so gestures feel real; nothing persists.</summary>

@@ -25,7 +25,6 @@ internal static class DemoTrees
     }
 
     public sealed record Hunk(string Header, IReadOnlyList<DiffLine> Lines);
-    public sealed record DemoRepo(string Path, string Branch, int Ahead);
     /// <summary>
     /// Root holds the top-level nodes; Ahead is the commit count shown next to Branch.
     /// </summary>
@@ -34,7 +33,7 @@ internal static class DemoTrees
         /// <summary>
         /// Null for single-repository trees; set only when the folder holds several repositories.
         /// </summary>
-        public IReadOnlyList<DemoRepo>? Repos { get; init; }
+        public IReadOnlyList<GitRepoStatus>? Repos { get; init; }
     }
 
     /// <summary>
@@ -49,8 +48,8 @@ internal static class DemoTrees
     /// deleted lines only an old one, matching which side of the diff they exist on.
     /// </summary>
     private static DiffLine Cx(string t, int o, int n) => new(DiffLineKind.Context, o, n, t, null);
-    private static DiffLine Ad(string t, int n) => new(DiffLineKind.Added, null, n, t, null);
-    private static DiffLine Dl(string t, int o) => new(DiffLineKind.Deleted, o, null, t, null);
+    private static DiffLine Ad(string t, int n) => new(DiffLineKind.Add, null, n, t, null);
+    private static DiffLine Dl(string t, int o) => new(DiffLineKind.Remove, o, null, t, null);
     private static Hunk H(string header, params DiffLine[] lines) => new(header, lines);
 
     /// <summary>
@@ -104,10 +103,10 @@ internal static class DemoTrees
             // A deleted file has no new side, so its preview is rebuilt from the old side: context
             // plus deleted lines, added lines dropped.
             if (node.Status == GitChange.Deleted)
-                return node.Hunks.SelectMany(h => h.Lines).Where(l => l.Kind != DiffLineKind.Added).Select(l => l.Text).ToArray();
+                return node.Hunks.SelectMany(h => h.Lines).Where(l => l.Kind != DiffLineKind.Add).Select(l => l.Text).ToArray();
             // For any other status the preview is the new side: context plus added lines. A hunk
             // list holding only deletions yields nothing here and falls through to the stub.
-            var from = node.Hunks.SelectMany(h => h.Lines).Where(l => l.Kind != DiffLineKind.Deleted).Select(l => l.Text).ToArray();
+            var from = node.Hunks.SelectMany(h => h.Lines).Where(l => l.Kind != DiffLineKind.Remove).Select(l => l.Text).ToArray();
             if (from.Length > 0) return from;
         }
         // Reached for plain File nodes, for directories, and for changed nodes with neither Lines
@@ -570,8 +569,8 @@ internal static class DemoTrees
         // nodes under that directory.
         Repos = new[]
         {
-            new DemoRepo("acme-store", "main", 0),
-            new DemoRepo("acme-admin", "feat/dashboard", 1),
+            new GitRepoStatus("acme-store", "main", 0),
+            new GitRepoStatus("acme-admin", "feat/dashboard", 1),
         },
     };
 

@@ -1,6 +1,3 @@
-using Talvetro.Application.Common.Results;
-using Talvetro.Application.FileBrowser;
-
 namespace Talvetro.Services;
 
 /// <summary>

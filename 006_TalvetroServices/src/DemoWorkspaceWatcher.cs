@@ -1,5 +1,3 @@
-using Talvetro.Application.FileBrowser;
-
 namespace Talvetro.Services;
 
 /// <summary>

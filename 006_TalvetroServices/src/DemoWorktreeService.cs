@@ -1,6 +1,3 @@
-using Talvetro.Application.Common.Results;
-using Talvetro.Application.Git;
-
 namespace Talvetro.Services;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.CodeDom.Compiler;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
-using Talvetro.Application.Features.DotnetWorkspace;
 
 namespace Talvetro.Services;
 
@@ -97,7 +96,7 @@ public sealed partial class DotnetService : IDotnetService
             var loose = EnumerateProjects(folder).Select(Classify).ToArray();
             return loose.Length == 0
                 ? DotnetWorkspace.None
-                : new DotnetWorkspace(null, null, loose, DefaultConfigurations, null);
+                : new DotnetWorkspace(null, null, loose, DefaultConfigurations, []);
         }
 
         // The preferred solution must match a found path exactly, with ordinal case. Otherwise the
@@ -337,12 +336,12 @@ public sealed partial class DotnetService : IDotnetService
         }
         catch (IOException)
         {
-            // An unreadable project is still listed, as Unknown with no secrets id and not legacy.
-            return new DotnetProject(name, projectPath, DotnetProjectKind.Unknown, null, false);
+            // An unreadable project is still listed, as Library with no secrets id and not legacy.
+            return new DotnetProject(name, projectPath, DotnetProjectKind.Library, null, false);
         }
         catch (UnauthorizedAccessException)
         {
-            return new DotnetProject(name, projectPath, DotnetProjectKind.Unknown, null, false);
+            return new DotnetProject(name, projectPath, DotnetProjectKind.Library, null, false);
         }
 
         return new DotnetProject(
@@ -412,7 +411,7 @@ public sealed partial class DotnetService : IDotnetService
     {
         if (string.IsNullOrWhiteSpace(projectText))
         {
-            return DotnetProjectKind.Unknown;
+            return DotnetProjectKind.Library;
         }
 
         // The test markers are checked first, so a test project with OutputType Exe or a Web SDK
@@ -423,16 +422,15 @@ public sealed partial class DotnetService : IDotnetService
             return DotnetProjectKind.Test;
         }
 
-        // Plain Microsoft.NET.Sdk without an Exe or WinExe output type stays Unknown, which is the
-        // case for libraries.
+        // Plain Microsoft.NET.Sdk without an Exe or WinExe output type stays Library.
         if (WebSdkPattern().IsMatch(projectText)
             || projectText.Contains("<OutputType>Exe", StringComparison.OrdinalIgnoreCase)
             || projectText.Contains("<OutputType>WinExe", StringComparison.OrdinalIgnoreCase))
         {
-            return DotnetProjectKind.Application;
+            return DotnetProjectKind.Runnable;
         }
 
-        return DotnetProjectKind.Unknown;
+        return DotnetProjectKind.Library;
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Options;
-using Talvetro.Application.Abstractions;
 using Talvetro.Configuration;
 
 namespace Talvetro.Services;

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using Talvetro.Application.Abstractions;
 
 namespace Talvetro.Services;
 

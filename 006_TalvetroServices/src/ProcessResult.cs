@@ -1,6 +1,3 @@
-using Talvetro.Application.Contracts.Features.Hosts;
-using Talvetro.Application.Contracts.Features.Sessions;
-
 namespace Talvetro.Services;
 
 /// <summary>
