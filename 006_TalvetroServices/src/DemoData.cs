@@ -24,18 +24,20 @@ internal static class DemoData
     ];
 
     /// <summary>
-    /// Root path → tree. Shared by every DemoFolderService, so a folder created in one demo session
-    /// shows in the next. design-docs is absent on purpose: the recents list it as missing.
+    /// Root path → tree: the folders of the <see cref="DemoTrees"/> workspaces. Shared by every
+    /// DemoFolderService, so a folder created once shows from then on. design-docs is absent on
+    /// purpose: the recents list it as missing.
     /// </summary>
     public static IReadOnlyList<(string Path, FsDir Node)> FsRoots { get; } =
     [
         (Root, Dir(
-            ("atlas-api", Dir(("src", Dir(("Atlas.Api", Dir()), ("Atlas.Worker", Dir()), ("Atlas.Domain", Dir()), ("Atlas.Infrastructure", Dir()))),
-                              ("tests", Dir(("Atlas.Api.Tests", Dir()))))),
-            ("flux-web", Dir(("src", Dir(("components", Dir()), ("pages", Dir()))), ("public", Dir()))),
-            ("infra", Dir(("terraform", Dir()), ("k8s", Dir()))),
-            ("clients", Dir(("acme-store", Dir()), ("acme-admin", Dir()))),
-            (".cache", Dir()))),
+            ("atlas-api", Dir(("src", Dir(("middleware", Dir()), ("routes", Dir()), ("lib", Dir()))),
+                              ("test", Dir()), ("migrations", Dir()), (".claude", Dir()))),
+            ("flux-web", Dir(("app", Dir(("routes", Dir()), ("styles", Dir()))), ("components", Dir()), ("lib", Dir()))),
+            ("infra", Dir(("terraform", Dir(("modules", Dir()), ("envs", Dir()))), ("k8s", Dir()), ("scripts", Dir()))),
+            ("clients", Dir(("acme-store", Dir(("src", Dir()), ("lib", Dir()))),
+                            ("acme-admin", Dir(("app", Dir()), ("components", Dir()), ("lib", Dir()))),
+                            ("notes", Dir()))))),
     ];
 
     /// <summary>The recent folders, newest first, with times relative to <paramref name="now"/>.</summary>
