@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Components.Endpoints;
 using Microsoft.AspNetCore.DataProtection;
+using System.IO.Compression;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.WebUtilities;
 using Talvetro.Cqrs;
@@ -73,10 +74,10 @@ public static class TalvetroStartup
             .SetApplicationName("Talvetro")
             .PersistKeysToFileSystem(new DirectoryInfo(keysDir));
 
-        // ForwardedHeaders trusts X-Forwarded-For/-Proto/-Host. Only in Cli mode: the Desktop
+        // ForwardedHeaders trusts X-Forwarded-For/-Proto/-Host. Only in Server mode: the Desktop
         // host serves localhost directly (no reverse proxy), so trusting client-supplied
         // X-Forwarded-* headers there is unnecessary.
-        if (mode == TalvetroHostMode.Cli)
+        if (mode == TalvetroHostMode.Server)
         {
             builder.Services.Configure<ForwardedHeadersOptions>(options =>
             {
@@ -231,18 +232,18 @@ public static class TalvetroStartup
 
     public static void UseTalvetro(this WebApplication app, TalvetroHostMode mode)
     {
-        // Forwarded headers only make sense behind a reverse proxy (Cli mode). The Desktop
+        // Forwarded headers only make sense behind a reverse proxy (Server mode). The Desktop
         // host is reached directly on localhost, so trusting X-Forwarded-* headers there
         // would let local software spoof the request's scheme/host with no benefit.
         TalvetroOptions opts = app.Services.GetRequiredService<IOptions<TalvetroOptions>>().Value;
-        if (mode == TalvetroHostMode.Cli)
+        if (mode == TalvetroHostMode.Server)
         {
             app.UseForwardedHeaders();
         }
 
-        // In Cli demo mode the app may be framed, so strip the framing-related headers
+        // In Server demo mode the app may be framed, so strip the framing-related headers
         // from every response.
-        if (mode == TalvetroHostMode.Cli && opts.DemoMode)
+        if (mode == TalvetroHostMode.Server && opts.DemoMode)
         {
             app.Use(async (context, next) =>
             {
@@ -256,8 +257,8 @@ public static class TalvetroStartup
             });
         }
 
-        // The preview proxy (with WebSocket support) runs only in Cli mode when previews are enabled.
-        if (mode == TalvetroHostMode.Cli && opts.PreviewEnabled)
+        // The preview proxy (with WebSocket support) runs only in Server mode when previews are enabled.
+        if (mode == TalvetroHostMode.Server && opts.PreviewEnabled)
         {
             app.UseWebSockets();
             app.UsePreviewProxy();
@@ -265,7 +266,7 @@ public static class TalvetroStartup
 
         app.MapGet("/health", () => Results.Text("ok"));
 
-        if (mode == TalvetroHostMode.Cli && opts.PreviewEnabled)
+        if (mode == TalvetroHostMode.Server && opts.PreviewEnabled)
         {
             // /preview/tls-ask — on-demand TLS "ask" hook: which hostnames a certificate may be
             // issued for. Only allow a <label>.<suffix> host while a matching preview slot is
@@ -295,7 +296,7 @@ public static class TalvetroStartup
                     Domain = string.IsNullOrEmpty(current.PreviewCookieDomain) ? null : current.PreviewCookieDomain,
                     Secure = true,
                     HttpOnly = true,
-                    SameSite = SameSiteMode.Lax,
+                    SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Lax,
                     MaxAge = access.TokenLifetime,
                     Path = "/",
                 });

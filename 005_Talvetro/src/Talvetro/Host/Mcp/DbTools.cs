@@ -35,7 +35,7 @@ public sealed class DbTools
     {
         // Read tier only; the list is filtered by the session's own folder, so no ownership check
         // is needed here.
-        var session = gate.Require(McpCapabilityId.Database, McpTier.Read);
+        var session = gate.Require(McpCapabilityId.Db, McpTier.Read);
         var list = await dispatcher.SendAsync(new ListDbConnectionsQuery(session.Folder), ct).ConfigureAwait(false);
         // Returns the workspace folder alongside the list, so the agent can see which workspace
         // its connection ids belong to.
@@ -61,7 +61,7 @@ public sealed class DbTools
         string connectionId,
         CancellationToken ct = default)
     {
-        var session = gate.Require(McpCapabilityId.Database, McpTier.Read);
+        var session = gate.Require(McpCapabilityId.Db, McpTier.Read);
         // Ownership is checked before any query runs, so an id from another workspace fails with
         // the same message as an id that doesn't exist.
         await RequireOwnConnectionAsync(session, connectionId, ct).ConfigureAwait(false);
@@ -99,7 +99,7 @@ public sealed class DbTools
         [Description("Sort descending instead of ascending. Only meaningful with orderBy.")] bool descending = false,
         CancellationToken ct = default)
     {
-        var session = gate.Require(McpCapabilityId.Database, McpTier.Read);
+        var session = gate.Require(McpCapabilityId.Db, McpTier.Read);
         await RequireOwnConnectionAsync(session, connectionId, ct).ConfigureAwait(false);
 
         // where, page, pageSize and orderBy go through unchanged; bounding the page and validating
@@ -139,7 +139,7 @@ public sealed class DbTools
     {
         // Write tier is required before ownership is checked, so a missing grant is reported even
         // for an id that doesn't exist.
-        var session = gate.Require(McpCapabilityId.Database, McpTier.Write);
+        var session = gate.Require(McpCapabilityId.Db, McpTier.Write);
         await RequireOwnConnectionAsync(session, connectionId, ct).ConfigureAwait(false);
         // The null check comes after the gate and ownership checks, so an unauthorised caller gets
         // the permission error first.
@@ -161,7 +161,7 @@ public sealed class DbTools
         [Description("Schema name; omit for SQLite.")] string? schema = null,
         CancellationToken ct = default)
     {
-        var session = gate.Require(McpCapabilityId.Database, McpTier.Write);
+        var session = gate.Require(McpCapabilityId.Db, McpTier.Write);
         await RequireOwnConnectionAsync(session, connectionId, ct).ConfigureAwait(false);
         ArgumentNullException.ThrowIfNull(key);
         ArgumentNullException.ThrowIfNull(values);
@@ -181,7 +181,7 @@ public sealed class DbTools
         [Description("Schema name; omit for SQLite.")] string? schema = null,
         CancellationToken ct = default)
     {
-        var session = gate.Require(McpCapabilityId.Database, McpTier.Write);
+        var session = gate.Require(McpCapabilityId.Db, McpTier.Write);
         await RequireOwnConnectionAsync(session, connectionId, ct).ConfigureAwait(false);
         ArgumentNullException.ThrowIfNull(key);
 

@@ -12,7 +12,7 @@ namespace Talvetro.Host.Mcp;
 /// camelCase.
 ///
 /// This writes into the folder. It is therefore gated on the
-/// <see cref="McpCapabilityId.CsharpRename"/> capability, with a two-step safety pattern:
+/// <see cref="McpCapabilityId.Rename"/> capability, with a two-step safety pattern:
 ///
 /// <list type="number">
 ///   <item><description><see cref="Plan"/> (the <c>read</c> tier) is a dry run: it returns the full list
@@ -47,7 +47,7 @@ public sealed class RenameTools
     {
         // Require checks the capability on every call, and the workspace folder comes from the
         // resolved session, never from a client argument.
-        var session = gate.Require(McpCapabilityId.CsharpRename, McpTier.Read);
+        var session = gate.Require(McpCapabilityId.Rename, McpTier.Read);
 
         var plan = await dispatcher.SendAsync(new GetRenamePlanQuery(session.Folder), ct)
             .ConfigureAwait(false);
@@ -81,7 +81,7 @@ public sealed class RenameTools
         "review every shadow site. CHANGES SOURCE across many files — requires the C# rename capability's apply tier.")]
     public async Task<object> Apply(CancellationToken ct = default)
     {
-        var session = gate.Require(McpCapabilityId.CsharpRename, McpTier.Apply);
+        var session = gate.Require(McpCapabilityId.Rename, McpTier.Write);
 
         var result = await dispatcher.SendAsync(new ApplyRenameCommand(session.Folder), ct)
             .ConfigureAwait(false);
