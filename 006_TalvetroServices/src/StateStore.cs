@@ -28,7 +28,7 @@ public sealed class StateStore : IStateStore
         lock (gate)
         {
             return state.Workspaces
-                .Select(w => new RecentFolder(w.Path, w.LastUsed, w.LastAgentId, Exists: true))
+                .Select(w => new RecentFolder(w.Path, w.LastUsed, w.LastAgentId, Exists: Directory.Exists(w.Path)))
                 .ToArray();
         }
     }
@@ -43,7 +43,7 @@ public sealed class StateStore : IStateStore
             WorkspaceEntry? entry = state.Workspaces.FirstOrDefault(w => SamePath(w, state.LastUsed));
             return entry is null
                 ? null
-                : new RecentFolder(entry.Path, entry.LastUsed, entry.LastAgentId, Exists: true);
+                : new RecentFolder(entry.Path, entry.LastUsed, entry.LastAgentId, Exists: Directory.Exists(entry.Path));
         }
     }
 

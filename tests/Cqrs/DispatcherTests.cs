@@ -70,6 +70,8 @@ public sealed class DispatcherTests : IDisposable
         Assert.Equal(["/w/one", "/w/three"], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Path));
         await dispatcher.SendAsync(new RemoveRecentFolderCommand("/w/one"));
         Assert.Equal(["/w/three"], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Path));
+        state.RecordUsed(dir.Path);
+        Assert.Equal([true, false], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Exists));
 
         await dispatcher.SendAsync(new SetWorkspaceEnvCommand("/w/three", new Dictionary<string, string> { ["A"] = "1" }));
         Assert.Equal("1", (await dispatcher.SendAsync(new GetWorkspaceEnvQuery("/w/three")))["A"]);
