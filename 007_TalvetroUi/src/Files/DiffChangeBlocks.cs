@@ -7,7 +7,7 @@ namespace Talvetro.Ui.Files;
 /// the line where the run begins. Drives the change navigator's <c>◀ N af M ▶</c> and its zoom-to-block
 /// (Filskaerm prototype 2026-05-23). Pure (F419 verification rule) — the host holds the navigator state
 /// and scrolls; the xUnit suite carries the rule. Context (<see cref="DiffLineKind.Context"/>) and empty
-/// formatting rows (<see cref="DiffLineKind.Other"/>) neither start nor join a block.
+/// formatting rows (<see cref="DiffLineKind.Hunk"/>) neither start nor join a block.
 /// </summary>
 public static class DiffChangeBlocks
 {

@@ -76,7 +76,7 @@ public class DotnetSecretsTab : ComponentBase
     /// </summary>
     private static string Kind(DotnetProjectKind kind) => kind switch
     {
-        DotnetProjectKind.Executable => "exe",
+        DotnetProjectKind.Runnable => "exe",
         DotnetProjectKind.Test => "test",
         _ => "lib",
     };

@@ -1092,7 +1092,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
             var row = rows[i];
             // A removed line wins even when its row pairs it with an added one, so a replaced run
             // is found once per row and not split in two.
-            reps[i] = row.Left is { Kind: DiffLineKind.Del } ? row.Left
+            reps[i] = row.Left is { Kind: DiffLineKind.Remove } ? row.Left
                 : row.Right is { Kind: DiffLineKind.Add } ? row.Right
                 : row.Left ?? row.Right ?? new DiffLine(DiffLineKind.Context, null, null, "", null);
         }
@@ -1454,7 +1454,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
         {
             switch (ln.Kind)
             {
-                case DiffLineKind.Del: dels.Add(ln); break;
+                case DiffLineKind.Remove: dels.Add(ln); break;
                 case DiffLineKind.Add: adds.Add(ln); break;
                 // A hunk or context line closes the pending run first, so removed and added lines
                 // are never paired across it.
@@ -1469,7 +1469,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
     private sealed record SplitRow(DiffLine? Left, DiffLine? Right);
 
     private static string DiffClass(DiffLineKind k) => k switch
-    { DiffLineKind.Add => "d-add", DiffLineKind.Del => "d-del", _ => "d-ctx" };
+    { DiffLineKind.Add => "d-add", DiffLineKind.Remove => "d-del", _ => "d-ctx" };
     private static Microsoft.AspNetCore.Components.RenderFragment RenderTokens(IReadOnlyList<HiToken>? tokens, string fallback) => builder =>
     {
         // Lines without tokens show their plain text. A null fallback is never passed by callers
@@ -1486,7 +1486,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
     };
 
     private static string Gutter(DiffLineKind k) => k switch
-    { DiffLineKind.Add => "+", DiffLineKind.Del => "−", _ => " " };
+    { DiffLineKind.Add => "+", DiffLineKind.Remove => "−", _ => " " };
     private static string Word(GitChange c) => c switch
     { GitChange.Modified => "Modified", GitChange.Added => "Added", GitChange.Deleted => "Deleted", GitChange.Untracked => "Untracked", _ => "" };
 

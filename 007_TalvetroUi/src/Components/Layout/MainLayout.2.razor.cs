@@ -162,7 +162,7 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
         // a missing one is a no-op. State is cleared only after the send, so the prompt stays
         // visible until the grant is stored.
         if (_grantConfirm is not { } pending) return;
-        await SetGrantAsync(pending.Cap, pending.Tier, true);
+        await SetGrantAsync(pending.Id, pending.Tier, true);
         _grantConfirm = null;
         _grantAck = false;
     }
@@ -184,7 +184,7 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
     }
 
     private bool IsConfirming(McpCapabilityId cap, McpTier tier) =>
-        _grantConfirm is { } pending && pending.Cap == cap && pending.Tier == tier;
+        _grantConfirm is { } pending && pending.Id == cap && pending.Tier == tier;
 
     /// <summary>
     /// Each fragment numbers its own sequence from 0, and a number is tied to its call site, not to
@@ -237,7 +237,7 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
         builder.AddAttribute(7, "class", "cap-mark");
         builder.AddAttribute(8, CssScope);
         builder.OpenComponent<Glyph>(9);
-        builder.AddComponentParameter(10, "Name", cap.Id == McpCapabilityId.PostgresRead ? "database" : "edit");
+        builder.AddComponentParameter(10, "Name", cap.Id == McpCapabilityId.Db ? "database" : "edit");
         builder.AddComponentParameter(11, "Size", 15);
         builder.CloseComponent();
         builder.CloseElement();

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using Talvetro.Application.Contracts;
 using Talvetro.Components;
 using Talvetro.Components.Enums;
 
@@ -87,7 +86,7 @@ public class UpdateAboutRow : ComponentBase, IDisposable
             __builder.CloseComponent();
             __builder.AddMarkupContent(10, "\n                ");
             __builder.OpenElement(11, "span");
-            __builder.AddAttribute(12, "class", "upd-result " + (((upd.Status == Talvetro.Services.UpdateStatus.Error) ? ("is-err") : ("")) ));
+            __builder.AddAttribute(12, "class", "upd-result " + (((upd.Status == Talvetro.Services.UpdateStatus.Failed) ? ("is-err") : ("")) ));
             // The status switch is read once from a snapshot, so the text and the action buttons
             // below agree even if the updater changes mid-render.
             var __switch = upd.Status;
@@ -107,7 +106,7 @@ public class UpdateAboutRow : ComponentBase, IDisposable
                 __builder.AddContent(18, upd.LatestVersion ?? upd.CurrentVersion);
                 __builder.AddContent(19, " is the latest");
             }
-            else if ((__switch == Talvetro.Services.UpdateStatus.UpdateAvailable))
+            else if ((__switch == Talvetro.Services.UpdateStatus.Available))
             {
                 __builder.AddMarkupContent(20, "A newer version is available — v");
                 __builder.AddContent(21, upd.CurrentVersion);
@@ -132,7 +131,7 @@ public class UpdateAboutRow : ComponentBase, IDisposable
                 __builder.AddContent(31, upd.LatestVersion);
                 __builder.AddMarkupContent(32, " downloaded &amp; verified — restart to finish");
             }
-            else if ((__switch == Talvetro.Services.UpdateStatus.Error))
+            else if ((__switch == Talvetro.Services.UpdateStatus.Failed))
             {
                 __builder.OpenComponent<Talvetro.Components.Glyph>(33);
                 __builder.AddComponentParameter(34, "Name", "warn");
@@ -167,7 +166,7 @@ public class UpdateAboutRow : ComponentBase, IDisposable
                 ));
                 __builder.CloseComponent();
             }
-            else if ((__switch == Talvetro.Services.UpdateStatus.UpdateAvailable))
+            else if ((__switch == Talvetro.Services.UpdateStatus.Available))
             {
                 __builder.OpenComponent<Talvetro.Components.Button>(47);
                 __builder.AddComponentParameter(48, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Talvetro.Components.Enums.ButtonVariant.Primary));
@@ -212,7 +211,7 @@ public class UpdateAboutRow : ComponentBase, IDisposable
                 ));
                 __builder.CloseComponent();
             }
-            else if ((__switch == Talvetro.Services.UpdateStatus.Error))
+            else if ((__switch == Talvetro.Services.UpdateStatus.Failed))
             {
                 __builder.OpenComponent<Talvetro.Components.Button>(68);
                 __builder.AddComponentParameter(69, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Talvetro.Components.Enums.ButtonVariant.Soft));
@@ -293,11 +292,11 @@ public class UpdateAboutRow : ComponentBase, IDisposable
     private static StatusTone DotTone(Talvetro.Services.UpdateStatus status) => status switch
     {
         Talvetro.Services.UpdateStatus.UpToDate => StatusTone.Running,
-        Talvetro.Services.UpdateStatus.UpdateAvailable => StatusTone.Running,
+        Talvetro.Services.UpdateStatus.Available => StatusTone.Running,
         Talvetro.Services.UpdateStatus.Ready => StatusTone.Running,
         Talvetro.Services.UpdateStatus.Downloading => StatusTone.Transitioning,
         Talvetro.Services.UpdateStatus.Verifying => StatusTone.Transitioning,
-        Talvetro.Services.UpdateStatus.Error => StatusTone.Error,
+        Talvetro.Services.UpdateStatus.Failed => StatusTone.Error,
         _ => StatusTone.Idle,
     };
 

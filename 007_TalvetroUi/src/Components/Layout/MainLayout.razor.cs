@@ -10,7 +10,7 @@ namespace Talvetro.Ui.Components.Layout;
 
 public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
 {
-    private string _currentPath = "";
+    private string? _currentPath;
     private bool _settingsOpen;
     private ElementReference _activeTabEl;     // restore focus when active closes/moves
     /// <summary>

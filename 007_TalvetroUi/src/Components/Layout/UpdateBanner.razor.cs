@@ -34,7 +34,7 @@ public class UpdateBanner : ComponentBase, IDisposable
         // markup. The markup strings below carry the same attribute inline, so changing Scope
         // means changing every one of those literals too.
         builder.AddAttribute(2, Scope);
-        // Statuses without a case, such as Idle and NotAvailable, would leave an empty div, but
+        // Statuses without a case, such as Idle and UpToDate, would leave an empty div, but
         // Visible already keeps them out.
         switch (state.Status)
         {
@@ -53,7 +53,7 @@ public class UpdateBanner : ComponentBase, IDisposable
             case UpdateStatus.Ready:
                 RenderReady(builder, state);
                 break;
-            case UpdateStatus.Error:
+            case UpdateStatus.Failed:
                 RenderError(builder, state);
                 break;
         }
@@ -258,9 +258,9 @@ public class UpdateBanner : ComponentBase, IDisposable
         get
         {
             var status = Updater.State.Status;
-            // Idle and NotAvailable never show even when nothing was dismissed. Any other status
+            // Idle and UpToDate never show even when nothing was dismissed. Any other status
             // shows unless a dismissal is active.
-            if (status is UpdateStatus.Idle or UpdateStatus.NotAvailable) return false;
+            if (status is UpdateStatus.Idle or UpdateStatus.UpToDate) return false;
             return dismissedAt is null;
         }
     }
@@ -314,7 +314,7 @@ public class UpdateBanner : ComponentBase, IDisposable
     {
         UpdateStatus.Available => "is-available",
         UpdateStatus.Ready => "is-ready",
-        UpdateStatus.Error => "is-error",
+        UpdateStatus.Failed => "is-error",
         _ => string.Empty,
     };
 

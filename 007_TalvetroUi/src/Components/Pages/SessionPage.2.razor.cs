@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Components;
-using TerminalView = Talvetro.Components.TerminalView;
+using TerminalView = Talvetro.Ui.Components.TerminalView;
 using Talvetro.Configuration;
 using Talvetro.Cqrs;
 using Talvetro.Services;
@@ -48,16 +48,6 @@ public partial class SessionPage : ComponentBase, IDisposable
 
     private void RemoveEnvRow(EnvRow row)
         => _envRows.Remove(row);
-
-    /// <summary>
-    /// One editable environment-variable row. Keys may repeat and may be blank mid-edit — the panel
-    /// surfaces both at save time rather than rejecting every keystroke — so this is a plain pair.
-    /// </summary>
-    private sealed class EnvRow
-    {
-        public string Key    { get; set; } = string.Empty;
-        public string Value  { get; set; } = string.Empty;
-    }
 
     /// <summary>Rows with any content — the cog-badge count while the panel is open.</summary>
     private int EnvRowCount

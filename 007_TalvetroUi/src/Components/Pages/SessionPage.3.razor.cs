@@ -7,7 +7,6 @@ using Talvetro.Operations.Db;
 using Talvetro.Operations.Folders;
 using Talvetro.Operations.State;
 using Talvetro.Operations.Sessions;
-using Talvetro.Operations.Git;
 using Talvetro.Operations.Gitea;
 using Talvetro.Services;
 using Talvetro.Operations.Previews;
@@ -15,7 +14,6 @@ using Talvetro.Ui.State;
 using Talvetro.Ui.Sessions;
 namespace Talvetro.Ui.Components.Pages;
 
-[Route("/session/{*Path}")]
 public partial class SessionPage : ComponentBase, IDisposable
 {
     private async Task ReleasePreviewSlot(string slotId)

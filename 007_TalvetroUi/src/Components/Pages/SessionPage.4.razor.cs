@@ -321,7 +321,7 @@ public partial class SessionPage : ComponentBase, IDisposable
                 builder.OpenElement(26, "span");
                 builder.AddAttribute(27, "class", "wc-sec-n");
                 builder.AddAttribute(28, "b-p6jin2d9xc");
-                builder.AddContent(29, _repoResolution.Source == RepoBindingSource.Chosen ? "chosen" : "derived");
+                builder.AddContent(29, _repoResolution.Source == RepoBindingSource.Override ? "chosen" : "derived");
                 builder.CloseElement();
             }
             builder.CloseElement();
@@ -385,7 +385,7 @@ public partial class SessionPage : ComponentBase, IDisposable
             builder.AddContent(72, _repoResolution?.Binding is null ? "Bind…" : "Change…");
             builder.CloseElement();
             // Only a chosen binding can be cleared; a derived one comes from origin.
-            if (_repoResolution?.Source == RepoBindingSource.Chosen)
+            if (_repoResolution?.Source == RepoBindingSource.Override)
             {
                 builder.OpenElement(73, "button");
                 builder.AddAttribute(74, "class", "ev-add inline");

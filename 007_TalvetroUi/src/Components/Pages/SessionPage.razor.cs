@@ -4,22 +4,16 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.JSInterop;
 using System.Text.Json;
-using Talvetro.Presets;
 using Talvetro.Services;
-using Talvetro.Ui.Pty;
 using Talvetro.Ui.State;
 using Talvetro.Operations;
 using Talvetro.Operations.Repo;
-using Talvetro.Operations.Stack;
 
 namespace Talvetro.Ui.Components.Pages;
 
 [Route("/session/{*Path}")]
 public partial class SessionPage : ComponentBase, IDisposable
 {
-    /// <summary>A dormant worktree, shaped for the template.</summary>
-    private sealed record DormantVm(string Slug, string Branch, string Path, bool Clean, string? AgentId);
-
     private string? _activeId;
     private string? _repoRoot;
     private bool _busyWorktree;

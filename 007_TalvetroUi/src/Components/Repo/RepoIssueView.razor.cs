@@ -293,10 +293,10 @@ public class RepoIssueView : ComponentBase
     /// </summary>
     private static string FailureHeadline(RepoWriteFailureKind kind) => kind switch
     {
-        RepoWriteFailureKind.ConnectionBroken => "The connection to the forge is broken",
-        RepoWriteFailureKind.NotFound => "This issue no longer exists on the forge",
-        RepoWriteFailureKind.ForgeUnavailable => "The forge couldn't be reached",
-        RepoWriteFailureKind.ProviderUnsupported => "Talvetro can't write to this forge",
+        RepoWriteFailureKind.Unauthorized => "The connection to the forge is broken",
+        RepoWriteFailureKind.Gone => "This issue no longer exists on the forge",
+        RepoWriteFailureKind.Network => "The forge couldn't be reached",
+        RepoWriteFailureKind.Unsupported => "Talvetro can't write to this forge",
         _ => "The forge didn't complete the change",
     };
 
@@ -697,7 +697,7 @@ public class RepoIssueView : ComponentBase
     {
         // Any configuration kind other than TokenCannotWrite is reported as missing repository
         // access.
-        var tokenCannotWrite = failure.Kind == RepoWriteFailureKind.TokenCannotWrite;
+        var tokenCannotWrite = failure.Kind == RepoWriteFailureKind.ScopeRefused;
 
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "iw-refuse");

@@ -279,9 +279,9 @@ public partial class RepoPanel : IDisposable
 
     private static string NewIssueFailureHeadline(RepoWriteFailureKind kind) => kind switch
     {
-        RepoWriteFailureKind.Forbidden => "Your account can't file issues here",
-        RepoWriteFailureKind.Unauthorised => "The connection to the forge is broken",
-        RepoWriteFailureKind.Unreachable => "The forge couldn't be reached",
+        RepoWriteFailureKind.RepoRoleRefused => "Your account can't file issues here",
+        RepoWriteFailureKind.Unauthorized => "The connection to the forge is broken",
+        RepoWriteFailureKind.Network => "The forge couldn't be reached",
         _ => "The forge didn't file the issue",
     };
 
@@ -520,16 +520,16 @@ public partial class RepoPanel : IDisposable
     private static string OutcomeClass(RepoRun r) => r.Outcome switch
     {
         RepoRunOutcome.InFlight => "flight",
-        RepoRunOutcome.Success => "ok",
-        RepoRunOutcome.Failure => "fail",
+        RepoRunOutcome.Passed => "ok",
+        RepoRunOutcome.Failed => "fail",
         _ => "quiet",
     };
 
     private static string RunGlyph(RepoRun r) => r.Outcome switch
     {
         RepoRunOutcome.InFlight => r.IsRunning ? "spin-arc" : "dashed-circle",
-        RepoRunOutcome.Success => "check-circle",
-        RepoRunOutcome.Failure => "x-circle",
+        RepoRunOutcome.Passed => "check-circle",
+        RepoRunOutcome.Failed => "x-circle",
         _ => r.StatusWord switch
         {
             "Manual" => "person",
@@ -706,8 +706,8 @@ public partial class RepoPanel : IDisposable
     private string UnresolvedTitle => UnresolvedReason switch
     {
         RepoUnresolvedReason.OtherForge => "This repo is on " + ForgeLabel(Resolution?.RemoteProvider) + " — you're connected to " + ConnectedForgeLabel,
-        RepoUnresolvedReason.ProviderNotConnected => "That saved binding can't be read",
-        RepoUnresolvedReason.OffHost => "That remote isn't on a connected forge",
+        RepoUnresolvedReason.UnknownProvider => "That saved binding can't be read",
+        RepoUnresolvedReason.UnknownHost => "That remote isn't on a connected forge",
         _ => "No git remote here",
     };
 

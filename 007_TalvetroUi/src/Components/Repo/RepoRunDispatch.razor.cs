@@ -234,16 +234,16 @@ public partial class RepoRunDispatch : ComponentBase
 
 		switch (failure.Kind)
 		{
-			case RepoWriteFailureKind.WorkflowNotManuallyDispatchable:
+			case RepoWriteFailureKind.NotDispatchable:
 				Repo.MarkWorkflow(Folder, _workflow.Id, RepoWorkflowMark.NoManualTrigger);
 				_step = 1;
 				break;
 
-			case RepoWriteFailureKind.WorkflowNeedsInputs:
+			case RepoWriteFailureKind.NeedsInputs:
 				Repo.MarkWorkflow(Folder, _workflow.Id, RepoWorkflowMark.NeedsInputs);
 				break;
 
-			case RepoWriteFailureKind.RefNotOnForge:
+			case RepoWriteFailureKind.RefGone:
 				_step = 2;
 				break;
 		}
@@ -284,24 +284,24 @@ public partial class RepoRunDispatch : ComponentBase
 
 	private static string RefusalGlyph(RepoWriteFailureKind kind) => kind switch
 	{
-		RepoWriteFailureKind.WriteScopeMissing
-			or RepoWriteFailureKind.PermissionDenied
-			or RepoWriteFailureKind.TokenRejected => "key",
-		RepoWriteFailureKind.WorkflowNotManuallyDispatchable => "dash-circle",
-		RepoWriteFailureKind.WorkflowNeedsInputs => "edit",
+		RepoWriteFailureKind.ScopeRefused
+			or RepoWriteFailureKind.RepoRoleRefused
+			or RepoWriteFailureKind.Unauthorized => "key",
+		RepoWriteFailureKind.NotDispatchable => "dash-circle",
+		RepoWriteFailureKind.NeedsInputs => "edit",
 		_ => "warn",
 	};
 
 	private string RefusalTitle(RepoWriteFailureKind kind) => kind switch
 	{
-		RepoWriteFailureKind.WriteScopeMissing => "This " + ForgeName + " token can't start runs",
-		RepoWriteFailureKind.PermissionDenied => "Your account can't start runs here",
-		RepoWriteFailureKind.TokenRejected => "The connection to the forge is broken",
-		RepoWriteFailureKind.WorkflowNotManuallyDispatchable => WorkflowWord + " has no manual trigger",
-		RepoWriteFailureKind.WorkflowNeedsInputs => WorkflowWord + " needs inputs",
-		RepoWriteFailureKind.RefNotOnForge => "That ref isn't on the forge",
-		RepoWriteFailureKind.WorkflowNotFound => HostName + " no longer has that workflow",
-		RepoWriteFailureKind.ForgeUnreachable => "The forge couldn't be reached",
+		RepoWriteFailureKind.ScopeRefused => "This " + ForgeName + " token can't start runs",
+		RepoWriteFailureKind.RepoRoleRefused => "Your account can't start runs here",
+		RepoWriteFailureKind.Unauthorized => "The connection to the forge is broken",
+		RepoWriteFailureKind.NotDispatchable => WorkflowWord + " has no manual trigger",
+		RepoWriteFailureKind.NeedsInputs => WorkflowWord + " needs inputs",
+		RepoWriteFailureKind.RefGone => "That ref isn't on the forge",
+		RepoWriteFailureKind.Gone => HostName + " no longer has that workflow",
+		RepoWriteFailureKind.Network => "The forge couldn't be reached",
 		_ => HostName + " didn't start the run",
 	};
 

@@ -628,7 +628,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     private string OutcomeClass => Run.Outcome switch
     {
         RepoRunOutcome.InFlight => "flight",
-        RepoRunOutcome.Succeeded => "ok",
+        RepoRunOutcome.Passed => "ok",
         RepoRunOutcome.Failed => "fail",
         _ => "quiet",
     };
@@ -640,7 +640,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     private string RunGlyph => Run.Outcome switch
     {
         RepoRunOutcome.InFlight => Running ? "spin-arc" : "dashed-circle",
-        RepoRunOutcome.Succeeded => "check-circle",
+        RepoRunOutcome.Passed => "check-circle",
         RepoRunOutcome.Failed => "x-circle",
         _ => ParkedGlyph ?? "dash-circle",
     };
@@ -661,7 +661,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     private string BadgeGlyph => Run.Outcome switch
     {
         RepoRunOutcome.InFlight => Running ? "spin-arc" : "dashed-circle",
-        RepoRunOutcome.Succeeded => "check",
+        RepoRunOutcome.Passed => "check",
         RepoRunOutcome.Failed => "close",
         _ => ParkedGlyph ?? "dash-circle",
     };
@@ -780,7 +780,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     private static string JobClass(RepoJob j) => j.Outcome switch
     {
         RepoRunOutcome.InFlight => "flight",
-        RepoRunOutcome.Succeeded => "ok",
+        RepoRunOutcome.Passed => "ok",
         RepoRunOutcome.Failed => "fail",
         _ => "quiet",
     };
@@ -788,7 +788,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     private static string JobGlyph(RepoJob j) => j.Outcome switch
     {
         RepoRunOutcome.InFlight => JobRunning(j) ? "spin-arc" : "dashed-circle",
-        RepoRunOutcome.Succeeded => "check-circle",
+        RepoRunOutcome.Passed => "check-circle",
         RepoRunOutcome.Failed => "x-circle",
         _ => "dash-circle",
     };
@@ -796,7 +796,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     private static string JobBadgeGlyph(RepoJob j) => j.Outcome switch
     {
         RepoRunOutcome.InFlight => JobRunning(j) ? "spin-arc" : "dashed-circle",
-        RepoRunOutcome.Succeeded => "check",
+        RepoRunOutcome.Passed => "check",
         RepoRunOutcome.Failed => "close",
         _ => "dash-circle",
     };
