@@ -6,7 +6,7 @@ namespace Talvetro.Operations.Repo;
 /// The shared write ceremony: scope guard → credentials → one attempt → projection,
 /// with the forge's own reason mapped to a closed <see cref="RepoWriteFailureKind"/>.
 /// Gitea-only: the GitLab issue write surface is not implemented, so a write against
-/// GitLab fails SAFELY (UnknownProvider) — never a crash.
+/// GitLab fails SAFELY (Unsupported) — never a crash.
 /// </summary>
 internal static class RepoIssueWrites
 {
@@ -36,7 +36,7 @@ internal static class RepoIssueWrites
         var connection = giteaStore.Get();
         if (connection is null)
         {
-            // A missing connection is reported as Unauthenticated, the same kind as an HTTP 401.
+            // A missing connection is reported as Unauthorized, the same kind as an HTTP 401.
             return RepoIssueWriteResult.Failed(RepoWriteFailureKind.Unauthorized);
         }
         try

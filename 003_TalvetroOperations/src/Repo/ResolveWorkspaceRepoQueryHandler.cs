@@ -7,8 +7,8 @@ namespace Talvetro.Operations.Repo;
 /// Resolution chain: stored <see cref="IRepoBindingStore"/> binding first, then a
 /// remote URL whose host matches an enabled panel's connection host, then exactly one
 /// typed <see cref="RepoUnresolvedReason"/>. A remote on a well-known forge whose
-/// provider isn't configured (ProviderNotConfigured) is told apart from a host nothing
-/// recognises at all (NotForge). Well-known hosts come from <see cref="ForgeOfHost"/>.
+/// provider isn't configured (OtherForge) is told apart from a host nothing
+/// recognises at all (UnknownHost). Well-known hosts come from <see cref="ForgeOfHost"/>.
 /// </summary>
 public sealed class ResolveWorkspaceRepoQueryHandler(
     IGiteaConnectionStore giteaConnections,
@@ -49,7 +49,7 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
             // The remote URL is still read so unresolved and overridden results can show it next
             // to the binding.
             var remoteUrlRaw = await git.GetRemoteUrlAsync(query.Folder, ct).ConfigureAwait(false);
-            // IsKnown runs first so an unknown provider name is reported as ProviderDisabled
+            // IsKnown runs first so an unknown provider name is reported as UnknownProvider
             // rather than falling through to the host lookup.
             if (!RepoProviders.IsKnown(stored.Provider) || !RepoProviders.IsPanelEnabled(stored.Provider))
             {
@@ -99,8 +99,8 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
         // Connected panel(s) exist and the remote is known, but its host isn't this
         // workspace's connected/configured provider.
         var remoteForge = ForgeOfHost(remote.Host);
-        // ProviderNotConfigured is only reported for a well-known forge host whose provider has no
-        // connection; any other host falls to NotForge.
+        // OtherForge is only reported for a well-known forge host whose provider has no
+        // connection; any other host falls to UnknownHost.
         if (remoteForge is not null && HostFor(remoteForge, giteaHost, gitlabHost) is null)
         {
             return Built(RepoUnresolvedReason.OtherForge, remoteUrl, remoteProvider: remoteForge);
@@ -124,8 +124,8 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
         // Table lookup by host name alone; a self-hosted forge on a host without a gitlab. or
         // gitea. prefix is not recognised.
         var forge = NamedForgeOfHost(host);
-        // A disabled provider's host is treated as unknown, so its remote ends as NotForge rather
-        // than ProviderNotConfigured.
+        // A disabled provider's host is treated as unknown, so its remote ends as UnknownHost rather
+        // than OtherForge.
         if (!RepoProviders.IsPanelEnabled(forge))
         {
             return null;
