@@ -113,7 +113,7 @@ public sealed class TalvetroOptions
     /// <summary>Package name (e.g. <c>talvetro-desktop</c>).</summary>
     public string UpdatePackageName { get; set; } = "talvetro-desktop";
 
-    /// <summary>PGP public key for verification of update tarballs.</summary>
+    /// <summary>minisign public key (its .pub file or that file's base64 line) that update artifacts must be signed with; empty skips the signature check.</summary>
     public string UpdatePublicKey { get; set; } = string.Empty;
 
     /// <summary>
