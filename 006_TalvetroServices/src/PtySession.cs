@@ -63,8 +63,8 @@ public sealed class PtySession : IPtySession, IAsyncDisposable
         this.logger = logger;
         this.idleAfterTicks = idleAfterTicks;
 
-        // Hooked before the loops start. The handler completes exited, cancels stop to end both
-        // loops, and completes every observer channel.
+        // Hooked before the loops start. Once the output is drained, the handler completes exited,
+        // cancels stop to end both loops, and completes every observer channel.
         this.pty.ProcessExited += OnProcessExited;
 
         // Two dedicated loops: one drains PTY output, the other drains an
@@ -74,6 +74,9 @@ public sealed class PtySession : IPtySession, IAsyncDisposable
         // delivery of everything else, including this agent's permission prompt.
         _ = Task.Run(ReadLoopAsync);
         _ = Task.Run(InputLoopAsync);
+
+        // A command quicker than this constructor has exited before the hook and raises no event.
+        if (this.pty.WaitForExit(0)) ExitAfterDrain(this.pty.ExitCode);
     }
 
     public string Id { get; }
@@ -494,16 +497,26 @@ public sealed class PtySession : IPtySession, IAsyncDisposable
         finally
         {
             pool.Return(buffer);
+            drained.TrySetResult();
         }
     }
 
-    private void OnProcessExited(object? sender, PtyExitedEventArgs e)
+    private void OnProcessExited(object? sender, PtyExitedEventArgs e) => ExitAfterDrain(e.ExitCode);
+
+    /// <summary>
+    /// The exit can be seen before the last output is read; reading ends by itself once the PTY is
+    /// drained (the read fails), so the exit is handled then, or after a second at most.
+    /// </summary>
+    private void ExitAfterDrain(int exitCode) =>
+        _ = Task.WhenAny(drained.Task, Task.Delay(1000)).ContinueWith(_ => OnProcessExited(exitCode), TaskScheduler.Default);
+
+    private void OnProcessExited(int exitCode)
     {
         // The first result wins. If DisposeAsync already set -1, the real code is neither stored
         // nor logged.
-        if (exited.TrySetResult(e.ExitCode))
+        if (exited.TrySetResult(exitCode))
         {
-            logger.LogInformation("PTY session in {Folder} exited with code {Code}", Folder, e.ExitCode);
+            logger.LogInformation("PTY session in {Folder} exited with code {Code}", Folder, exitCode);
         }
 
         // Stop is disposed only by DisposeAsync, which has already completed the observers, so
@@ -580,6 +593,9 @@ public sealed class PtySession : IPtySession, IAsyncDisposable
 
     private readonly TaskCompletionSource<int> exited =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    /// <summary>Set when the read loop ends.</summary>
+    private readonly TaskCompletionSource drained = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     private readonly List<Channel<ReadOnlyMemory<byte>>> observers = [];
     private readonly object observersGate = new();
