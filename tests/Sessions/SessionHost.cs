@@ -44,8 +44,8 @@ internal sealed class SessionHost : IAsyncDisposable
         services.AddSingleton<DotnetWorkspaceReader>();
         services.AddSingleton<IUserSecretsStore>(_ => new UserSecretsStore(true, System.IO.Path.Combine(Dir.Path, ".secrets")));
         services.AddSingleton<ISessionEnvProvider, NoEnv>();
-        services.AddSingleton<IWorktreeService, NoRepo>();
-        services.AddSingleton<IWorkspaceFiles, DiskFiles>();
+        services.AddSingleton<IWorktreeService, WorktreeService>();
+        services.AddSingleton<IWorkspaceFiles, WorkspaceFiles>();
         Services = services.BuildServiceProvider();
         Dispatcher = Services.CreateScope().ServiceProvider.GetRequiredService<IDispatcher>();
     }
@@ -82,36 +82,5 @@ internal sealed class SessionHost : IAsyncDisposable
     private sealed class NoEnv : ISessionEnvProvider
     {
         public IReadOnlyDictionary<string, string> GetSpawnEnvironment(SessionEnvContext context) => new Dictionary<string, string>();
-    }
-
-    /// <summary>The test folders are no git repositories.</summary>
-    private sealed class NoRepo : IWorktreeService
-    {
-        public Task<string?> GetRepoRootAsync(string folder, CancellationToken ct = default) => Task.FromResult<string?>(null);
-        public Task<string?> GetCurrentBranchAsync(string repoRoot, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<IReadOnlyList<WorktreeInfo>> ListAsync(string repoRoot, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<WorktreeInfo> AddAsync(string repoRoot, string agentId, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<WorktreeRemoveResult> RemoveAsync(string repoRoot, string worktreePath, bool force, bool deleteBranch, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task PruneAsync(string repoRoot, CancellationToken ct = default) => throw new NotSupportedException();
-    }
-
-    /// <summary>Just the reads and writes the user-secrets set-up makes, on disk.</summary>
-    private sealed class DiskFiles : IWorkspaceFiles
-    {
-        public string ReadText(string folder, string rel) => File.ReadAllText(System.IO.Path.Combine(folder, rel));
-        public void WriteFile(string folder, string rel, string content) => File.WriteAllText(System.IO.Path.Combine(folder, rel), content);
-        public Task<FileNode> TreeAsync(string folder, IReadOnlySet<string>? ignored = null, CancellationToken ct = default) => throw new NotSupportedException();
-        public string Move(string folder, string sourceRel, string destDirRel) => throw new NotSupportedException();
-        public string Copy(string folder, string sourceRel, string destDirRel) => throw new NotSupportedException();
-        public string Duplicate(string folder, string sourceRel) => throw new NotSupportedException();
-        public string Rename(string folder, string rel, string newName) => throw new NotSupportedException();
-        public void Delete(string folder, string rel) => throw new NotSupportedException();
-        public string ResolveFull(string folder, string rel) => throw new NotSupportedException();
-        public FileStat Stat(string folder, string rel) => throw new NotSupportedException();
-        public string CreateFile(string folder, string destDirRel, string name) => throw new NotSupportedException();
-        public string CreateFolder(string folder, string destDirRel, string name) => throw new NotSupportedException();
-        public bool Exists(string folder, string destDirRel, string name) => throw new NotSupportedException();
-        public string NextUploadName(string folder, string destDirRel, string name) => throw new NotSupportedException();
-        public Task<string> SaveUploadAsync(string folder, string destDirRel, string relName, Stream content, bool overwrite, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 }
