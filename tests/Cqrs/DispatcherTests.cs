@@ -23,6 +23,7 @@ public sealed class DispatcherTests : IDisposable
         services.Configure<TalvetroOptions>(o => o.StateDir = dir.Path);
         services.AddSingleton<IStateStore, StateStore>();
         services.AddSingleton<IFieldRenameService, CliFieldRenameService>();
+        services.AddSingleton<IFolderService, FolderService>();
         services.AddCqrs(typeof(StartSessionCommandHandler).Assembly);
         provider = services.BuildServiceProvider();
         dispatcher = provider.CreateScope().ServiceProvider.GetRequiredService<IDispatcher>();
@@ -70,8 +71,11 @@ public sealed class DispatcherTests : IDisposable
         Assert.Equal(["/w/one", "/w/three"], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Path));
         await dispatcher.SendAsync(new RemoveRecentFolderCommand("/w/one"));
         Assert.Equal(["/w/three"], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Path));
-        state.RecordUsed(dir.Path);
+        state.RecordUsed(dir.Path, "a1");
         Assert.Equal([true, false], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Exists));
+        Assert.Equal(new InitialRoute(true, dir.Path, "a1"), await dispatcher.SendAsync(new ResolveInitialRouteQuery()));
+        state.RecordUsed("/w/gone");
+        Assert.False((await dispatcher.SendAsync(new ResolveInitialRouteQuery())).ResumeSession);
 
         await dispatcher.SendAsync(new SetWorkspaceEnvCommand("/w/three", new Dictionary<string, string> { ["A"] = "1" }));
         Assert.Equal("1", (await dispatcher.SendAsync(new GetWorkspaceEnvQuery("/w/three")))["A"]);

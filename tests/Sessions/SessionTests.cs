@@ -48,6 +48,26 @@ public sealed class SessionTests
     }
 
     [Fact]
+    public async Task SessionStartsInANewWorktreeWhichIsListedAndRemovedWithItsBranch()
+    {
+        await using var host = new SessionHost();
+        var repo = Files.GitWorkspace.Init(System.IO.Path.Combine(host.Dir.Path, "repo"), ("a.txt", "a\n"));
+
+        var handle = await host.Dispatcher.SendAsync(new StartSessionCommand(repo, null, New: false, Worktree: true, WorktreePath: null));
+        Assert.Equal(repo, handle.RepoRoot);
+        Assert.StartsWith("talvetro/", handle.Branch);
+        Assert.Equal(handle.WorktreePath, host.Sessions.Get(handle.SessionId)!.WorktreePath);
+        var listed = Assert.Single((await host.Dispatcher.SendAsync(new ListWorktreesQuery(repo))).Worktrees);
+        Assert.Equal((handle.WorktreePath, handle.Branch), (listed.Path, listed.Branch));
+
+        await host.Dispatcher.SendAsync(new StopSessionCommand(handle.SessionId));
+        var removed = await host.Dispatcher.SendAsync(new RemoveWorktreeCommand(repo, handle.WorktreePath!, false, true));
+        Assert.True(removed.Removed && removed.BranchDeleted, removed.Error);
+        Assert.Empty((await host.Dispatcher.SendAsync(new ListWorktreesQuery(repo))).Worktrees);
+        Assert.Equal("", Files.GitWorkspace.Git(repo, "branch", "--list", handle.Branch!));
+    }
+
+    [Fact]
     public async Task AgentThatEndsOnItsOwnLeavesTheListAndTheNextStartIsFresh()
     {
         await using var host = new SessionHost();
