@@ -1,6 +1,6 @@
 namespace Talvetro.Services;
 
-/// <summary>Image media types by file extension (what the viewer shows as an image and the raw endpoint serves).</summary>
+/// <summary>The image types the file viewer shows as pictures, keyed by file extension.</summary>
 public static class ImageMediaTypes
 {
     private static readonly Dictionary<string, string> ByExtension = new(StringComparer.OrdinalIgnoreCase)
@@ -16,12 +16,13 @@ public static class ImageMediaTypes
         [".svg"] = "image/svg+xml",
     };
 
-    /// <summary>The image media type for the path's extension, or null when it is not an image.</summary>
+    /// <returns>The media type for the path's extension, or null when it is not an image.</returns>
     public static string? ForPath(string path) =>
-        ByExtension.TryGetValue(Path.GetExtension(path), out var type) ? type : null;
+        ByExtension.GetValueOrDefault(Path.GetExtension(path));
 
     public static bool IsImage(string path) => ForPath(path) is not null;
 
+    /// <summary>SVG is text as well as an image, so the viewer can also show its source.</summary>
     public static bool IsSvg(string path) =>
         string.Equals(Path.GetExtension(path), ".svg", StringComparison.OrdinalIgnoreCase);
 }
