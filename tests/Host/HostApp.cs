@@ -37,7 +37,7 @@ internal sealed class HostApp : IAsyncDisposable
     public static async Task<HostApp> StartAsync(params string[] settings)
     {
         var dir = new TempDir();
-        var url = $"http://127.0.0.1:{LocalHttp.FreePort()}";
+        var url = $"http://127.0.0.1:{Support.Tools.FreePort()}";
         string[] args =
         [
             // The host's static web asset manifests are named after its assembly, not the test runner.

@@ -36,7 +36,7 @@ public sealed class PreviewSlotTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => dispatcher.SendAsync(new SavePreviewSlotCommand(api with { Label = "web" })));
 
         using var http = new LocalHttp();
-        var idle = LocalHttp.FreePort();
+        var idle = Support.Tools.FreePort();
         await dispatcher.SendAsync(new BindPreviewSlotCommand(web.Id, "/work/site", http.Port));
         await dispatcher.SendAsync(new BindPreviewSlotCommand(api.Id, "/work/api", idle));
         Assert.True(await dispatcher.SendAsync(new ProbePreviewSlotQuery(web.Id)));

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
 using Talvetro.Configuration;
@@ -30,11 +28,7 @@ public sealed class ForgeStubServer : IDisposable
 
     public ForgeStubServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Url = $"http://127.0.0.1:{port}";
+        Url = $"http://127.0.0.1:{Support.Tools.FreePort()}";
 
         dir.Write("demo/.gitea/workflows/ci.yml", "name: CI\non:\n  push:\n  workflow_dispatch:\njobs:\n  build:\n    runs-on: ubuntu-latest\n");
         dir.Write("demo/.gitea/workflows/nightly.yml", "name: Nightly\non:\n  schedule:\n    - cron: '0 2 * * *'\n");

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace Talvetro.Tests.Support;
 
@@ -22,7 +20,7 @@ public sealed class PostgresServer : IDisposable
         bin = Directory.GetDirectories("/usr/lib/postgresql").OrderDescending().Select(d => Path.Combine(d, "bin")).First();
         dataDir = Path.Combine(Path.GetTempPath(), "talvetro-pg-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dataDir);
-        Port = FreePort();
+        Port = Tools.FreePort();
         if (Environment.UserName == "root") Run("chown", "postgres", dataDir);
         Pg("initdb", "-D", dataDir, "-A", "trust", "-U", "postgres");
         Pg("pg_ctl", "-D", dataDir, "-w", "-l", Path.Combine(dataDir, "log"), "-o",
@@ -58,14 +56,6 @@ public sealed class PostgresServer : IDisposable
         if (p.ExitCode != 0) throw new InvalidOperationException($"{exe} failed ({p.ExitCode}): {err.Result}");
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 }
 
 [CollectionDefinition(Name)]
