@@ -69,13 +69,8 @@ public sealed class DispatcherTests : IDisposable
         await dispatcher.SendAsync(new ReorderRecentsCommand([new RecentKey("/w/one", "a1")]));
         await dispatcher.SendAsync(new RelinkRecentCommand("/w/two", "/w/three"));
         Assert.Equal(["/w/one", "/w/three"], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Path));
-        await dispatcher.SendAsync(new RemoveRecentFolderCommand("/w/one"));
-        Assert.Equal(["/w/three"], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Path));
         state.RecordUsed(dir.Path, "a1");
-        Assert.Equal([true, false], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Exists));
-        Assert.Equal(new InitialRoute(true, dir.Path, "a1"), await dispatcher.SendAsync(new ResolveInitialRouteQuery()));
-        state.RecordUsed("/w/gone");
-        Assert.False((await dispatcher.SendAsync(new ResolveInitialRouteQuery())).ResumeSession);
+        Assert.Equal([true, false, false], (await dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Exists));
 
         await dispatcher.SendAsync(new SetWorkspaceEnvCommand("/w/three", new Dictionary<string, string> { ["A"] = "1" }));
         Assert.Equal("1", (await dispatcher.SendAsync(new GetWorkspaceEnvQuery("/w/three")))["A"]);

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Talvetro.Operations.Agents;
 using Talvetro.Operations.Sessions;
+using Talvetro.Operations.State;
 using Talvetro.Services;
 
 namespace Talvetro.Tests.Sessions;
@@ -45,6 +46,38 @@ public sealed class SessionTests
         var next = await host.Dispatcher.SendAsync(start);
         Assert.NotEqual(handle.SessionId, next.SessionId);
         Assert.Equal("fix the build", next.Description);
+    }
+
+    [Fact]
+    public async Task StartupResumesTheLastFolderOnlyWhileASessionOfItRuns()
+    {
+        await using var host = new SessionHost();
+        var folder = host.Dir.Path;
+        var handle = await host.Dispatcher.SendAsync(new StartSessionCommand(folder, null, New: false, Worktree: false, WorktreePath: null));
+        Assert.Equal(new InitialRoute(true, folder, handle.AgentId), await host.Dispatcher.SendAsync(new ResolveInitialRouteQuery()));
+
+        // Its last tab closed: the workspaces page shows, and no new shell starts.
+        await host.Dispatcher.SendAsync(new StopSessionCommand(handle.SessionId));
+        Assert.False((await host.Dispatcher.SendAsync(new ResolveInitialRouteQuery())).ResumeSession);
+    }
+
+    [Fact]
+    public async Task RemovingARecentFolderStopsItsAgentsSessionsAndDropsOnlyThatRow()
+    {
+        await using var host = new SessionHost();
+        var folder = Directory.CreateDirectory(System.IO.Path.Combine(host.Dir.Path, "a")).FullName;
+        var other = Directory.CreateDirectory(System.IO.Path.Combine(host.Dir.Path, "b")).FullName;
+        var first = await host.Dispatcher.SendAsync(new StartSessionCommand(folder, null, New: false, Worktree: false, WorktreePath: null));
+        await host.Dispatcher.SendAsync(new StartSessionCommand(folder, null, New: true, Worktree: false, WorktreePath: null));
+        var kept = await host.Dispatcher.SendAsync(new StartSessionCommand(other, null, New: false, Worktree: false, WorktreePath: null));
+        var session = host.Sessions.Get(first.SessionId)!;
+
+        await host.Dispatcher.SendAsync(new RemoveRecentFolderCommand(folder, first.AgentId));
+
+        Assert.True(session.Stopped);
+        Assert.Empty(host.Sessions.ListForFolder(folder));
+        Assert.Equal(kept.SessionId, Assert.Single(host.Sessions.ListRunning()).SessionId);
+        Assert.Equal([other], (await host.Dispatcher.SendAsync(new ListRecentFoldersQuery())).Select(r => r.Path));
     }
 
     [Fact]

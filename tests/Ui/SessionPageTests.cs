@@ -43,6 +43,23 @@ public sealed class SessionPageTests
     }
 
     [Fact]
+    public async Task Restart_stops_the_old_shell_and_leaves_one_session_for_the_tab()
+    {
+        await using var host = new UiHost();
+        var folder = Directory.CreateDirectory(Path.Combine(host.Dir.Path, "ws")).FullName;
+        var sessions = host.Get<ISessionManager>();
+        var page = host.Context.Render<SessionPage>(p => p.Add(c => c.Path, Uri.EscapeDataString(folder)));
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".tab")), Wait);
+        var old = sessions.Get(Assert.Single(sessions.ListForFolder(folder)).SessionId)!;
+
+        await UiHost.FireAsync(page, () => page.Find(".sess-restart"), e => e.ClickAsync(new()));
+
+        page.WaitForAssertion(() => Assert.Equal("bash", Assert.Single(page.FindAll(".tab .tab-name")).TextContent), Wait);
+        Assert.True(old.Stopped);
+        Assert.NotEqual(old.Id, Assert.Single(sessions.ListForFolder(folder)).SessionId);
+    }
+
+    [Fact]
     public async Task A_missing_folder_shows_the_relink_screen_and_starts_nothing()
     {
         await using var host = new UiHost();

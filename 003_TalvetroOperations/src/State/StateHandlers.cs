@@ -25,12 +25,14 @@ public sealed class RelinkRecentCommandHandler(IStateStore state) : ICommandHand
     }
 }
 
-public sealed class RemoveRecentFolderCommandHandler(IStateStore state) : ICommandHandler<RemoveRecentFolderCommand>
+/// <summary>Stops the folder's running sessions of the row's agent, then removes the row.</summary>
+public sealed class RemoveRecentFolderCommandHandler(IStateStore state, ISessionManager sessions) : ICommandHandler<RemoveRecentFolderCommand>
 {
-    public Task HandleAsync(RemoveRecentFolderCommand command, CancellationToken ct = default)
+    public async Task HandleAsync(RemoveRecentFolderCommand command, CancellationToken ct = default)
     {
+        foreach (var s in sessions.ListForFolder(command.Path).Where(s => command.AgentId is null || s.AgentId == command.AgentId))
+            await sessions.StopAsync(s.SessionId, ct);
         state.RemoveRecent(command.Path, command.AgentId);
-        return Task.CompletedTask;
     }
 }
 
@@ -43,13 +45,20 @@ public sealed class ReorderRecentsCommandHandler(IStateStore state) : ICommandHa
     }
 }
 
-/// <summary>Resumes the last used folder's session when that folder still exists.</summary>
-public sealed class ResolveInitialRouteQueryHandler(IStateStore state, IFolderService folders) : IQueryHandler<ResolveInitialRouteQuery, InitialRoute>
+/// <summary>
+/// Resumes the last used folder's session when that folder still exists, at startup (it was last
+/// used before this server started) or while a session of it runs; a folder whose last tab was
+/// closed since shows the workspaces page.
+/// </summary>
+public sealed class ResolveInitialRouteQueryHandler(IStateStore state, IFolderService folders, ISessionManager sessions) : IQueryHandler<ResolveInitialRouteQuery, InitialRoute>
 {
+    private static readonly DateTimeOffset Started = System.Diagnostics.Process.GetCurrentProcess().StartTime;
+
     public Task<InitialRoute> HandleAsync(ResolveInitialRouteQuery query, CancellationToken ct = default)
     {
         var last = state.GetLastUsed();
         return Task.FromResult(last is not null && folders.Exists(last.Path)
+            && (last.LastUsed < Started || sessions.ListForFolder(last.Path).Count > 0)
             ? new InitialRoute(true, last.Path, last.AgentId)
             : new InitialRoute(false, null, null));
     }

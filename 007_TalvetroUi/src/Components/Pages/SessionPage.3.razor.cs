@@ -815,6 +815,7 @@ public partial class SessionPage : ComponentBase, IDisposable
         // The old tab is removed before the new session starts, so a failed start leaves the
         // folder without that tab.
         _sessions.Remove(vm);
+        await this.Dispatcher.SendAsync(new StopSessionCommand(vm.SessionId));
         await this.StartSessionAsync(agentId, true);
     }
 }
