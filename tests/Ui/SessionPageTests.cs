@@ -1,4 +1,11 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Data.Sqlite;
+using Talvetro.Cqrs;
+using Talvetro.Operations.Db;
+using Talvetro.Operations.Repo;
+using Talvetro.Tests.Files;
+using Talvetro.Ui.State;
 using Talvetro.Services;
 using Talvetro.Ui.Components.Pages;
 
@@ -57,6 +64,55 @@ public sealed class SessionPageTests
         page.WaitForAssertion(() => Assert.Equal("bash", Assert.Single(page.FindAll(".tab .tab-name")).TextContent), Wait);
         Assert.True(old.Stopped);
         Assert.NotEqual(old.Id, Assert.Single(sessions.ListForFolder(folder)).SessionId);
+    }
+
+    [Fact]
+    public async Task Picking_another_table_opens_it_in_a_fresh_grid_with_its_own_rows()
+    {
+        await using var host = new UiHost();
+        var folder = Directory.CreateDirectory(Path.Combine(host.Dir.Path, "ws")).FullName;
+        var file = Path.Combine(host.Dir.Path, "app.db");
+        using (var c = new SqliteConnection($"Data Source={file}"))
+        {
+            c.Open();
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT);INSERT INTO people VALUES (1,'ann'),(2,'bob');" +
+                "CREATE TABLE big(id INTEGER PRIMARY KEY, n INT);INSERT INTO big VALUES (7,70);";
+            cmd.ExecuteNonQuery();
+        }
+        SqliteConnection.ClearAllPools();
+        var conn = await host.Get<IDispatcher>().SendAsync(new SaveDbConnectionCommand(
+            new DbConnectionDraft(null, "App db", DbEngine.Sqlite, null, null, null, null, null, file, folder, true)));
+        var db = host.Get<DbState>();
+        var page = host.Context.Render<SessionPage>(p => p.Add(c => c.Path, Uri.EscapeDataString(folder)));
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".tab")), Wait);
+        string[] Rows() => page.FindAll(".db-t tbody tr").Select(r => string.Join(":", r.QuerySelectorAll("td").Select(td => td.TextContent).Where(t => t != ""))).ToArray();
+
+        await page.InvokeAsync(() => { db.SelectConnection(folder, conn.Id); db.OpenTableFor(folder, new DbTableRef(null, "people")); });
+        page.WaitForAssertion(() => Assert.Equal(["1:ann", "2:bob"], Rows()), Wait);
+        await page.InvokeAsync(() => db.OpenTableFor(folder, new DbTableRef(null, "big")));
+        page.WaitForAssertion(() => Assert.Equal(["7:70"], Rows()), Wait);
+    }
+
+    [Fact]
+    public async Task Clone_and_open_refreshes_the_repo_button_for_the_cloned_folder()
+    {
+        await using var host = new UiHost();
+        var source = GitWorkspace.Init(Path.Combine(host.Dir.Path, "src"), ("a.txt", "a\n"));
+        var target = Path.Combine(host.Dir.Path, "clone");
+        host.Get<IGiteaConnectionStore>().Save(new GiteaConnection("http://127.0.0.1:1", "alice", "t"));
+        await host.Get<IDispatcher>().SendAsync(new SetWorkspaceRepoOverrideCommand(target, "gitea", "alice", "demo"));
+
+        var nav = host.Get<NavigationManager>();
+        nav.NavigateTo(nav.GetUriWithQueryParameter("clone", source));
+        var page = host.Context.Render<SessionPage>(p => p.Add(c => c.Path, Uri.EscapeDataString(target)));
+
+        page.WaitForAssertion(() =>
+        {
+            Assert.Single(page.FindAll(".tab"));
+            Assert.Single(page.FindAll(".tool[title='Gitea']"));
+        }, Wait);
+        Assert.True(File.Exists(Path.Combine(target, "a.txt")));
     }
 
     [Fact]

@@ -121,11 +121,11 @@ public partial class SessionPage : ComponentBase, IDisposable
     // last wired.
     private async Task WireDockResizerIfNeeded()
     {
-        // A missing folder shows no dock, so it is treated as None; this also makes a later return
-        // from Missing wire the dock again.
-        var dock = this.SessionStatus.Status == AgentStatus.Missing
-            ? RightDock.None
-            : this.Dock.Which(_routedFolder);
+        // A dock that isn't shown (a missing folder, or a dock not available here) has no handle,
+        // so it is treated as None; this also makes a later showing wire the dock again.
+        var dock = FilesDockOpen || DbDockOpen || DotnetDockOpen || RepoDockOpen
+            ? this.Dock.Which(_routedFolder)
+            : RightDock.None;
         // Nothing is wired until the layout module has loaded; _wiredDock is left unchanged so the
         // next render retries.
         if (dock == _wiredDock || _layout is null)
@@ -328,14 +328,13 @@ public partial class SessionPage : ComponentBase, IDisposable
         }
 
         var exists = await this.Dispatcher.SendAsync(new DirectoryExistsQuery(this.DecodedPath));
-        // A missing folder with a clone URL clones instead of showing the missing state; the clone
-        // path starts its own session.
+        // A missing folder with a clone URL clones instead of showing the missing state.
         if (!exists && !string.IsNullOrEmpty(Clone))
         {
-            await RunCloneAsync();
-            return;
+            // A cloned folder then goes on as any other folder does: gates, agents, auto-start.
+            if (!await RunCloneAsync()) return;
         }
-        if (!exists)
+        else if (!exists)
         {
             _missing = true;
             // Setting Missing here also makes WireDockResizerIfNeeded treat the dock as None.
@@ -442,7 +441,7 @@ public partial class SessionPage : ComponentBase, IDisposable
         }
     }
 
-    private async Task RunCloneAsync()
+    private async Task<bool> RunCloneAsync()
     {
         _cloning = true;
         _cloneError = null;
@@ -459,14 +458,10 @@ public partial class SessionPage : ComponentBase, IDisposable
             _cloneError = result.Error ?? "git clone failed.";
             this.SessionStatus.Set(AgentStatus.Crashed, _routedFolder);
             this.StateHasChanged();
-            return;
+            return false;
         }
 
-        // Agents are re-listed after cloning, since the newly cloned folder may change the
-        // available set.
-        var agentsAfterClone = await this.Dispatcher.SendAsync(new ListAgentsQuery());
-        _agents = agentsAfterClone;
-        await this.StartSessionAsync(this.Agent, false);
+        return true;
     }
 
     private async Task StartSessionAsync(string agentId, bool isNew,
