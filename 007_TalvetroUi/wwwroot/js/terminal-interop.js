@@ -1,9 +1,9 @@
 // The terminal behind TerminalView: an xterm.js instance per handle, fitted to its host and wired to
 // the session through the .NET callbacks OnInput, OnResize, OnLoopbackUrlClicked,
 // OnExternalUrlClicked, OnFileRefClicked and OnSessionResetDetected. Raw PTY bytes come in through
-// write(); typed text goes out as strings. xterm and its fit addon are the page's globals
-// (lib/xterm.js, lib/addon-fit.js). The debug page's globals __setTermOpts and __termDiag live here
-// too, so the page also loads this file as a module script.
+// write(); typed text goes out as strings. xterm and its fit and WebGL addons are the page's globals
+// (lib/xterm.js, lib/addon-fit.js, lib/addon-webgl.js). The debug page's globals __setTermOpts and
+// __termDiag live here too, so the page also loads this file as a module script.
 
 const DEFAULT_FONT = '"JetBrains Mono", "Cascadia Mono", Menlo, Consolas, "DejaVu Sans Mono", "Liberation Mono", monospace';
 const LOOPBACK = new Set(["localhost", "127.0.0.1", "0.0.0.0", "[::1]", "[::]"]);
@@ -76,9 +76,10 @@ export function mount(host, dotnetRef, opts) {
     const t = {
         handle, host, term, fit, ref: dotnetRef, darkOnly: !!o.darkOnly, newTab: !!o.externalLinksInNewTab,
         pending: "", sending: false, reported: null, live: false, lastReset: 0,
-        mods: { ctrl: false, shift: false, alt: false }, bar: null, refs: null,
+        mods: { ctrl: false, shift: false, alt: false }, bar: null, refs: null, webgl: null,
     };
     terminals.set(handle, t);
+    if (debugOpts.renderer === "webgl") loadWebgl(t);
 
     term.onData(data => send(t, applyMods(t, data)));
     term.parser.registerCsiHandler({ final: "J" }, params => { if (params[0] === 3) resetSeen(t); return false; });
@@ -95,6 +96,17 @@ export function mount(host, dotnetRef, opts) {
 
     safeFit(t);
     return { handle, cols: term.cols, rows: term.rows };
+}
+
+// WebGL where a context can be had; without one, or once it is lost, the terminal stays on or goes
+// back to xterm's DOM renderer.
+function loadWebgl(t) {
+    try {
+        const gl = new window.WebglAddon.WebglAddon();
+        gl.onContextLoss(() => { t.webgl = null; gl.dispose(); });
+        t.term.loadAddon(gl);
+        t.webgl = gl;
+    } catch { /* no WebGL2: stay on DOM */ }
 }
 
 function safeFit(t) {
@@ -338,7 +350,7 @@ window.__termDiag = () => ({
             handle: t.handle,
             cols: t.term.cols,
             rows: t.term.rows,
-            renderer: "dom",
+            renderer: t.webgl ? "webgl" : "dom",
             fontFamily: t.term.options.fontFamily,
             fontSize: t.term.options.fontSize,
             letterSpacing: t.term.options.letterSpacing,
