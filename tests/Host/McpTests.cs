@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using Microsoft.Data.Sqlite;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using Talvetro.Operations.Db;
@@ -52,14 +51,7 @@ public sealed class McpTests
         await using var host = await HostApp.StartAsync();
         using var ws = new TempDir();
         RenameToolTests.WriteSample(ws);
-        var file = Path.Combine(ws.Path, "app.db");
-        using (var db = new SqliteConnection($"Data Source={file};Pooling=False"))
-        {
-            db.Open();
-            using var create = db.CreateCommand();
-            create.CommandText = "CREATE TABLE todo (id INTEGER PRIMARY KEY, title TEXT)";
-            create.ExecuteNonQuery();
-        }
+        var file = SqliteFile.Create(Path.Combine(ws.Path, "app.db"), "CREATE TABLE todo (id INTEGER PRIMARY KEY, title TEXT)");
         var connection = await host.Dispatcher.SendAsync(new SaveDbConnectionCommand(
             new DbConnectionDraft(null, "App db", DbEngine.Sqlite, null, null, null, null, null, file, ws.Path, true)));
         await host.Dispatcher.SendAsync(new SetMcpEnabledCommand(true));

@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using Talvetro.Operations.Db;
 using Talvetro.Services;
 using Talvetro.Tests.Support;
@@ -63,17 +62,10 @@ public sealed class DatabaseTests(PostgresServer pg)
     public async Task Browses_and_edits_a_sqlite_table_by_primary_key_and_refuses_writes_without_one()
     {
         using var dir = new TempDir();
-        var file = Path.Combine(dir.Path, "app.db");
-        using (var c = new SqliteConnection($"Data Source={file}"))
-        {
-            c.Open();
-            using var cmd = c.CreateCommand();
-            cmd.CommandText = "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT, age INT);" +
-                "INSERT INTO people VALUES (1,'ann',30),(2,'bob',25),(3,'cy',41),(4,'eve',22);" +
-                "CREATE TABLE log(msg TEXT);";
-            cmd.ExecuteNonQuery();
-        }
-        SqliteConnection.ClearAllPools();
+        var file = SqliteFile.Create(Path.Combine(dir.Path, "app.db"),
+            "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT, age INT);" +
+            "INSERT INTO people VALUES (1,'ann',30),(2,'bob',25),(3,'cy',41),(4,'eve',22);" +
+            "CREATE TABLE log(msg TEXT);");
 
         await using var host = new ServiceHost();
         var d = host.Dispatcher;

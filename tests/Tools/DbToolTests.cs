@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Talvetro.Tests.Support;
 
 namespace Talvetro.Tests.Tools;
@@ -48,16 +47,9 @@ public sealed class DbToolTests(PostgresServer pg)
     public async Task Serves_a_sqlite_file_end_to_end()
     {
         using var dir = new TempDir();
-        var file = Path.Combine(dir.Path, "t.db");
-        using (var c = new SqliteConnection($"Data Source={file}"))
-        {
-            c.Open();
-            using var cmd = c.CreateCommand();
-            cmd.CommandText = "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT, age INT);" +
-                "INSERT INTO people VALUES (1,'ann',30),(2,'bob',25),(3,'cy',41),(4,'eve',22);";
-            cmd.ExecuteNonQuery();
-        }
-        SqliteConnection.ClearAllPools();
+        var file = SqliteFile.Create(Path.Combine(dir.Path, "t.db"),
+            "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT, age INT);" +
+            "INSERT INTO people VALUES (1,'ann',30),(2,'bob',25),(3,'cy',41),(4,'eve',22);");
         AssertSession(await ServeAsync([Open("Sqlite", $"Data Source={file};Mode=ReadWrite"), .. Session]));
     }
 

@@ -1,10 +1,10 @@
 using Bunit;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Data.Sqlite;
 using Talvetro.Cqrs;
 using Talvetro.Operations.Db;
 using Talvetro.Operations.Repo;
 using Talvetro.Tests.Files;
+using Talvetro.Tests.Support;
 using Talvetro.Ui.State;
 using Talvetro.Services;
 using Talvetro.Ui.Components.Pages;
@@ -71,16 +71,9 @@ public sealed class SessionPageTests
     {
         await using var host = new UiHost();
         var folder = Directory.CreateDirectory(Path.Combine(host.Dir.Path, "ws")).FullName;
-        var file = Path.Combine(host.Dir.Path, "app.db");
-        using (var c = new SqliteConnection($"Data Source={file}"))
-        {
-            c.Open();
-            using var cmd = c.CreateCommand();
-            cmd.CommandText = "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT);INSERT INTO people VALUES (1,'ann'),(2,'bob');" +
-                "CREATE TABLE big(id INTEGER PRIMARY KEY, n INT);INSERT INTO big VALUES (7,70);";
-            cmd.ExecuteNonQuery();
-        }
-        SqliteConnection.ClearAllPools();
+        var file = SqliteFile.Create(Path.Combine(host.Dir.Path, "app.db"),
+            "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT);INSERT INTO people VALUES (1,'ann'),(2,'bob');" +
+            "CREATE TABLE big(id INTEGER PRIMARY KEY, n INT);INSERT INTO big VALUES (7,70);");
         var conn = await host.Get<IDispatcher>().SendAsync(new SaveDbConnectionCommand(
             new DbConnectionDraft(null, "App db", DbEngine.Sqlite, null, null, null, null, null, file, folder, true)));
         var db = host.Get<DbState>();
