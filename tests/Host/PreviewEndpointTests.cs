@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.AspNetCore.DataProtection;
 using Talvetro.Host.Preview;
 using Talvetro.Operations.Previews;
+using Talvetro.Services;
 using Talvetro.Tests.Previews;
 
 namespace Talvetro.Tests.Host;
@@ -37,6 +38,24 @@ public sealed class PreviewEndpointTests
         Assert.Equal(HttpStatusCode.Forbidden, await Ask($"{slot.Label}.example.com"));
         await host.Dispatcher.SendAsync(new SavePreviewSlotCommand(slot with { Enabled = false }));
         Assert.Equal(HttpStatusCode.Forbidden, await Ask($"{slot.Label}.preview.test"));
+    }
+
+    [Fact]
+    public async Task ARestartFreesEveryClaimedSlotAndKeepsItsSettings()
+    {
+        using var state = new Support.TempDir();
+        var stateDir = $"--Talvetro:StateDir={state.Path}";
+        PreviewSlot slot;
+        await using (var first = await HostApp.StartAsync(stateDir))
+        {
+            slot = await first.Dispatcher.SendAsync(new AddPreviewSlotCommand());
+            slot = await first.Dispatcher.SendAsync(new SavePreviewSlotCommand(slot with { Label = "web", Name = "Web" }));
+            await first.Dispatcher.SendAsync(new BindPreviewSlotCommand(slot.Id, first.Dir.Path, 5173));
+        }
+
+        await using var second = await HostApp.StartAsync(stateDir);
+        var after = Assert.Single(await second.Dispatcher.SendAsync(new ListPreviewSlotsQuery()));
+        Assert.Equal(slot, after);
     }
 
     [Fact]

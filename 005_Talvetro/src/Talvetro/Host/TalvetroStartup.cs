@@ -264,6 +264,9 @@ public static class TalvetroStartup
             app.UsePreviewProxy();
         }
 
+        // Preview slots free up when Talvetro restarts: claims don't outlive the program.
+        app.Services.GetRequiredService<IPreviewStore>().ReleaseAll();
+
         app.MapGet("/health", () => Results.Text("ok"));
 
         if (mode == TalvetroHostMode.Server && opts.PreviewEnabled)
