@@ -142,7 +142,7 @@ public sealed partial class CliFieldRenameService : IFieldRenameService
     private static IReadOnlyList<string> BuildTargets(string folder, IReadOnlyList<string> projects)
     {
         var solutions = Directory.EnumerateFiles(folder)
-            .Where(f => f.EndsWith(".sln", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".slnx", StringComparison.OrdinalIgnoreCase))
+            .Where(DotnetService.IsSolutionFile)
             .ToArray();
         return solutions.Length == 1 ? solutions : projects;
     }
@@ -171,7 +171,8 @@ public sealed partial class CliFieldRenameService : IFieldRenameService
             return false;
         }
 
-        projects = FindProjects(folder);
+        // DotnetService's scan also skips dot folders, node_modules and artifacts, and stops near 200.
+        projects = DotnetService.ScanProjects(folder).Order(StringComparer.Ordinal).ToArray();
         if (projects.Count == 0)
         {
             error = "No C# project (.csproj) was found in this folder.";
@@ -179,31 +180,6 @@ public sealed partial class CliFieldRenameService : IFieldRenameService
         }
 
         return TryResolveExe(out exe, out error);
-    }
-
-    /// <summary>Every <c>.csproj</c> under the folder, skipping build output and git internals.</summary>
-    private static IReadOnlyList<string> FindProjects(string folder)
-    {
-        var found = new List<string>();
-        var pending = new Stack<string>();
-        pending.Push(folder);
-        while (pending.Count > 0)
-        {
-            var dir = pending.Pop();
-            try
-            {
-                found.AddRange(Directory.EnumerateFiles(dir, "*.csproj"));
-                foreach (var sub in Directory.EnumerateDirectories(dir))
-                {
-                    if (Path.GetFileName(sub) is not ("bin" or "obj" or ".git")) pending.Push(sub);
-                }
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
-        }
-
-        found.Sort(StringComparer.Ordinal);
-        return found;
     }
 
     private bool TryResolveExe(out string exe, out string? error)

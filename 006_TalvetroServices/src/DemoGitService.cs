@@ -15,7 +15,7 @@ public sealed class DemoGitService : IGitService
 
     /// <summary>Every demo folder has its remote on the demo Gitea host, named after the folder.</summary>
     public Task<string?> GetRemoteUrlAsync(string folder, CancellationToken ct = default) =>
-        Task.FromResult<string?>($"https://git.demo.example/demo-user/{Path.GetFileName(folder.TrimEnd('/'))}.git");
+        Task.FromResult<string?>(DemoForge.CloneUrl(DemoForge.Login, Path.GetFileName(folder.TrimEnd('/'))));
 
     public Task<FileDiff> GetDiffAsync(string folder, string relativePath, bool wholeFile = false, CancellationToken ct = default)
     {

@@ -225,7 +225,7 @@ public sealed partial class DotnetService : IDotnetService
         }
     }
 
-    private static bool IsSolutionFile(string path) =>
+    internal static bool IsSolutionFile(string path) =>
         path.EndsWith(".sln", StringComparison.OrdinalIgnoreCase)
         || path.EndsWith(".slnx", StringComparison.OrdinalIgnoreCase);
 
@@ -297,7 +297,7 @@ public sealed partial class DotnetService : IDotnetService
         return projects;
     }
 
-    private static IReadOnlyList<string> ScanProjects(string folder)
+    internal static IReadOnlyList<string> ScanProjects(string folder)
     {
         var found = new List<string>();
         var stack = new Stack<string>();

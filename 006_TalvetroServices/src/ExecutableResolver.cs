@@ -12,28 +12,13 @@ internal static class ExecutableResolver
     {
         if (command.Contains('/') || command.Contains('\\')) return command;
 
-        var path = Environment.GetEnvironmentVariable("PATH");
-        if (string.IsNullOrEmpty(path)) return command;
-
         string[] names = OperatingSystem.IsWindows() && !Path.HasExtension(command)
             ? [.. (Environment.GetEnvironmentVariable("PATHEXT") ?? ".COM;.EXE;.BAT;.CMD")
                 .Split(';', StringSplitOptions.RemoveEmptyEntries)
                 .Select(ext => command + ext.ToLowerInvariant())]
             : [command];
 
-        foreach (var dir in path.Split(Path.PathSeparator))
-        {
-            // Empty PATH segments are skipped rather than resolved against the working directory.
-            if (string.IsNullOrWhiteSpace(dir)) continue;
-            foreach (var name in names)
-            {
-                string candidate;
-                try { candidate = Path.Combine(dir, name); }
-                catch (ArgumentException) { break; } // a malformed PATH entry — skip the directory
-                if (File.Exists(candidate)) return candidate;
-            }
-        }
-
-        return command;
+        // The same PATH walk as msbuild's: empty and malformed entries are skipped.
+        return MsBuildLocator.OnPath(names) ?? command;
     }
 }

@@ -78,7 +78,6 @@ public sealed class FolderService : IFolderService
     /// <summary>Absolute, without a trailing separator (unless it is a drive or file-system root).</summary>
     private static string Normalize(string path)
     {
-        var full = Path.GetFullPath(path.Trim());
-        return full.Length > Path.GetPathRoot(full)!.Length ? Path.TrimEndingDirectorySeparator(full) : full;
+        return Path.TrimEndingDirectorySeparator(Path.GetFullPath(path.Trim()));
     }
 }

@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
+using static Talvetro.Services.GiteaClient; // the JSON readers Str, NullableStr, Int64, When
 
 namespace Talvetro.Services;
 
@@ -197,23 +198,9 @@ public sealed class GitLabClient : IGitLabClient
         return await JsonDocument.ParseAsync(await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false), cancellationToken: ct).ConfigureAwait(false);
     }
 
-    private static string Str(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-
-    private static string? NullableStr(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-            && !string.IsNullOrEmpty(v.GetString()) ? v.GetString() : null;
-
-    private static long Int64(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : 0;
-
     // GitLab sends durations as numbers of seconds, sometimes fractional; null while unknown.
     private static double? Seconds(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
-
-    private static DateTimeOffset? When(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-            && v.TryGetDateTimeOffset(out var t) && t.Year > 1 ? t : null;
 
     private static string Username(JsonElement e, string property)
     {

@@ -420,17 +420,17 @@ public sealed class GiteaClient : IGiteaClient
         return slash >= 0 && slash < bare.Length - 1 ? bare[(slash + 1)..] : bare;
     }
 
-    private static string Str(JsonElement e, string name) =>
+    internal static string Str(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
-    private static string? NullableStr(JsonElement e, string name) =>
+    internal static string? NullableStr(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             && !string.IsNullOrEmpty(v.GetString()) ? v.GetString() : null;
 
-    private static long Int64(JsonElement e, string name) =>
+    internal static long Int64(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : 0;
 
-    private static DateTimeOffset? When(JsonElement e, string name) =>
+    internal static DateTimeOffset? When(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             && v.TryGetDateTimeOffset(out var t) && t.Year > 1 ? t : null;
 

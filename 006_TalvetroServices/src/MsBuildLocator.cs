@@ -112,8 +112,8 @@ public sealed class MsBuildLocator : IMsBuildLocator
         return null;
     }
 
-    /// <summary>Plain PATH search for an msbuild on the current host.</summary>
-    private static string? OnPath()
+    /// <summary>Plain PATH search for an msbuild on the current host, or for the given names.</summary>
+    internal static string? OnPath(string[]? only = null)
     {
         var path = Environment.GetEnvironmentVariable("PATH");
 
@@ -123,9 +123,9 @@ public sealed class MsBuildLocator : IMsBuildLocator
         }
 
         // Windows executables may be .exe or a script; elsewhere it is a bare name.
-        string[] names = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+        string[] names = only ?? (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
             ? new[] { "msbuild.exe", "msbuild.bat", "msbuild.cmd" }
-            : new[] { "msbuild" };
+            : new[] { "msbuild" });
 
         foreach (var dir in path.Split(Path.PathSeparator))
         {

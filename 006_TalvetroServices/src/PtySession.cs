@@ -166,6 +166,14 @@ public sealed class PtySession : IPtySession, IAsyncDisposable
             injected);
 
         var resolved = ExecutableResolver.Resolve(exec);
+        // A name found neither as a file nor on PATH would only fail inside the spawned child, as a
+        // terminal that dies at once; refuse it with a message the page can show. A relative path
+        // is taken from the working directory, as the child would.
+        if (!File.Exists(Path.Combine(effectiveCwd, resolved)))
+        {
+            throw new InvalidOperationException($"Cannot start '{exec}': no such program (not a file, and not found on PATH).");
+        }
+
         var ptyOptions = new PtyOptions
         {
             Name = "xterm-256color",

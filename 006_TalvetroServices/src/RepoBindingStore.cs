@@ -9,7 +9,7 @@ namespace Talvetro.Services;
 /// kept in <c>StateDir</c>/repo-bindings.json and loaded when the store is constructed, so a chosen
 /// repository survives a restart.
 /// </summary>
-public sealed class RepoBindingStore : IRepoBindingStore
+public class RepoBindingStore : IRepoBindingStore
 {
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
 
@@ -17,12 +17,18 @@ public sealed class RepoBindingStore : IRepoBindingStore
     /// Guards both the in-memory map and the file, keeping them in step.
     /// </summary>
     private readonly object gate = new();
-    private readonly string file;
+    private readonly string? file;
     private Dictionary<string, RepoBinding> bindings = new(StringComparer.Ordinal);
 
     public RepoBindingStore(IOptionsMonitor<TalvetroOptions> options)
+        : this(Path.Combine(options.CurrentValue.StateDir, "repo-bindings.json"))
     {
-        file = Path.Combine(options.CurrentValue.StateDir, "repo-bindings.json");
+    }
+
+    /// <summary>A null <paramref name="file"/> keeps the bindings in memory only.</summary>
+    protected RepoBindingStore(string? file)
+    {
+        this.file = file;
         Load();
     }
 
@@ -58,7 +64,7 @@ public sealed class RepoBindingStore : IRepoBindingStore
     {
         try
         {
-            if (!File.Exists(file)) return;
+            if (file is null || !File.Exists(file)) return;
             var stored = JsonSerializer.Deserialize<Dictionary<string, RepoBinding>>(File.ReadAllText(file));
             if (stored is not null) bindings = new Dictionary<string, RepoBinding>(stored, StringComparer.Ordinal);
         }
@@ -71,6 +77,7 @@ public sealed class RepoBindingStore : IRepoBindingStore
 
     private void Persist()
     {
+        if (file is null) return;
         try
         {
             string? dir = Path.GetDirectoryName(file);

@@ -143,15 +143,6 @@ public sealed class SessionManager : ISessionManager, IHostedService
         ArgumentException.ThrowIfNullOrWhiteSpace(folder);
         ArgumentException.ThrowIfNullOrWhiteSpace(exec);
 
-        // A name found neither as a file nor on PATH would only fail inside the spawned child, as
-        // a terminal that dies at once; refuse it here with a message the page can show.
-        // A relative path is taken from the session's working directory, as the child would.
-        var cwd = string.IsNullOrEmpty(worktreePath) ? folder : worktreePath;
-        if (!File.Exists(Path.Combine(cwd, ExecutableResolver.Resolve(exec))))
-        {
-            throw new InvalidOperationException($"Cannot start '{exec}': no such program (not a file, and not found on PATH).");
-        }
-
         var session = await PtySession.CreateAsync(
             folder, agentId, exec, options.CurrentValue, ptyLogger, ct,
             worktreePath, repoRoot, envProvider, state.GetWorkspaceEnv(folder),

@@ -16,7 +16,7 @@ public sealed class GetDotnetWorkspaceQueryHandler : IQueryHandler<GetDotnetWork
     {
         ArgumentNullException.ThrowIfNull(query);
 
-        // A null project file leaves the choice of project to the reader.
+        // A null preferred solution leaves the choice of solution to the reader.
         return this.workspaces.ReadAsync(query.Folder, preferredSolution: null, ct);
     }
 }

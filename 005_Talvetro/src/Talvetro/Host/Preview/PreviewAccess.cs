@@ -15,13 +15,13 @@ public sealed class PreviewAccess
 {
     private static readonly TimeSpan Ttl = TimeSpan.FromHours(12);
 
-    private readonly IDataProtector protector;
+    private readonly ITimeLimitedDataProtector protector;
     private readonly ConcurrentDictionary<string, byte> trustedIps = new(StringComparer.Ordinal);
 
     public PreviewAccess(IDataProtectionProvider dataProtection)
     {
         // The purpose string isolates these tokens from the MCP ones and any other protected payload.
-        protector = dataProtection.CreateProtector("Talvetro.Preview.v1");
+        protector = dataProtection.CreateProtector("Talvetro.Preview.v1").ToTimeLimitedDataProtector();
     }
 
     /// <summary>How long an issued token stays valid; also the cookie's Max-Age.</summary>
@@ -29,11 +29,11 @@ public sealed class PreviewAccess
 
     /// <summary>Seal a time-limited preview token.</summary>
     public string IssueToken()
-        => protector.Protect($"preview|{DateTimeOffset.UtcNow.Add(Ttl).ToUnixTimeSeconds()}");
+        => protector.Protect("preview", Ttl);
 
     /// <summary>
-    /// False when the token is absent, forged, or past expiry. Expiry is enforced here rather than
-    /// left to the unprotector, as in McpAccess.
+    /// False when the token is absent, forged, or past expiry; the time-limited protector refuses
+    /// an expired token.
     /// </summary>
     public bool ValidateToken(string? token)
     {
@@ -44,14 +44,7 @@ public sealed class PreviewAccess
 
         try
         {
-            var raw = protector.Unprotect(token);
-            if (!raw.StartsWith("preview|", StringComparison.Ordinal))
-            {
-                return false;
-            }
-
-            var expiry = long.Parse(raw["preview|".Length..]);
-            return DateTimeOffset.UtcNow.ToUnixTimeSeconds() < expiry;
+            return protector.Unprotect(token) == "preview";
         }
         catch
         {
