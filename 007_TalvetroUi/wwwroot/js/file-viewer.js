@@ -219,8 +219,11 @@ export function mountImage(viewport, img, dotnetRef) {
         img.style.transform =
             `translate(-50%, -50%) translate(${st.tx}px, ${st.ty}px) rotate(${st.rotation}deg) scale(${st.scale})`;
         viewport.classList.toggle("pannable", !st.fit);
-        dotnetRef.invokeMethodAsync("OnImageState", Math.round(st.scale * 100), st.fit,
-            img.naturalWidth, img.naturalHeight, st.rotation).catch(() => { });
+        // A pan changes none of these, so it costs no round trip.
+        const state = [Math.round(st.scale * 100), st.fit, img.naturalWidth, img.naturalHeight, st.rotation];
+        if (state.join() === st.reported) return;
+        st.reported = state.join();
+        dotnetRef.invokeMethodAsync("OnImageState", ...state).catch(() => { });
     };
     st.zoomTo = (scale, cx, cy) => {
         const next = Math.min(MAX_SCALE, Math.max(MIN_SCALE, scale));

@@ -4,10 +4,10 @@
 const SIZE_PREFIX = "talvetro.size.";
 const COMPACT = "(max-width: 760px)";
 
-function store(key, value) {
+export function store(key, value) {
     try { localStorage.setItem(key, value); } catch { /* storage off */ }
 }
-function load(key) {
+export function load(key) {
     try { return localStorage.getItem(key); } catch { return null; }
 }
 
@@ -42,8 +42,6 @@ export function attachResizer(handle, cssVar, storageKey, side, min, max) {
     handle.__talvetroResizer = true;
     const root = document.documentElement;
     const key = SIZE_PREFIX + storageKey;
-    const saved = (() => { try { return JSON.parse(load(key)); } catch { return null; } })();
-    if (saved && saved.px > 0) root.style.setProperty(cssVar, clamp(saved.px) + "px");
 
     function clamp(px) { return Math.round(Math.min(max, Math.max(min, px))); }
     function current() {

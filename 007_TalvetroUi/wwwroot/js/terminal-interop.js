@@ -5,6 +5,8 @@
 // (lib/xterm.js, lib/addon-fit.js, lib/addon-webgl.js). The debug page's globals __setTermOpts and
 // __termDiag live here too, so the page also loads this file as a module script.
 
+import { load, store, openExternal } from "./layout.js";
+
 const DEFAULT_FONT = '"JetBrains Mono", "Cascadia Mono", Menlo, Consolas, "DejaVu Sans Mono", "Liberation Mono", monospace';
 const LOOPBACK = new Set(["localhost", "127.0.0.1", "0.0.0.0", "[::1]", "[::]"]);
 const URL_RE = /\bhttps?:\/\/[^\s"'`<>]+/g;
@@ -91,7 +93,12 @@ export function mount(host, dotnetRef, opts) {
         t.resizeTimer = setTimeout(() => refit(t), 30);
     });
     t.resize.observe(host);
-    t.themeWatch = new MutationObserver(() => { term.options.theme = themeFor(host, t.darkOnly); });
+    // The root's style attribute changes on every resizer drag frame, so a theme is set only when it differs.
+    t.themeJson = JSON.stringify(term.options.theme);
+    t.themeWatch = new MutationObserver(() => {
+        const theme = themeFor(host, t.darkOnly), json = JSON.stringify(theme);
+        if (json !== t.themeJson) { t.themeJson = json; term.options.theme = theme; }
+    });
     t.themeWatch.observe(document.documentElement, { attributes: true, attributeFilter: ["data-theme", "data-surface", "style"] });
 
     safeFit(t);
@@ -222,8 +229,7 @@ export function initKeyBar(handle, barEl) {
     const t = terminals.get(handle);
     if (!t || !barEl) return;
     t.bar = barEl;
-    let collapsed;
-    try { collapsed = localStorage.getItem("talvetro.keybar"); } catch { collapsed = null; }
+    const collapsed = load("talvetro.keybar");
     barEl.classList.toggle("collapsed",
         collapsed === null ? window.matchMedia("(pointer: fine)").matches : collapsed === "1");
 
@@ -250,7 +256,7 @@ export function initKeyBar(handle, barEl) {
         if (btn.hasAttribute("data-kb-collapse") || btn.hasAttribute("data-kb-expand")) {
             const now = btn.hasAttribute("data-kb-collapse");
             barEl.classList.toggle("collapsed", now);
-            try { localStorage.setItem("talvetro.keybar", now ? "1" : "0"); } catch { /* storage off */ }
+            store("talvetro.keybar", now ? "1" : "0");
             return;
         }
         const key = btn.dataset.kb;
@@ -327,7 +333,7 @@ function openUrl(t, url) {
         const port = parsed.port ? parseInt(parsed.port, 10) : (parsed.protocol === "https:" ? 443 : 80);
         t.ref.invokeMethodAsync("OnLoopbackUrlClicked", port, url).catch(() => { });
     } else if (t.newTab) {
-        window.open(url, "_blank", "noopener,noreferrer");
+        openExternal(url);
     } else {
         t.ref.invokeMethodAsync("OnExternalUrlClicked", url).catch(() => { });
     }

@@ -2,6 +2,8 @@
 // them in localStorage. The page also loads it as a module script, so a reload applies the stored
 // appearance before the circuit starts.
 
+import { load, store } from "./layout.js";
+
 const KINDS = ["theme", "accent", "surface", "density"];
 const KEY = kind => "talvetro." + kind;
 const dark = window.matchMedia("(prefers-color-scheme: dark)");
@@ -9,9 +11,7 @@ const subscribers = new Map();
 let nextId = 1;
 let effective = null;
 
-function read(kind) {
-    try { return localStorage.getItem(KEY(kind)); } catch { return null; }
-}
+const read = kind => load(KEY(kind));
 
 function resolve(theme) {
     if (theme === "dark" || theme === "light") return theme;
@@ -50,7 +50,7 @@ export function get() {
 
 /** Stores and applies one setting. */
 export function set(kind, value) {
-    try { localStorage.setItem(KEY(kind), value); } catch { /* storage off: applies for this page only */ }
+    store(KEY(kind), value); // storage off: applies for this page only
     apply();
 }
 

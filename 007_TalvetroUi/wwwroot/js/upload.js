@@ -1,25 +1,17 @@
 // window.talvetroUpload: file uploads into the files dock.
 //  - armDropzone(el, ref): files dropped on el (or on a row in it) are staged as a batch; the target
 //    directory is the nearest data-upload-dir, and ref.OnFilesDropped(destDir, id, items) decides.
-//  - armUploadTriggers(el, ref): a click on any [data-upload-trigger] element (its value "folder"
-//    picks a folder) inside the panel holding el opens the file chooser; same flow.
+//  - armUploadTriggers(el, ref): a click on any [data-upload-trigger] element inside el opens the
+//    file chooser; same flow.
 //  - start(id, conflict, skip, ref) posts each top-level item as one multipart request to
 //    /files/upload (fields folder, destDir, conflict and the antiforgery token from
 //    /files/upload-token, then the files), reporting OnUploadProgress(i, pct),
 //    OnUploadItemDone(i, status) and OnUploadComplete(id, uploaded, cancelled).
-// The workspace folder comes from the nearest data-upload-folder, else from the /session/ route.
+// The workspace folder comes from el's data-upload-folder.
 (() => {
     const TOKEN_FIELD = "__RequestVerificationToken";
     const batches = new Map();
-    const armed = [];
     let nextId = 1;
-
-    function folderOf(el) {
-        const marked = el.closest("[data-upload-folder]");
-        if (marked) return marked.getAttribute("data-upload-folder");
-        const m = /^\/session\/(.+)$/.exec(location.pathname);
-        return m ? decodeURIComponent(m[1]) : "";
-    }
 
     const hasFiles = e => !!e.dataTransfer && [...e.dataTransfer.types].includes("Files");
 
@@ -40,7 +32,7 @@
 
     function stage(el, ref, destDir, items) {
         const id = "up" + Date.now().toString(36) + "-" + nextId++;
-        batches.set(id, { folder: folderOf(el), destDir, items, xhr: null, cancelled: false });
+        batches.set(id, { folder: el.getAttribute("data-upload-folder"), destDir, items, xhr: null, cancelled: false });
         const info = items.map(it => ({
             name: it.name,
             size: it.files.reduce((n, f) => n + f.file.size, 0),
@@ -92,47 +84,24 @@
     }
 
     function armUploadTriggers(el, ref) {
-        if (!el) return;
-        if (!armed.some(a => a.el === el)) armed.push({ el, ref });
-    }
-
-    // One listener serves every armed panel: the trigger belongs to the panel whose tree shares
-    // its nearest ancestor.
-    document.addEventListener("click", e => {
-        const trigger = e.target.closest && e.target.closest("[data-upload-trigger]");
-        if (!trigger) return;
-        for (let i = armed.length - 1; i >= 0; i--) if (!armed[i].el.isConnected) armed.splice(i, 1);
-        let owner = null;
-        for (let n = trigger; n && !owner; n = n.parentElement) owner = armed.find(a => n.contains(a.el));
-        owner = owner || armed[armed.length - 1];
-        if (!owner) return;
-        e.preventDefault();
-        const destDir = trigger.getAttribute("data-upload-dir") ?? "";
-        const input = document.createElement("input");
-        input.type = "file";
-        input.multiple = true;
-        const folderPick = trigger.getAttribute("data-upload-trigger") === "folder";
-        if (folderPick) input.webkitdirectory = true;
-        input.addEventListener("change", () => {
-            const files = [...input.files];
-            if (files.length === 0) return;
-            let items;
-            if (folderPick) {
-                const byTop = new Map();
-                for (const f of files) {
-                    const rel = f.webkitRelativePath || f.name;
-                    const top = rel.split("/")[0];
-                    if (!byTop.has(top)) byTop.set(top, { name: top, isDir: true, files: [] });
-                    byTop.get(top).files.push({ file: f, path: rel });
-                }
-                items = [...byTop.values()];
-            } else {
-                items = files.map(f => ({ name: f.name, isDir: false, files: [{ file: f, path: f.name }] }));
-            }
-            stage(owner.el, owner.ref, destDir, items);
+        if (!el || el.__talvetroTriggers) return;
+        el.__talvetroTriggers = true;
+        el.addEventListener("click", e => {
+            const trigger = e.target.closest("[data-upload-trigger]");
+            if (!trigger) return;
+            e.preventDefault();
+            const destDir = trigger.getAttribute("data-upload-dir") ?? "";
+            const input = document.createElement("input");
+            input.type = "file";
+            input.multiple = true;
+            input.addEventListener("change", () => {
+                const files = [...input.files];
+                if (files.length === 0) return;
+                stage(el, ref, destDir, files.map(f => ({ name: f.name, isDir: false, files: [{ file: f, path: f.name }] })));
+            });
+            input.click();
         });
-        input.click();
-    });
+    }
 
     function post(b, item, conflict, token, onProgress) {
         return new Promise(resolve => {

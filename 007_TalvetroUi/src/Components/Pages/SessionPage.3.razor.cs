@@ -121,9 +121,9 @@ public partial class SessionPage : ComponentBase, IDisposable
     // last wired.
     private async Task WireDockResizerIfNeeded()
     {
-        // A dock that isn't shown (a missing folder, or a dock not available here) has no handle,
-        // so it is treated as None; this also makes a later showing wire the dock again.
-        var dock = FilesDockOpen || DbDockOpen || DotnetDockOpen || RepoDockOpen
+        // A dock that isn't shown (a missing folder, a clone, or a dock not available here) has no
+        // handle, so it is treated as None; this also makes a later showing wire the dock again.
+        var dock = !_cloning && _cloneError is null && (FilesDockOpen || DbDockOpen || DotnetDockOpen || RepoDockOpen)
             ? this.Dock.Which(_routedFolder)
             : RightDock.None;
         // Nothing is wired until the layout module has loaded; _wiredDock is left unchanged so the
