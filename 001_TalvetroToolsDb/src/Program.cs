@@ -15,13 +15,6 @@ internal static class Program
             Console.Error.WriteLine("usage: talvetro-db --serve");
             return 2;
         }
-        try
-        {
-            return await new Server().RunAsync(CancellationToken.None);
-        }
-        catch (OperationCanceledException)
-        {
-            return 0;
-        }
+        return await new Server().RunAsync(CancellationToken.None);
     }
 }

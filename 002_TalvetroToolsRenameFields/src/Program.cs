@@ -5,7 +5,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.MSBuild;
 using Microsoft.CodeAnalysis.Rename;
-using Talvetro.Services;
 
 namespace Talvetro.Tools.RenameFields;
 
@@ -355,6 +354,8 @@ static class Tool
         }
         return 0;
     }
+
+    record ShadowSite(string File, int Line, string Type, string Method, string Field);
 
     // ---------------------------------------------------------------------
     // Shared output helpers

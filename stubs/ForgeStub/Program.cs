@@ -19,7 +19,7 @@ var app = builder.Build();
 var gitea = app.MapGroup("/api/v1").AddEndpointFilter(async (ctx, next) =>
     forge.Authenticate(ctx.HttpContext) ? await next(ctx) : Results.Json(new { message = "invalid username, password or token" }, statusCode: 401));
 
-gitea.MapGet("/user", (HttpContext ctx) => new { id = 1, login = Forge.Login(ctx), full_name = Forge.Login(ctx) });
+gitea.MapGet("/user", (HttpContext ctx) => new { login = Forge.Login(ctx) });
 
 gitea.MapGet("/user/repos", (HttpContext ctx, int? limit, int? page) =>
 {
@@ -65,22 +65,17 @@ gitea.MapMethods("/repos/{owner}/{repo}/issues/{number:long}", ["PATCH"], (strin
     }));
 
 gitea.MapGet("/repos/{owner}/{repo}/actions/runs", (HttpContext ctx, string owner, string repo, int? page, int? limit) =>
-    forge.WithRepo(owner, repo, r => Results.Json(new
-    {
-        workflow_runs = Page(r.Runs.OrderByDescending(x => x.Id), page, limit ?? 30).Select(x => forge.GiteaRun(ctx, r, x)),
-        total_count = r.Runs.Count,
-    })));
+    forge.WithRepo(owner, repo, r => Results.Json(new { workflow_runs = Page(r.Runs.OrderByDescending(x => x.Id), page, limit ?? 30).Select(x => forge.GiteaRun(ctx, r, x)) })));
 
 gitea.MapGet("/repos/{owner}/{repo}/actions/runs/{id:long}/jobs", (string owner, string repo, long id) =>
     forge.WithRepo(owner, repo, r => r.Runs.FirstOrDefault(x => x.Id == id) is { } run
-        ? Results.Json(new { jobs = run.Jobs.Select(j => new { id = j.Id, run_id = run.Id, name = j.Name, status = j.Status, conclusion = j.Conclusion, started_at = j.StartedAt, completed_at = j.CompletedAt, runner_name = j.Runner }), total_count = run.Jobs.Count })
+        ? Results.Json(new { jobs = run.Jobs.Select(j => new { id = j.Id, name = j.Name, status = j.Status, conclusion = j.Conclusion, started_at = j.StartedAt, completed_at = j.CompletedAt, runner_name = j.Runner }) })
         : Results.Json(new { message = "run not found" }, statusCode: 404)));
 
 gitea.MapGet("/repos/{owner}/{repo}/actions/workflows", (HttpContext ctx, string owner, string repo) =>
     forge.WithRepo(owner, repo, r => Results.Json(new
     {
         workflows = r.Workflows.Select(w => new { id = w.Id, name = w.Name, path = w.Path, state = w.State, html_url = $"{Forge.Base(ctx)}/{r.Owner}/{r.Name}/actions?workflow={w.Id}" }),
-        total_count = r.Workflows.Count,
     })));
 
 gitea.MapPost("/repos/{owner}/{repo}/actions/workflows/{id}/dispatches", (HttpContext ctx, string owner, string repo, string id, DispatchBody body) =>
@@ -88,7 +83,7 @@ gitea.MapPost("/repos/{owner}/{repo}/actions/workflows/{id}/dispatches", (HttpCo
 
 gitea.MapGet("/repos/{owner}/{repo}/branches", (string owner, string repo, int? page, int? limit) =>
     forge.WithRepo(owner, repo, r => Results.Json(Page(Forge.Branches(r), page, limit ?? 30)
-        .Select(b => new { name = b, commit = new { id = Forge.Git(r, "rev-parse", b).Out.Trim() } }))));
+        .Select(b => new { name = b }))));
 
 gitea.MapGet("/repos/{owner}/{repo}/raw/{**path}", (string owner, string repo, string path, string? @ref) =>
     forge.WithRepo(owner, repo, r =>
@@ -101,22 +96,20 @@ gitea.MapGet("/repos/{owner}/{repo}/raw/{**path}", (string owner, string repo, s
 var gitlab = app.MapGroup("/api/v4").AddEndpointFilter(async (ctx, next) =>
     forge.Authenticate(ctx.HttpContext) ? await next(ctx) : Results.Json(new { message = "401 Unauthorized" }, statusCode: 401));
 
-gitlab.MapGet("/user", (HttpContext ctx) => new { id = 1, username = Forge.Login(ctx), name = Forge.Login(ctx) });
+gitlab.MapGet("/user", (HttpContext ctx) => new { username = Forge.Login(ctx) });
 
 gitlab.MapGet("/projects", (HttpContext ctx, int? per_page, int? page) =>
 {
     var size = per_page ?? 20;
     var at = Math.Max(page ?? 1, 1);
     var more = forge.Repos.Count > at * size;
-    ctx.Response.Headers["X-Total"] = forge.Repos.Count.ToString();
-    ctx.Response.Headers["X-Page"] = at.ToString();
     ctx.Response.Headers["X-Next-Page"] = more ? (at + 1).ToString() : "";
     return Page(forge.Repos, at, size).Select(r => new
     {
-        id = forge.Repos.IndexOf(r) + 1, path = r.Name, path_with_namespace = $"{r.Owner}/{r.Name}",
+        path = r.Name,
         @namespace = new { full_path = r.Owner, kind = r.OwnerIsOrg ? "group" : "user" },
         visibility = r.Private ? "private" : "public", description = r.Description, default_branch = r.DefaultBranch,
-        http_url_to_repo = $"{Forge.Base(ctx)}/{r.Owner}/{r.Name}.git", web_url = $"{Forge.Base(ctx)}/{r.Owner}/{r.Name}",
+        http_url_to_repo = $"{Forge.Base(ctx)}/{r.Owner}/{r.Name}.git",
     });
 });
 
@@ -126,7 +119,7 @@ gitlab.MapGet("/projects/{id}/issues", (HttpContext ctx, string id, string? stat
         .OrderByDescending(i => i.Number).Take(per_page ?? 20)
         .Select(i => new
         {
-            id = i.Number, iid = i.Number, title = i.Title, description = i.Body, state = i.State == "open" ? "opened" : "closed",
+            iid = i.Number, title = i.Title, description = i.Body, state = i.State == "open" ? "opened" : "closed",
             author = new { username = i.Author }, assignees = i.Assignees.Select(a => new { username = a }),
             labels = i.Labels.Select(l => new { name = l.Name, color = "#" + l.Color }), created_at = i.CreatedAt,
             user_notes_count = i.Comments, web_url = $"{Forge.Base(ctx)}/{r.Owner}/{r.Name}/-/issues/{i.Number}",
@@ -210,17 +203,16 @@ sealed class Forge
 
     public object GiteaRepo(HttpContext ctx, RepoSeed r) => new
     {
-        id = Repos.IndexOf(r) + 1, name = r.Name, full_name = $"{r.Owner}/{r.Name}",
+        name = r.Name,
         owner = new { login = r.Owner, type = r.OwnerIsOrg ? "Organization" : "User" },
         @private = r.Private, description = r.Description, default_branch = r.DefaultBranch,
-        clone_url = $"{Base(ctx)}/{r.Owner}/{r.Name}.git", html_url = $"{Base(ctx)}/{r.Owner}/{r.Name}",
+        clone_url = $"{Base(ctx)}/{r.Owner}/{r.Name}.git",
     };
 
     public static object GiteaIssue(IssueSeed i) => new
     {
-        id = i.Number, number = i.Number, title = i.Title, body = i.Body, state = i.State,
+        number = i.Number, title = i.Title, body = i.Body, state = i.State,
         user = new { login = i.Author }, assignee = i.Assignees.Count > 0 ? new { login = i.Assignees[0] } : null,
-        assignees = i.Assignees.Select(a => new { login = a }),
         labels = i.Labels.Select(l => new { name = l.Name, color = l.Color }),
         created_at = i.CreatedAt, comments = i.Comments, pull_request = (object?)null,
     };
@@ -235,7 +227,7 @@ sealed class Forge
 
     public object GitLabPipeline(HttpContext ctx, RepoSeed r, RunSeed x) => new
     {
-        id = x.Id, iid = x.Number, name = r.Workflows.FirstOrDefault(w => w.Id == x.Workflow)?.Name ?? x.Workflow,
+        id = x.Id, name = r.Workflows.FirstOrDefault(w => w.Id == x.Workflow)?.Name ?? x.Workflow,
         @ref = x.Branch, sha = x.Sha, source = x.Event == "workflow_dispatch" ? "web" : x.Event,
         status = GitLabStatus(x.Status, x.Conclusion), created_at = x.StartedAt, updated_at = x.CompletedAt ?? x.StartedAt,
         started_at = x.StartedAt, finished_at = x.CompletedAt, duration = Seconds(x.StartedAt, x.CompletedAt),

@@ -18,7 +18,7 @@ namespace Talvetro.Host.Mcp;
 ///   <item><description><see cref="Plan"/> (the <c>read</c> tier) is a dry run: it returns the full list
 ///   of proposed renames and writes nothing, so the caller can show the user exactly what will change.
 ///   </description></item>
-///   <item><description><see cref="Apply"/> (the <c>apply</c> tier) rewrites the source, then returns a
+///   <item><description><see cref="Apply"/> (the <c>write</c> tier) rewrites the source, then returns a
 ///   verify report with the residual <c>CS0649/CS8618/CS1717</c> diagnostics and the sites where a local
 ///   now shadows a field.</description></item>
 /// </list>
@@ -39,7 +39,7 @@ public sealed class RenameTools
 
     /// <summary>
     /// Plan and Apply are separate tools so that Plan, gated only on the read tier, can show every
-    /// rename before anything is written; Apply asks for the apply tier.
+    /// rename before anything is written; Apply asks for the write tier.
     /// </summary>
     [McpServerTool(Name = "rename_fields_plan")]
     [Description("Dry run: list every non-public _underscore C# field in the calling session's workspace that would be renamed to camelCase, and its new name. Writes nothing. Requires the C# rename capability's read tier.")]
@@ -78,7 +78,7 @@ public sealed class RenameTools
         "you must act on: residual CS0649/CS8618/CS1717 from a full non-incremental rebuild, plus sites " +
         "where a local shadows a field. Roslyn's conflict resolver can silently mis-qualify an " +
         "assignment (these still compile), so treat any reported diagnostic as a rename-induced bug and " +
-        "review every shadow site. CHANGES SOURCE across many files — requires the C# rename capability's apply tier.")]
+        "review every shadow site. CHANGES SOURCE across many files — requires the C# rename capability's write tier.")]
     public async Task<object> Apply(CancellationToken ct = default)
     {
         var session = gate.Require(McpCapabilityId.Rename, McpTier.Write);
