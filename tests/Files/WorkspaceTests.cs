@@ -78,8 +78,8 @@ public sealed class WorkspaceTests
     }
 
     /// <summary>
-    /// The worktree part of "start a session in a new worktree": the session manager is not in
-    /// this project yet, so the worktree is added through the service the session start uses.
+    /// The worktree part of "start a session in a new worktree", added through the service the
+    /// session start uses.
     /// </summary>
     [Fact]
     public async Task A_worktree_for_an_agent_is_listed_and_removed_with_its_branch()

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Talvetro.Desktop;
 using Talvetro.Services;
-using Talvetro.Tests.Previews;
 using Talvetro.Tests.Support;
 
 namespace Talvetro.Tests.Host;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Talvetro.Cqrs;
 using Talvetro.Host;
-using Talvetro.Tests.Previews;
 using Talvetro.Tests.Support;
 
 namespace Talvetro.Tests.Host;
@@ -24,7 +23,7 @@ internal sealed class HostApp : IAsyncDisposable
         Dispatcher = app.Services.CreateScope().ServiceProvider.GetRequiredService<IDispatcher>();
     }
 
-    public WebApplication App { get; }
+    private WebApplication App { get; }
     public TempDir Dir { get; }
     public string Url { get; }
 

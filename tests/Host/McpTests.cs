@@ -7,7 +7,6 @@ using Talvetro.Operations.Sessions;
 using Talvetro.Operations.State;
 using Talvetro.Services;
 using Talvetro.Tests.Support;
-using Talvetro.Tests.Tools;
 
 namespace Talvetro.Tests.Host;
 
@@ -50,7 +49,7 @@ public sealed class McpTests
     {
         await using var host = await HostApp.StartAsync();
         using var ws = new TempDir();
-        RenameToolTests.WriteSample(ws);
+        RenameSample.Write(ws);
         var file = SqliteFile.Create(Path.Combine(ws.Path, "app.db"), "CREATE TABLE todo (id INTEGER PRIMARY KEY, title TEXT)");
         var connection = await host.Dispatcher.SendAsync(new SaveDbConnectionCommand(
             new DbConnectionDraft(null, "App db", DbEngine.Sqlite, null, null, null, null, null, file, ws.Path, true)));

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.DataProtection;
 using Talvetro.Host.Preview;
 using Talvetro.Operations.Previews;
 using Talvetro.Services;
-using Talvetro.Tests.Previews;
+using Talvetro.Tests.Support;
 
 namespace Talvetro.Tests.Host;
 

@@ -1,64 +1,55 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Talvetro.Configuration;
-using Talvetro.Cqrs;
 using Talvetro.Operations.Previews;
 using Talvetro.Services;
 using Talvetro.Tests.Support;
 
 namespace Talvetro.Tests.Previews;
 
-public sealed class PreviewSlotTests : IDisposable
+public sealed class PreviewSlotTests : IAsyncLifetime
 {
-    private readonly TempDir state = new();
-    private readonly ServiceProvider services;
-    private readonly IDispatcher dispatcher;
+    private readonly ServiceHost host = new(add: s => s.AddSingleton<IPreviewStore, PreviewStore>().AddSingleton<IPreviewProbe, PreviewProbe>());
 
-    public PreviewSlotTests()
-    {
-        var collection = new ServiceCollection().AddCqrs(typeof(Talvetro.Operations.Sessions.StartSessionCommandHandler).Assembly);
-        collection.Configure<TalvetroOptions>(o => o.StateDir = state.Path);
-        collection.AddSingleton<IPreviewStore, PreviewStore>();
-        collection.AddSingleton<IPreviewProbe, PreviewProbe>();
-        services = collection.BuildServiceProvider();
-        dispatcher = services.CreateScope().ServiceProvider.GetRequiredService<IDispatcher>();
-    }
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync() => await host.DisposeAsync();
 
     [Fact]
     public async Task Slots_are_added_renamed_bound_probed_released_and_deleted_through_the_handlers()
     {
-        var web = await dispatcher.SendAsync(new AddPreviewSlotCommand());
-        var api = await dispatcher.SendAsync(new AddPreviewSlotCommand());
+        var web = await host.Dispatcher.SendAsync(new AddPreviewSlotCommand());
+        var api = await host.Dispatcher.SendAsync(new AddPreviewSlotCommand());
         Assert.Equal(["slot-1", "slot-2"], [web.Label, api.Label]);
 
-        web = await dispatcher.SendAsync(new SavePreviewSlotCommand(web with { Label = " Web ", Name = "Web" }));
+        web = await host.Dispatcher.SendAsync(new SavePreviewSlotCommand(web with { Label = " Web ", Name = "Web" }));
         Assert.Equal(("web", "Web"), (web.Label, web.Name));
-        await Assert.ThrowsAsync<ArgumentException>(() => dispatcher.SendAsync(new SavePreviewSlotCommand(api with { Label = "web" })));
+        await Assert.ThrowsAsync<ArgumentException>(() => host.Dispatcher.SendAsync(new SavePreviewSlotCommand(api with { Label = "web" })));
 
         using var http = new LocalHttp();
         var idle = Support.Tools.FreePort();
-        await dispatcher.SendAsync(new BindPreviewSlotCommand(web.Id, "/work/site", http.Port));
-        await dispatcher.SendAsync(new BindPreviewSlotCommand(api.Id, "/work/api", idle));
-        Assert.True(await dispatcher.SendAsync(new ProbePreviewSlotQuery(web.Id)));
-        Assert.False(await dispatcher.SendAsync(new ProbePreviewSlotQuery(api.Id)));
+        await host.Dispatcher.SendAsync(new BindPreviewSlotCommand(web.Id, "/work/site", http.Port));
+        await host.Dispatcher.SendAsync(new BindPreviewSlotCommand(api.Id, "/work/api", idle));
+        Assert.True(await host.Dispatcher.SendAsync(new ProbePreviewSlotQuery(web.Id)));
+        Assert.False(await host.Dispatcher.SendAsync(new ProbePreviewSlotQuery(api.Id)));
 
-        var released = await dispatcher.SendAsync(new ReleasePreviewSlotCommand(web.Id));
+        var released = await host.Dispatcher.SendAsync(new ReleasePreviewSlotCommand(web.Id));
         Assert.Equal((null, null), (released.BoundFolder, released.Port));
-        Assert.False(await dispatcher.SendAsync(new ProbePreviewSlotQuery(web.Id)));
+        Assert.False(await host.Dispatcher.SendAsync(new ProbePreviewSlotQuery(web.Id)));
 
-        await dispatcher.SendAsync(new DeletePreviewSlotCommand(web.Id));
-        var left = Assert.Single(await dispatcher.SendAsync(new ListPreviewSlotsQuery()));
+        await host.Dispatcher.SendAsync(new DeletePreviewSlotCommand(web.Id));
+        var left = Assert.Single(await host.Dispatcher.SendAsync(new ListPreviewSlotsQuery()));
         Assert.Equal(("slot-2", "/work/api", idle), (left.Label, left.BoundFolder, left.Port));
 
         // The pool is kept under StateDir: a new store reads the same slot back.
-        var reread = new PreviewStore(services.GetRequiredService<IOptionsMonitor<TalvetroOptions>>());
+        var reread = new PreviewStore(host.Get<IOptionsMonitor<TalvetroOptions>>());
         Assert.Equal(left, Assert.Single(reread.GetSlots()));
     }
 
     [Fact]
     public void A_slot_held_by_one_folder_is_refused_to_another_and_labels_must_be_dns_labels()
     {
-        var store = services.GetRequiredService<IPreviewStore>();
+        var store = host.Get<IPreviewStore>();
         var slot = store.AddAuto();
         store.Bind(slot.Id, "/work/a", 3000);
 
@@ -74,11 +65,5 @@ public sealed class PreviewSlotTests : IDisposable
         store.Bind(second.Id, "/work/b", 4000);
         store.ReleaseAll();
         Assert.All(store.GetSlots(), s => Assert.Null(s.BoundFolder));
-    }
-
-    public void Dispose()
-    {
-        services.Dispose();
-        state.Dispose();
     }
 }

@@ -30,15 +30,11 @@ public sealed class ForgeStubServer : IDisposable
     {
         Url = $"http://127.0.0.1:{Support.Tools.FreePort()}";
 
-        dir.Write("demo/.gitea/workflows/ci.yml", "name: CI\non:\n  push:\n  workflow_dispatch:\njobs:\n  build:\n    runs-on: ubuntu-latest\n");
-        dir.Write("demo/.gitea/workflows/nightly.yml", "name: Nightly\non:\n  schedule:\n    - cron: '0 2 * * *'\n");
-        Workspace = Path.Combine(dir.Path, "demo");
-        foreach (var args in new[]
-        {
-            "init -q -b main", "add -A", "-c user.name=t -c user.email=t@t commit -q -m init",
-            "checkout -q -b develop", $"remote add origin {Url}/alice/demo.git",
-        })
-            Git(Workspace, args.Split(' '));
+        Workspace = GitWorkspace.Init(Path.Combine(dir.Path, "demo"),
+            (".gitea/workflows/ci.yml", "name: CI\non:\n  push:\n  workflow_dispatch:\njobs:\n  build:\n    runs-on: ubuntu-latest\n"),
+            (".gitea/workflows/nightly.yml", "name: Nightly\non:\n  schedule:\n    - cron: '0 2 * * *'\n"));
+        GitWorkspace.Git(Workspace, "checkout", "-q", "-b", "develop");
+        GitWorkspace.Git(Workspace, "remote", "add", "origin", $"{Url}/alice/demo.git");
 
         var seed = dir.Write("seed.json", $$"""
         {
@@ -90,19 +86,8 @@ public sealed class ForgeStubServer : IDisposable
         services.AddSingleton<IGiteaConnectionStore, GiteaConnectionStore>();
         services.AddSingleton<IGitLabConnectionStore, GitLabConnectionStore>();
         services.AddSingleton<IRepoBindingStore, RepoBindingStore>();
-        services.AddSingleton<IGitService, OriginGitService>();
+        services.AddSingleton<IGitService, GitService>();
         return services.BuildServiceProvider();
-    }
-
-    public static (int Code, string Out) Git(string folder, params string[] args)
-    {
-        var psi = new ProcessStartInfo("git") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, output);
     }
 
     // The stub project is built beside the tests (ProjectReference without its assembly), in the
@@ -159,7 +144,7 @@ public sealed class Workbench : IDisposable
         Dispatcher = Provider.GetRequiredService<IDispatcher>();
     }
 
-    public ForgeStubServer Forge { get; }
+    private ForgeStubServer Forge { get; }
     public ServiceProvider Provider { get; private set; }
     public IDispatcher Dispatcher { get; private set; }
 
@@ -180,30 +165,4 @@ public sealed class Workbench : IDisposable
         Provider.Dispose();
         state.Dispose();
     }
-}
-
-/// <summary>
-/// Test <see cref="IGitService"/> (the real GitService is not in this branch): only the two reads
-/// the Repo handlers make — the origin URL and the checked-out branch — answered by git.
-/// </summary>
-internal sealed class OriginGitService : IGitService
-{
-    public Task<string?> GetRemoteUrlAsync(string folder, CancellationToken ct = default)
-    {
-        var (code, output) = ForgeStubServer.Git(folder, "remote", "get-url", "origin");
-        return Task.FromResult(code == 0 ? output.Trim() : null);
-    }
-
-    public Task<GitStatus> GetStatusAsync(string folder, CancellationToken ct = default) =>
-        Task.FromResult(new GitStatus(ForgeStubServer.Git(folder, "rev-parse", "--abbrev-ref", "HEAD").Out.Trim(), 0, [], []));
-
-    public Task<FileDiff> GetDiffAsync(string f, string p, bool w = false, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlyList<string>> GetFileLinesAsync(string f, string p, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlyList<string>> GetFileLinesAtHeadAsync(string f, string p, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<CommitLog> GetLogAsync(string f, int limit = 50, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlyList<GitFileStatus>> GetCommitFilesAsync(string f, string sha, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<FileDiff> GetCommitFileDiffAsync(string f, string sha, string p, bool w = false, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlyList<string>> GetFileLinesAtCommitAsync(string f, string c, string p, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlySet<string>> GetIgnoredAsync(string f, IReadOnlyCollection<string> p, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlySet<string>> GetIgnoredEntriesAsync(string f, CancellationToken ct = default) => throw new NotSupportedException();
 }

@@ -36,12 +36,12 @@ public sealed class RepoResolutionTests(ForgeStubServer forge)
     {
         using var app = new Workbench(forge);
         using var other = new Support.TempDir();
-        ForgeStubServer.Git(other.Path, "init", "-q");
+        Support.GitWorkspace.Git(other.Path, "init", "-q");
         Assert.True((await app.Send(new ConnectGiteaCommand(forge.Url, ForgeStubServer.GiteaToken))).Ok);
 
         Assert.Equal(RepoUnresolvedReason.NoRemote, (await app.Send(new ResolveWorkspaceRepoQuery(other.Path))).Reason);
 
-        ForgeStubServer.Git(other.Path, "remote", "add", "origin", "git@gitlab.example.com:team/app.git");
+        Support.GitWorkspace.Git(other.Path, "remote", "add", "origin", "git@gitlab.example.com:team/app.git");
         var offHost = await app.Send(new ResolveWorkspaceRepoQuery(other.Path));
         Assert.Equal((RepoUnresolvedReason.OtherForge, "gitlab", null), (offHost.Reason, offHost.RemoteProvider, offHost.Binding));
     }

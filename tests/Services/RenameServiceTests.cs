@@ -1,6 +1,5 @@
 using Talvetro.Operations.Files;
 using Talvetro.Tests.Support;
-using Talvetro.Tests.Tools;
 
 namespace Talvetro.Tests.Services;
 
@@ -11,7 +10,7 @@ public sealed class RenameServiceTests
     public async Task Probes_plans_and_applies_on_a_sample_with_the_verify_report()
     {
         using var dir = new TempDir();
-        RenameToolTests.WriteSample(dir);
+        RenameSample.Write(dir);
         // The tuple assignment becomes a self-assignment once renamed: the report must show it.
         dir.Write("Pair.cs", """
             namespace Sample;
@@ -52,7 +51,7 @@ public sealed class RenameServiceTests
         Assert.Contains(".csproj", (await host.Dispatcher.SendAsync(new ApplyRenameCommand(empty.Path))).Error);
 
         using var sample = new TempDir();
-        RenameToolTests.WriteSample(sample);
+        RenameSample.Write(sample);
         await using var noTool = new ServiceHost(o => o.RenameCliPath = "/nonexistent/talvetro-rename");
         var probe = await noTool.Dispatcher.SendAsync(new GetRenameAvailabilityQuery());
         Assert.False(probe.Available);

@@ -1,10 +1,6 @@
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Talvetro.Configuration;
 using Talvetro.Cqrs;
-using Talvetro.Operations.Dotnet;
-using Talvetro.Operations.Sessions;
 using Talvetro.Services;
 using Talvetro.Tests.Support;
 
@@ -24,28 +20,7 @@ internal sealed class SessionHost : IAsyncDisposable
     public SessionHost()
     {
         var services = new ServiceCollection();
-        services.AddLogging();
-        services.Configure<TalvetroOptions>(o =>
-        {
-            o.StateDir = System.IO.Path.Combine(Dir.Path, ".state");
-            o.WorkspaceRoot = Dir.Path;
-            o.ShellCommand = "bash";
-            o.ShellArgs = ["--norc", "--noprofile"];
-        });
-        services.AddCqrs(typeof(StartSessionCommandHandler).Assembly);
-        services.AddSingleton<SessionManager>();
-        services.AddSingleton<ISessionManager>(sp => sp.GetRequiredService<SessionManager>());
-        services.AddHostedService(sp => sp.GetRequiredService<SessionManager>());
-        services.AddSingleton<IFolderService, FolderService>();
-        services.AddSingleton<IStateStore, StateStore>();
-        services.AddSingleton<IAgentStore, AgentStore>();
-        services.AddSingleton<IDotnetService, DotnetService>();
-        services.AddSingleton<IMsBuildLocator, MsBuildLocator>();
-        services.AddSingleton<DotnetWorkspaceReader>();
-        services.AddSingleton<IUserSecretsStore>(_ => new UserSecretsStore(true, System.IO.Path.Combine(Dir.Path, ".secrets")));
-        services.AddSingleton<ISessionEnvProvider, NoEnv>();
-        services.AddSingleton<IWorktreeService, WorktreeService>();
-        services.AddSingleton<IWorkspaceFiles, WorkspaceFiles>();
+        services.AddRealMode(Dir.Path, true, System.IO.Path.Combine(Dir.Path, ".secrets"));
         Services = services.BuildServiceProvider();
         Dispatcher = Services.CreateScope().ServiceProvider.GetRequiredService<IDispatcher>();
     }
@@ -70,17 +45,10 @@ internal sealed class SessionHost : IAsyncDisposable
         return seen.ToString();
     }
 
-    /// <summary>Host shutdown first, as the web host does, so no PTY outlives the test.</summary>
     public async ValueTask DisposeAsync()
     {
-        foreach (var hosted in Services.GetServices<IHostedService>())
-            await hosted.StopAsync(CancellationToken.None);
+        await RealModeServices.StopHostedAsync(Services);
         await Services.DisposeAsync();
         Dir.Dispose();
-    }
-
-    private sealed class NoEnv : ISessionEnvProvider
-    {
-        public IReadOnlyDictionary<string, string> GetSpawnEnvironment(SessionEnvContext context) => new Dictionary<string, string>();
     }
 }

@@ -84,7 +84,7 @@ public sealed class SessionTests
     public async Task SessionStartsInANewWorktreeWhichIsListedAndRemovedWithItsBranch()
     {
         await using var host = new SessionHost();
-        var repo = Files.GitWorkspace.Init(System.IO.Path.Combine(host.Dir.Path, "repo"), ("a.txt", "a\n"));
+        var repo = Support.GitWorkspace.Init(System.IO.Path.Combine(host.Dir.Path, "repo"), ("a.txt", "a\n"));
 
         var handle = await host.Dispatcher.SendAsync(new StartSessionCommand(repo, null, New: false, Worktree: true, WorktreePath: null));
         Assert.Equal(repo, handle.RepoRoot);
@@ -97,7 +97,7 @@ public sealed class SessionTests
         var removed = await host.Dispatcher.SendAsync(new RemoveWorktreeCommand(repo, handle.WorktreePath!, false, true));
         Assert.True(removed.Removed && removed.BranchDeleted, removed.Error);
         Assert.Empty((await host.Dispatcher.SendAsync(new ListWorktreesQuery(repo))).Worktrees);
-        Assert.Equal("", Files.GitWorkspace.Git(repo, "branch", "--list", handle.Branch!));
+        Assert.Equal("", Support.GitWorkspace.Git(repo, "branch", "--list", handle.Branch!));
     }
 
     [Fact]

@@ -9,25 +9,6 @@ public sealed class RenameToolTests
     private static Task<(int Code, string Out, string Err)> Rename(string cwd, params string[] args) =>
         Support.Tools.RunAsync("talvetro-rename", null, cwd, args);
 
-    /// <summary>A one-class library whose private field is hidden, once renamed, by a parameter.</summary>
-    internal static void WriteSample(TempDir dir)
-    {
-        dir.Write("Sample.csproj", """
-            <Project Sdk="Microsoft.NET.Sdk">
-              <PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup>
-            </Project>
-            """);
-        dir.Write("Counter.cs", """
-            namespace Sample;
-            public class Counter
-            {
-                private int _count;
-                public void Add(int count) { _count += count; }
-                public int Total => _count;
-            }
-            """);
-    }
-
     [Fact]
     public async Task Probe_reports_the_sdk()
     {
@@ -40,7 +21,7 @@ public sealed class RenameToolTests
     public async Task Plans_applies_and_detects_shadows_and_the_sample_still_builds()
     {
         using var dir = new TempDir();
-        WriteSample(dir);
+        RenameSample.Write(dir);
 
         var plan = JsonDocument.Parse((await Rename(dir.Path, "--json", "Sample.csproj")).Out).RootElement;
         var field = Assert.Single(plan.GetProperty("fields").EnumerateArray());

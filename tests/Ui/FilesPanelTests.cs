@@ -1,6 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components.Web;
-using Talvetro.Tests.Files;
+using Talvetro.Tests.Support;
 using Talvetro.Ui.Components.Files;
 
 namespace Talvetro.Tests.Ui;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Talvetro.Cqrs;
 using Talvetro.Operations.Db;
 using Talvetro.Operations.Repo;
-using Talvetro.Tests.Files;
 using Talvetro.Tests.Support;
 using Talvetro.Ui.State;
 using Talvetro.Services;

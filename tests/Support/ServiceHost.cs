@@ -3,25 +3,24 @@ using Microsoft.Extensions.DependencyInjection;
 using Talvetro.Configuration;
 using Talvetro.Cqrs;
 using Talvetro.Services;
-using Talvetro.Tests.Support;
 
-namespace Talvetro.Tests.Services;
+namespace Talvetro.Tests.Support;
 
 /// <summary>
-/// The app's real database and rename services with 003's handlers, over a temporary state folder
-/// and key ring, reached through <see cref="IDispatcher"/> as the UI reaches them.
+/// The app's real database and rename services (and any extra registrations) with 003's handlers,
+/// over a temporary state folder and key ring, reached through <see cref="IDispatcher"/> as the UI
+/// reaches them.
 /// </summary>
 internal sealed class ServiceHost : IAsyncDisposable
 {
     private readonly ServiceProvider root;
     private readonly AsyncServiceScope scope;
-    private readonly TempDir dir = new();
 
-    public ServiceHost(Action<TalvetroOptions>? configure = null)
+    public ServiceHost(Action<TalvetroOptions>? configure = null, Action<IServiceCollection>? add = null)
     {
         var services = new ServiceCollection();
         services.AddLogging();
-        services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dir.Path, "keys")));
+        services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(Dir.Path, "keys")));
         services.Configure<TalvetroOptions>(o =>
         {
             o.StateDir = StateDir;
@@ -30,12 +29,15 @@ internal sealed class ServiceHost : IAsyncDisposable
         services.AddSingleton<IDatabaseConnectionStore, DatabaseConnectionStore>();
         services.AddSingleton<IDatabaseService, CliDatabaseService>();
         services.AddSingleton<IFieldRenameService, CliFieldRenameService>();
+        add?.Invoke(services);
         services.AddCqrs(typeof(Talvetro.Operations.Sessions.StartSessionCommandHandler).Assembly);
         root = services.BuildServiceProvider();
         scope = root.CreateAsyncScope();
     }
 
-    public string StateDir => Path.Combine(dir.Path, "state");
+    public TempDir Dir { get; } = new();
+
+    public string StateDir => Path.Combine(Dir.Path, "state");
 
     public IDispatcher Dispatcher => scope.ServiceProvider.GetRequiredService<IDispatcher>();
 
@@ -45,6 +47,6 @@ internal sealed class ServiceHost : IAsyncDisposable
     {
         await scope.DisposeAsync();
         await root.DisposeAsync();
-        dir.Dispose();
+        Dir.Dispose();
     }
 }
