@@ -29,7 +29,7 @@ internal sealed class DbCore(DbEngine engine, string connectionString)
         try
         {
             var dialect = Dialect.For(engine);
-            await using var conn = dialect.Create(connectionString);
+            await using var conn = dialect.CreateReadConnection(connectionString);
             // Any failure, including cancellation, is caught and reported in the result instead of
             // being thrown.
             await conn.OpenAsync(ct).ConfigureAwait(false);
@@ -51,7 +51,7 @@ internal sealed class DbCore(DbEngine engine, string connectionString)
         try
         {
             var dialect = Dialect.For(engine);
-            await using var conn = dialect.Create(connectionString);
+            await using var conn = dialect.CreateReadConnection(connectionString);
             await conn.OpenAsync(ct).ConfigureAwait(false);
             var tables = await dialect.GetTablesAsync(conn, ct).ConfigureAwait(false);
             return new DbSchema(tables, null);
@@ -348,8 +348,8 @@ internal sealed class DbCore(DbEngine engine, string connectionString)
         }
 
         /// <summary>Only a bare identifier-shaped type name is interpolated into a CAST;
-        /// an empty or array type name (leading '_') is bound without a cast.</summary>
-        private static bool IsSafeType(string t) => t.Length > 0 && !t.StartsWith('_')
+        /// an empty type name is bound without a cast.</summary>
+        private static bool IsSafeType(string t) => t.Length > 0
             && t.All(c => char.IsLetterOrDigit(c) || c == '_');
 
         public override async Task<IReadOnlyList<DbTable>> GetTablesAsync(DbConnection conn, CancellationToken ct)

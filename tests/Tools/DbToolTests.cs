@@ -51,14 +51,25 @@ public sealed class DbToolTests(PostgresServer pg)
             "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT, age INT);" +
             "INSERT INTO people VALUES (1,'ann',30),(2,'bob',25),(3,'cy',41),(4,'eve',22);");
         AssertSession(await ServeAsync([Open("Sqlite", $"Data Source={file};Mode=ReadWrite"), .. Session]));
+
+        // Test and schema on a missing file report the error and create no file.
+        var missing = Path.Combine(dir.Path, "missing.db");
+        var r = await ServeAsync(Open("Sqlite", $"Data Source={missing}"), Session[0], Session[1]);
+        Assert.False(r[1].GetProperty("result").GetProperty("ok").GetBoolean());
+        Assert.NotNull(r[2].GetProperty("result").GetProperty("error").GetString());
+        Assert.False(File.Exists(missing));
     }
 
     [Fact]
     public async Task Serves_a_postgres_database_end_to_end()
     {
-        pg.Sql("DROP TABLE IF EXISTS people; CREATE TABLE people(id int PRIMARY KEY, name text, age int);" +
+        pg.Sql("DROP TABLE IF EXISTS people; CREATE TABLE people(id int PRIMARY KEY, name text, age int, tags text[]);" +
             "INSERT INTO people VALUES (1,'ann',30),(2,'bob',25),(3,'cy',41),(4,'eve',22);");
-        AssertSession(await ServeAsync([Open("Postgres", pg.ConnectionString), .. Session]));
+        var r = await ServeAsync([Open("Postgres", pg.ConnectionString), .. Session,
+            """{"id":9,"op":"update","args":{"table":{"name":"people"},"key":{"id":"3"},"values":{"tags":"{a,b}"}}}"""]);
+        AssertSession(r);
+        // An array column takes its value through a cast to the array type.
+        Assert.True(r[8].GetProperty("result").GetProperty("ok").GetBoolean(), r[8].ToString());
     }
 
     [Fact]
