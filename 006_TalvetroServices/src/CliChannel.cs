@@ -145,6 +145,12 @@ internal sealed class CliChannel : IAsyncDisposable
                 throw new DbCliException(
                     $"The database helper did not respond within {timeout.TotalSeconds:0}s.", "timeout");
             }
+            catch (OperationCanceledException)
+            {
+                // Cancelled mid-exchange: a reply may still be unread, so the stream is out of step.
+                Fault();
+                throw;
+            }
         }
         finally
         {
