@@ -365,7 +365,7 @@ public sealed class StateStore : IStateStore
                     state = parsed;
             }
         }
-        catch
+        catch (JsonException)
         {
             // Corrupted state — start fresh
             state = new StateModel();
