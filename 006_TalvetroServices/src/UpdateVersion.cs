@@ -33,6 +33,8 @@ public static class UpdateVersion
         var parts = core.Split('.');
         if (parts.Length is < 2 or > 4 || !parts.All(p => int.TryParse(p, out _))) return false;
 
-        return Version.TryParse(core, out version!);
+        if (!Version.TryParse(core, out version!)) return false;
+        version = new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+        return true;
     }
 }

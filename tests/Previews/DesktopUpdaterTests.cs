@@ -83,6 +83,8 @@ public sealed class DesktopUpdaterTests : IDisposable
 
         Assert.Equal((UpdateStatus.UpToDate, null), (updater.State.Status, updater.State.LatestVersion));
         Assert.NotNull(updater.State.LastChecked);
+        // The same release written with another number of parts is not newer either.
+        Assert.False(UpdateVersion.IsNewer("1.2.0.0", "1.2"));
     }
 
     [Fact]
