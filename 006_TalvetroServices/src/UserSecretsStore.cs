@@ -65,7 +65,19 @@ public sealed class UserSecretsStore : IUserSecretsStore
         var temp = path + ".tmp";
         // The temp file sits beside the target so the swap stays on one volume, where a rename is
         // atomic.
-        File.WriteAllText(temp, json);
+        // Any leftover temp file is removed so the new one is created with the owner-only mode.
+        File.Delete(temp);
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows())
+        {
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        }
+
+        using (var writer = new StreamWriter(temp, options))
+        {
+            writer.Write(json);
+        }
+
         // The mode is tightened before the swap, so the secrets are never visible at the final
         // path with looser permissions.
         HardenPermissions(temp);
