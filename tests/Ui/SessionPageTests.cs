@@ -87,6 +87,29 @@ public sealed class SessionPageTests
     }
 
     [Fact]
+    public async Task Deleting_the_only_row_of_the_last_page_shows_the_page_before()
+    {
+        await using var host = new UiHost();
+        var folder = Directory.CreateDirectory(Path.Combine(host.Dir.Path, "ws")).FullName;
+        var file = SqliteFile.Create(Path.Combine(host.Dir.Path, "app.db"), "CREATE TABLE big(id INTEGER PRIMARY KEY, n INT);" +
+            "WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 51) INSERT INTO big SELECT x, x * 10 FROM c;");
+        var conn = await host.Get<IDispatcher>().SendAsync(new SaveDbConnectionCommand(
+            new DbConnectionDraft(null, "App db", DbEngine.Sqlite, null, null, null, null, null, file, folder, true)));
+        var db = host.Get<DbState>();
+        var page = host.Context.Render<SessionPage>(p => p.Add(c => c.Path, Uri.EscapeDataString(folder)));
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".tab")), Wait);
+        await page.InvokeAsync(() => { db.SelectConnection(folder, conn.Id); db.OpenTableFor(folder, new DbTableRef(null, "big")); });
+
+        await UiHost.FireAsync(page, () => page.FindAll(".db-pbtn:not([disabled])").Single(), e => e.ClickAsync(new()));
+        page.WaitForAssertion(() => Assert.Equal("2 / 2", page.Find(".db-pnum").TextContent), Wait);
+        await UiHost.FireAsync(page, () => page.Find(".db-rowact[title='Delete row']"), e => e.ClickAsync(new()));
+        await UiHost.FireAsync(page, () => page.FindAll("button").Single(b => b.TextContent.Trim() == "Delete"), e => e.ClickAsync(new()));
+
+        page.WaitForAssertion(() => Assert.Equal("1 / 1", page.Find(".db-pnum").TextContent), Wait);
+        Assert.Equal(50, page.FindAll(".db-t tbody tr").Count);
+    }
+
+    [Fact]
     public async Task Clone_and_open_refreshes_the_repo_button_for_the_cloned_folder()
     {
         await using var host = new UiHost();

@@ -950,6 +950,12 @@ public class DbGridView : ComponentBase, IAsyncDisposable
         {
             _writeError = null;
             await LoadAsync();
+            var last = (int)Math.Max(0, PageCount - 1);
+            if (_pageIndex > last)
+            {
+                _pageIndex = last;
+                await LoadAsync();
+            }
         }
         else
         {
