@@ -438,9 +438,12 @@ public class DbPanel : ComponentBase, IDisposable
     private async Task LoadConnectionsAsync()
     {
         // With no workspace, no query is sent and the picker shows the empty message.
-        _connections = string.IsNullOrEmpty(Folder)
+        var folder = Folder;
+        IReadOnlyList<DbConnection> connections = string.IsNullOrEmpty(folder)
             ? Array.Empty<DbConnection>()
-            : await Dispatcher.SendAsync(new ListDbConnectionsQuery(Folder));
+            : await Dispatcher.SendAsync(new ListDbConnectionsQuery(folder));
+        if (!string.Equals(folder, Folder, StringComparison.Ordinal)) return;
+        _connections = connections;
         _enabled = _connections.Where(c => c.Enabled).ToList();
         var selectedId = Db.SelectedConnection(Folder);
         // An engaged id that is no longer enabled (deleted or disabled in Settings) is cleared
@@ -468,7 +471,9 @@ public class DbPanel : ComponentBase, IDisposable
         _schema = null;
         _schemaError = null;
         if (_selected is null) return;
-        var schema = await Dispatcher.SendAsync(new GetDbSchemaQuery(_selected.Id));
+        var selected = _selected;
+        var schema = await Dispatcher.SendAsync(new GetDbSchemaQuery(selected.Id));
+        if (!ReferenceEquals(selected, _selected)) return;
         _schema = schema;
         // A schema with an Error is still stored. The error branch wins in BuildEngaged, so no
         // tree is drawn from it.
