@@ -34,6 +34,9 @@ public class DotnetSecretsTab : ComponentBase
     // The project the last load ran for; parameters naming the same project do not reload.
     private string? _loadedFor;
 
+    // Counts loads started, so only the latest load applies its result.
+    private int _loadSeq;
+
     // The project list the last load returned, shown in the menu.
     private IReadOnlyList<DotnetSecretsProject> _projects = [];
     private bool _menuOpen;
@@ -627,6 +630,7 @@ public class DotnetSecretsTab : ComponentBase
 
         // Remember what this load was about, so parameters arriving afterwards do not restart it.
         _loadedFor = project;
+        var seq = ++_loadSeq;
 
         _loading = true;
         _error = null;
@@ -639,6 +643,7 @@ public class DotnetSecretsTab : ComponentBase
             // While this awaits, _loading keeps the body on the loading view, and the save bar and
             // Retry button are not rendered.
             var view = await Dispatcher.SendAsync(new GetDotnetSecretsQuery(Folder, project));
+            if (seq != _loadSeq) return;
 
             _hasId = view.HasId;
             _error = view.Error;
@@ -661,12 +666,13 @@ public class DotnetSecretsTab : ComponentBase
         }
         catch (Exception ex)
         {
+            if (seq != _loadSeq) return;
             _error = "Couldn't read the store";
             _errorDetail = ex.Message;
         }
         finally
         {
-            _loading = false;
+            if (seq == _loadSeq) _loading = false;
         }
     }
 
