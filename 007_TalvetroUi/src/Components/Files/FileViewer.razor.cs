@@ -83,6 +83,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
     /// full load.
     /// </summary>
     private string? _loaded;   // folder + path + commit — reloads only when the shown file changes
+    private int _loadGen;      // bumped per load; a load whose number is no longer current drops its results
 
     private bool _canEdit;
     private bool _dirty;
@@ -1213,6 +1214,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
             _contentVersion++;
             ClearSavedFlashLater();   // not awaited: clears the "Saved" flash after a short delay
         }
+        catch (System.Exception x) { _error = x.Message; }
         finally { _saving = false; StateHasChanged(); }
     }
 
@@ -1294,6 +1296,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
 
     private async Task LoadFileAsync()
     {
+        var gen = ++_loadGen;
         _loading = true;
         // Incremented at the start, so an image or find bar bound to the previous file is dropped
         // even if loading fails.
@@ -1317,7 +1320,9 @@ public class FileViewer : ComponentBase, IAsyncDisposable
         {
             if (IsHistory) { await LoadHistoryFileAsync(); return; }
 
-            _previewInfo = await Dispatcher.SendAsync(new GetFilePreviewInfoQuery(Folder, Path), default);
+            var info = await Dispatcher.SendAsync(new GetFilePreviewInfoQuery(Folder, Path), default);
+            if (gen != _loadGen) return;
+            _previewInfo = info;
             _imgBytes = _previewInfo.SizeBytes;
 
             // Raster images skip lines, diff and text, so the binary content is never fetched as
@@ -1343,18 +1348,24 @@ public class FileViewer : ComponentBase, IAsyncDisposable
 
             // Stored preferences are read before the diff query, because _wholeFile decides how
             // much context that query returns.
-            _diffMode = await ReadDiffModeAsync();
-            _wholeFile = await ReadWholeFileAsync();
-            _previewMode = await ReadPreviewModeAsync();
-            _lines = await Dispatcher.SendAsync(new GetFileLinesQuery(Folder, Path), default);
+            var diffMode = await ReadDiffModeAsync();
+            var wholeFile = await ReadWholeFileAsync();
+            var previewMode = await ReadPreviewModeAsync();
+            var lines = await Dispatcher.SendAsync(new GetFileLinesQuery(Folder, Path), default);
             var rendered = await Dispatcher.SendAsync(new GetRenderedPreviewQuery(Folder, Path, _theme), default);
+            var diff = await Dispatcher.SendAsync(new GetFileDiffQuery(Folder, Path, wholeFile), default);
+            var text = await Dispatcher.SendAsync(new GetFileTextQuery(Folder, Path), default);
+            if (gen != _loadGen) return;
+            _diffMode = diffMode;
+            _wholeFile = wholeFile;
+            _previewMode = previewMode;
+            _lines = lines;
             _canRender = rendered.CanRender;
             _renderedHtml = rendered.Html;
-            _diff = await Dispatcher.SendAsync(new GetFileDiffQuery(Folder, Path, _wholeFile), default);
+            _diff = diff;
             _change = _diff.Change;
             _adds = _diff.Adds; _dels = _diff.Dels;
             RefreshDiffDerived();
-            var text = await Dispatcher.SendAsync(new GetFileTextQuery(Folder, Path), default);
             _canEdit = text.CanEdit;
             _editText = text.Text;
 
@@ -1374,27 +1385,34 @@ public class FileViewer : ComponentBase, IAsyncDisposable
             else
             {
                 var saved = await ReadViewModeAsync(CurrentExt());
+                if (gen != _loadGen) return;
                 // A saved "diff" is honoured only when a diff exists. Without a saved view, a
                 // changed file opens on diff and an unchanged one on preview.
                 _view = (saved == "diff" && HasDiff) ? "diff" : (saved == "preview" ? "preview" :
                         (HasDiff ? "diff" : "preview"));
             }
         }
-        catch (System.Exception ex) { _error = ex.Message; }
-        finally { _loading = false; }
+        catch (System.Exception ex) { if (gen == _loadGen) _error = ex.Message; }
+        finally { if (gen == _loadGen) _loading = false; }
     }
 
     private async Task LoadHistoryFileAsync()
     {
-        _diffMode = await ReadDiffModeAsync();
-        _wholeFile = await ReadWholeFileAsync();
+        var gen = _loadGen;
+        var diffMode = await ReadDiffModeAsync();
+        var wholeFile = await ReadWholeFileAsync();
+        var lines = await Dispatcher.SendAsync(new GetCommitFileLinesQuery(Folder, CommitSha!, Path), default);
+        var diff = await Dispatcher.SendAsync(new GetCommitFileDiffQuery(Folder, CommitSha!, Path, wholeFile), default);
+        if (gen != _loadGen) return;
+        _diffMode = diffMode;
+        _wholeFile = wholeFile;
         _canEdit = false;
         _canRender = false; _renderedHtml = "";
         // History files have no rendered form, so raw is the only preview mode they use.
         _previewMode = "raw";
 
-        _lines = await Dispatcher.SendAsync(new GetCommitFileLinesQuery(Folder, CommitSha!, Path), default);
-        _diff = await Dispatcher.SendAsync(new GetCommitFileDiffQuery(Folder, CommitSha!, Path, _wholeFile), default);
+        _lines = lines;
+        _diff = diff;
         _change = _diff.Change; _adds = _diff.Adds; _dels = _diff.Dels;
         RefreshDiffDerived();
 
