@@ -722,6 +722,8 @@ public class PreviewView : ComponentBase, IAsyncDisposable
         await _mod.InvokeVoidAsync("mintPreviewSession");
         // An unset probe treats every slot as live.
         bool live = ProbeSlot is null ? true : await ProbeSlot(act);
+        // A result for a slot that is no longer the one being connected is dropped.
+        if (_connectedFor != ConnKey(act)) return;
         // These are reset only after the probe returns, so the next frame starts unloaded and gets
         // a fresh load watch.
         _frameLoaded = false;
@@ -741,6 +743,7 @@ public class PreviewView : ComponentBase, IAsyncDisposable
         _frameLoaded = false;
         StateHasChanged();
         bool live = ProbeSlot is null ? true : await ProbeSlot(a);
+        if (_connectedFor != ConnKey(a)) return;
         if (live)
         {
             // The nonce changes only when a frame will be shown. A down result renders no iframe,
