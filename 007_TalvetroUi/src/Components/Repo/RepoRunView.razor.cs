@@ -47,6 +47,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     /// refetch.
     /// </summary>
     private long _loadedRunId;
+    private bool _disposed;
 
     /// <summary>Scope attribute that ties the markup to the component's isolated stylesheet.</summary>
     private const string Scope = "b-fbl9hf65bd";
@@ -541,8 +542,10 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     {
         // The token is the poll's when called from the loop and none when called from
         // OnParametersSetAsync.
+        var runId = Run.Id;
         var result = await Dispatcher.SendAsync(
-            new ListRepoRunJobsQuery(Provider, Owner, Name, Run.Id), ct);
+            new ListRepoRunJobsQuery(Provider, Owner, Name, runId), ct);
+        if (runId != _loadedRunId) return;
         // All three fields come from one result. Loaded becomes true even on error, and a later
         // successful poll clears the error because Error is assigned every time.
         _jobs = result.Jobs;
@@ -559,7 +562,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
         // Cancels any earlier loop first, so at most one poll loop exists and a loop started for a
         // previous run never writes into this one.
         StopJobPoll();
-        if (!InFlight) return;
+        if (_disposed || !InFlight) return;
 
         var cts = new CancellationTokenSource();
         _jobsCts = cts;
@@ -607,6 +610,7 @@ public class RepoRunView : ComponentBase, IAsyncDisposable
     {
         // Stops polling first so that no tick calls StateHasChanged on a disposed component.
         StopJobPoll();
+        _disposed = true;
 
         if (_mod is not null)
         {
