@@ -110,7 +110,10 @@ public partial class DotnetPanel
         _loading = true;
         try
         {
-            _ws = await Dispatcher.SendAsync(new GetDotnetWorkspaceQuery(folder));
+            var ws = await Dispatcher.SendAsync(new GetDotnetWorkspaceQuery(folder));
+            // A reply for a folder that is no longer shown is dropped.
+            if (!string.Equals(folder, Root, StringComparison.Ordinal)) return;
+            _ws = ws;
             var prefs = await Dispatcher.SendAsync(new GetDotnetPrefsQuery(Folder));
             ApplyPrefs(prefs);
             _secretsSupported = await Dispatcher.SendAsync(new IsUserSecretsSupportedQuery());

@@ -132,7 +132,10 @@ public partial class RepoPanel : IDisposable
             Resolution = null;
             return;
         }
-        var resolution = await Dispatcher.SendAsync(new ResolveWorkspaceRepoQuery(Folder));
+        var folder = Folder;
+        var resolution = await Dispatcher.SendAsync(new ResolveWorkspaceRepoQuery(folder));
+        // A reply for a folder that is no longer shown is dropped.
+        if (!string.Equals(folder, Folder, StringComparison.Ordinal)) return;
         Resolution = resolution;
         await ReloadIssuesAsync();
         // This runs after resolution because whether to poll depends on Binding.
@@ -148,8 +151,10 @@ public partial class RepoPanel : IDisposable
         StateHasChanged();
         try
         {
+            var folder = Folder;
             var result = await Dispatcher.SendAsync(
                 new ListRepoIssuesQuery(Binding.Provider, Binding.Owner, Binding.Name));
+            if (!string.Equals(folder, Folder, StringComparison.Ordinal)) return;
             _issues = result;
             Repo.SetOpenCount(Folder, _issues.Open.Count);
             // A full reload drops the "new" marker from a just-filed issue.
