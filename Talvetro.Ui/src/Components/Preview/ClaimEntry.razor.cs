@@ -33,8 +33,8 @@ public class ClaimEntry : ComponentBase
     /// <summary>Focus the port field once on mount.</summary>
     [Parameter] public bool AutoFocus { get; set; }
 
-    /// <summary>Raised with (label, port) when the user confirms a valid claim.</summary>
-    [Parameter] public EventCallback<(string Label, int Port)> OnClaim { get; set; }
+    /// <summary>Raised with (slot id, port) when the user confirms a valid claim.</summary>
+    [Parameter] public EventCallback<(string SlotId, int Port)> OnClaim { get; set; }
 
     /// <summary>Raised when the user presses Escape.</summary>
     [Parameter] public EventCallback OnCancel { get; set; }

@@ -58,7 +58,7 @@ public class PreviewView : ComponentBase, IAsyncDisposable
     [Parameter] public string Folder { get; set; }
     [Parameter] public string WsName { get; set; } = "workspace";
     [Parameter] public string DomainSuffix { get; set; } = "";
-    [Parameter] public EventCallback<(string Label, int Port)> OnClaim { get; set; }
+    [Parameter] public EventCallback<(string SlotId, int Port)> OnClaim { get; set; }
     [Parameter] public EventCallback<string> OnRelease { get; set; }
     [Parameter] public EventCallback OnClose { get; set; }
     [Parameter] public EventCallback OnManage { get; set; }
@@ -181,7 +181,7 @@ public class PreviewView : ComponentBase, IAsyncDisposable
         builder.AddComponentParameter(3, "Folder", Folder);
         builder.AddComponentParameter(4, "DomainSuffix", DomainSuffix);
         builder.AddComponentParameter(5, "AutoFocus", autoFocus);
-        builder.AddComponentParameter(6, "OnClaim", EventCallback.Factory.Create<(string Label, int Port)>(this, Claim));
+        builder.AddComponentParameter(6, "OnClaim", EventCallback.Factory.Create<(string SlotId, int Port)>(this, Claim));
         if (cancelable)
         {
             builder.AddComponentParameter(7, "OnCancel", EventCallback.Factory.Create(this, () => { _claimingId = null; }));
@@ -775,7 +775,7 @@ public class PreviewView : ComponentBase, IAsyncDisposable
     private void ToggleSelector() { _selOpen = !_selOpen; if (!_selOpen) _claimingId = null; }
     private void CloseSelector() { _selOpen = false; _claimingId = null; }
 
-    private async Task Claim((string Label, int Port) c)
+    private async Task Claim((string SlotId, int Port) c)
     {
         // The menu is shut before the callback runs, so the parent's re-render after claiming
         // shows it closed.
