@@ -96,9 +96,9 @@ internal sealed class CliChannel : IAsyncDisposable
             var hello = await channel.CallAsync("open", new { engine, connectionString }, timeout, ct).ConfigureAwait(false);
             // A reply without a protocol field counts as 0 and fails the check below.
             var protocol = hello.TryGetProperty("protocol", out var p) ? p.GetInt32() : 0;
-            if (protocol != 1)
+            if (protocol != DbCliProtocol.Version)
                 throw new DbCliException(
-                    $"The database helper speaks protocol {protocol}, this app expects 1. The bundled talvetro-db is out of step with the app.",
+                    $"The database helper speaks protocol {protocol}, this app expects {DbCliProtocol.Version}. The bundled talvetro-db is out of step with the app.",
                     "protocol_mismatch");
             return channel;
         }
@@ -175,12 +175,12 @@ internal sealed class CliChannel : IAsyncDisposable
             var root = doc.RootElement;
             // A missing id becomes -1, which never equals an id handed out from 1 upward, so it is
             // treated as a desync.
-            var idx = root.TryGetProperty("id", out var i) ? i.GetInt32() : -1;
-            if (idx != expectedId)
+            var replyId = root.TryGetProperty("id", out var i) ? i.GetInt32() : -1;
+            if (replyId != expectedId)
             {
                 // A mismatched id means requests and responses are out of step.
                 Fault();
-                throw new DbCliException($"The database helper answered request {idx}, expected {expectedId}.", "desync");
+                throw new DbCliException($"The database helper answered request {replyId}, expected {expectedId}.", "desync");
             }
 
             if (root.TryGetProperty("ok", out var ok) && ok.GetBoolean())

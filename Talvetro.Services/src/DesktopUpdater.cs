@@ -193,10 +193,10 @@ public sealed class DesktopUpdater : IDesktopUpdater
             await target.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
             sha.AppendData(buffer, 0, read);
             done += read;
-            if (total is > 0 && (int)Math.Min(100, done * 100 / total.Value) is var now && now != percent)
+            if (total is > 0 && (int)Math.Min(100, done * 100 / total.Value) is var newPercent && newPercent != percent)
             {
-                percent = now;
-                Set(s => s with { ProgressPercent = now });
+                percent = newPercent;
+                Set(s => s with { ProgressPercent = newPercent });
             }
         }
         return sha.GetHashAndReset();

@@ -104,8 +104,8 @@ public sealed class WorktreeService : IWorktreeService
 
         if (!deleteBranch || string.IsNullOrEmpty(info?.Branch))
             return new WorktreeRemoveResult(true, hadChanges, false, false);
-        var branch = await Git(repoRoot, ct, "branch", force ? "-D" : "-d", info.Branch).ConfigureAwait(false);
-        var deleted = branch.ExitCode == 0;
+        var branchDeletion = await Git(repoRoot, ct, "branch", force ? "-D" : "-d", info.Branch).ConfigureAwait(false);
+        var deleted = branchDeletion.ExitCode == 0;
         return new WorktreeRemoveResult(true, hadChanges, HadUnmerged: !deleted && !force, BranchDeleted: deleted);
     }
 

@@ -127,10 +127,10 @@ internal sealed class DbCore(DbEngine engine, string connectionString)
             {
                 cmd.Transaction = tx;
                 cmd.CommandText = $"SELECT count(*) FROM {qualified}{wherePart}";
-                object? c = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
+                object? count = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
                 // A count that comes back null is treated as zero. Converting with the invariant
                 // culture avoids depending on the provider's integer type.
-                total = c is null or DBNull ? 0 : Convert.ToInt64(c, CultureInfo.InvariantCulture);
+                total = count is null or DBNull ? 0 : Convert.ToInt64(count, CultureInfo.InvariantCulture);
             }
             var data = new List<IReadOnlyList<string?>>();
             await using (var cmd = conn.CreateCommand())

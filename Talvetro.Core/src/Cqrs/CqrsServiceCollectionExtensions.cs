@@ -17,10 +17,10 @@ public static class CqrsServiceCollectionExtensions
         foreach (var type in assemblies.SelectMany(a => a.GetTypes()))
         {
             if (!type.IsClass || type.IsAbstract || type.IsGenericTypeDefinition) continue;
-            foreach (var handler in type.GetInterfaces())
+            foreach (var handlerInterface in type.GetInterfaces())
             {
-                if (handler.IsGenericType && HandlerInterfaces.Contains(handler.GetGenericTypeDefinition()))
-                    services.AddTransient(handler, type);
+                if (handlerInterface.IsGenericType && HandlerInterfaces.Contains(handlerInterface.GetGenericTypeDefinition()))
+                    services.AddTransient(handlerInterface, type);
             }
         }
         services.TryAddScoped<IDispatcher, Dispatcher>();

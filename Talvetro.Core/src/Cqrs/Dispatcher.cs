@@ -43,10 +43,10 @@ public sealed class Dispatcher(IServiceProvider services) : IDispatcher
     {
         public override Task<TResponse> RunAsync(IServiceProvider services, IRequest<TResponse> request, CancellationToken ct)
         {
-            if (services.GetService<ICommandHandler<TRequest, TResponse>>() is { } command)
-                return command.HandleAsync((TRequest)request, ct);
-            if (services.GetService<IQueryHandler<TRequest, TResponse>>() is { } query)
-                return query.HandleAsync((TRequest)request, ct);
+            if (services.GetService<ICommandHandler<TRequest, TResponse>>() is { } commandHandler)
+                return commandHandler.HandleAsync((TRequest)request, ct);
+            if (services.GetService<IQueryHandler<TRequest, TResponse>>() is { } queryHandler)
+                return queryHandler.HandleAsync((TRequest)request, ct);
             throw NoHandler(typeof(TRequest));
         }
     }

@@ -64,13 +64,13 @@ public sealed class RunDotnetActionCommandHandler : ICommandHandler<RunDotnetAct
         // the dotnet CLI can handle.
         if (plan.Toolchain == DotnetToolchain.MsBuild)
         {
-            var msbuild = await this.msbuild.FindAsync(ct).ConfigureAwait(false);
-            if (msbuild is null)
+            var msbuildPath = await this.msbuild.FindAsync(ct).ConfigureAwait(false);
+            if (msbuildPath is null)
             {
                 return DotnetRunResult.Failed(RunDotnetActionCommandHandler.MsBuildMissing);
             }
 
-            executable = msbuild;
+            executable = msbuildPath;
         }
 
         // The repo root comes from Folder, not cwd, so the session is tied to the opened folder
@@ -112,7 +112,7 @@ public sealed class RunDotnetActionCommandHandler : ICommandHandler<RunDotnetAct
             ? configuration
             : workspace.Configurations.FirstOrDefault();
 
-        // A run path that matches no App project falls back to the first App project instead of
+        // A run path that matches no runnable project falls back to the first runnable project instead of
         // failing.
         var runProject = workspace.Projects.FirstOrDefault(p => p.Kind == DotnetProjectKind.Runnable && string.Equals(p.Path, runProjectPath, StringComparison.Ordinal))
             ?? workspace.Projects.FirstOrDefault(p => p.Kind == DotnetProjectKind.Runnable);

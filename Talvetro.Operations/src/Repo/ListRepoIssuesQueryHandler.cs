@@ -37,15 +37,15 @@ public sealed class ListRepoIssuesQueryHandler(
                     var connection = giteaStore.Get();
                     if (connection is null) return RepoIssuesResult.Empty;
                     // Gitea supports the true state filter → one call per state.
-                    var open = gitea.ListIssuesAsync(connection.ServerUrl, connection.Token, query.Owner, query.Repo, "open", ct);
+                    var openTask = gitea.ListIssuesAsync(connection.ServerUrl, connection.Token, query.Owner, query.Repo, "open", ct);
                     // Both state requests start before either is awaited, so they run in parallel.
-                    var closed = gitea.ListIssuesAsync(connection.ServerUrl, connection.Token, query.Owner, query.Repo, "closed", ct);
+                    var closedTask = gitea.ListIssuesAsync(connection.ServerUrl, connection.Token, query.Owner, query.Repo, "closed", ct);
                     // WhenAll before reading results: if either call fails, the exception reaches
                     // the catch below and no partial list is returned.
-                    await Task.WhenAll(open, closed).ConfigureAwait(false);
+                    await Task.WhenAll(openTask, closedTask).ConfigureAwait(false);
                     return new RepoIssuesResult(
-                        (await open.ConfigureAwait(false)).Select(i => RepoProjection.FromGitea(i, connection.ServerUrl, query.Owner, query.Repo)).ToArray(),
-                        (await closed.ConfigureAwait(false)).Select(i => RepoProjection.FromGitea(i, connection.ServerUrl, query.Owner, query.Repo)).ToArray());
+                        (await openTask.ConfigureAwait(false)).Select(i => RepoProjection.FromGitea(i, connection.ServerUrl, query.Owner, query.Repo)).ToArray(),
+                        (await closedTask.ConfigureAwait(false)).Select(i => RepoProjection.FromGitea(i, connection.ServerUrl, query.Owner, query.Repo)).ToArray());
                 }
                 // GitLab issues are projected without server URL, owner or repo, unlike Gitea
                 // issues.

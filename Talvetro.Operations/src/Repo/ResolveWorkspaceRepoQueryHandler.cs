@@ -24,19 +24,19 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
     {
         // Per-provider availability is single-sourced in IsPanelEnabled; a
         // disabled provider acts disconnected regardless of whether it is configured.
-        var gitea = RepoProviders.IsPanelEnabled("gitea") ? giteaConnections.Get() : null;
-        var gitlab = RepoProviders.IsPanelEnabled("gitlab") ? gitlabConnections.Get() : null;
-        var giteaHost = GitRemoteUrl.HostOf(gitea?.ServerUrl);
-        var gitlabHost = GitRemoteUrl.HostOf(gitlab?.ServerUrl);
+        var giteaConnection = RepoProviders.IsPanelEnabled("gitea") ? giteaConnections.Get() : null;
+        var gitlabConnection = RepoProviders.IsPanelEnabled("gitlab") ? gitlabConnections.Get() : null;
+        var giteaHost = GitRemoteUrl.HostOf(giteaConnection?.ServerUrl);
+        var gitlabHost = GitRemoteUrl.HostOf(gitlabConnection?.ServerUrl);
 
         // Comma-joined list of the connected hosts, skipping empty ones, used as the default host
         // on every unresolved result; with only Gitea connected it is just that host.
         var hosts = string.Join(", ", new[] { giteaHost, gitlabHost }.Where(h => !string.IsNullOrEmpty(h)));
-        WorkspaceRepoResolution Built(RepoUnresolvedReason reason, string remoteUrl, string? host = null, string? remoteProvider = null) =>
-            new(null, RepoBindingSource.None, remoteUrl, host ?? hosts, IsConfigured: true, reason, remoteProvider, gitea is not null, gitlab is not null);
+        WorkspaceRepoResolution Unresolved(RepoUnresolvedReason reason, string remoteUrl, string? host = null, string? remoteProvider = null) =>
+            new(null, RepoBindingSource.None, remoteUrl, host ?? hosts, IsConfigured: true, reason, remoteProvider, giteaConnection is not null, gitlabConnection is not null);
 
         // Gate on whether ANY panel forge is connected (per enabled provider).
-        if (gitea is null && gitlab is null || string.IsNullOrEmpty(query.Folder))
+        if (giteaConnection is null && gitlabConnection is null || string.IsNullOrEmpty(query.Folder))
         {
             return WorkspaceRepoResolution.NotConnected;
         }
@@ -55,7 +55,7 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
             {
                 // The binding survives (host-independent; clearing is the user's
                 // deliberate act), but the provider panel can't use it.
-                return Built(RepoUnresolvedReason.UnknownProvider, remoteUrlRaw);
+                return Unresolved(RepoUnresolvedReason.UnknownProvider, remoteUrlRaw);
             }
             // Null here means the binding's provider is enabled but has no connection.
             var bindingHost = HostFor(stored.Provider, giteaHost, gitlabHost);
@@ -63,13 +63,13 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
             {
                 // Binding survives; its provider is enabled but NOT configured — say
                 // nothing resolves rather than a plausible false answer.
-                return Built(RepoUnresolvedReason.OtherForge, remoteUrlRaw, remoteProvider: stored.Provider);
+                return Unresolved(RepoUnresolvedReason.OtherForge, remoteUrlRaw, remoteProvider: stored.Provider);
             }
             // RemoteProvider stays null on success; it is only filled in to name the forge of an
             // unconfigured remote.
             return new WorkspaceRepoResolution(
                 stored, RepoBindingSource.Override, remoteUrlRaw, bindingHost, IsConfigured: true, RepoUnresolvedReason.None,
-                RemoteProvider: null, GiteaConnected: gitea is not null, GitLabConnected: gitlab is not null);
+                RemoteProvider: null, GiteaConnected: giteaConnection is not null, GitLabConnected: gitlabConnection is not null);
         }
 
         var remoteUrl = await git.GetRemoteUrlAsync(query.Folder, ct).ConfigureAwait(false);
@@ -79,7 +79,7 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
         if (remote is null)
         {
             // No origin, or no readable URL.
-            return Built(RepoUnresolvedReason.NoRemote, remoteUrl);
+            return Unresolved(RepoUnresolvedReason.NoRemote, remoteUrl);
         }
         // Host match is case-insensitive, so GitLab.Example.com matches gitlab.example.com; Gitea
         // is checked first, so if both connections share one host the remote binds to Gitea.
@@ -87,13 +87,13 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
         {
             return new WorkspaceRepoResolution(
                 new RepoBinding("gitea", remote.Owner, remote.Name), RepoBindingSource.Derived, remoteUrl, giteaHost, true, RepoUnresolvedReason.None,
-                null, GiteaConnected: gitea is not null, GitLabConnected: gitlab is not null);
+                null, GiteaConnected: giteaConnection is not null, GitLabConnected: gitlabConnection is not null);
         }
         if (gitlabHost is not null && string.Equals(remote.Host, gitlabHost, StringComparison.OrdinalIgnoreCase))
         {
             return new WorkspaceRepoResolution(
                 new RepoBinding("gitlab", remote.Owner, remote.Name), RepoBindingSource.Derived, remoteUrl, gitlabHost, true, RepoUnresolvedReason.None,
-                null, GiteaConnected: gitea is not null, GitLabConnected: gitlab is not null);
+                null, GiteaConnected: giteaConnection is not null, GitLabConnected: gitlabConnection is not null);
         }
 
         // Connected panel(s) exist and the remote is known, but its host isn't this
@@ -103,9 +103,9 @@ public sealed class ResolveWorkspaceRepoQueryHandler(
         // connection; any other host falls to UnknownHost.
         if (remoteForge is not null && HostFor(remoteForge, giteaHost, gitlabHost) is null)
         {
-            return Built(RepoUnresolvedReason.OtherForge, remoteUrl, remoteProvider: remoteForge);
+            return Unresolved(RepoUnresolvedReason.OtherForge, remoteUrl, remoteProvider: remoteForge);
         }
-        return Built(RepoUnresolvedReason.UnknownHost, remoteUrl);
+        return Unresolved(RepoUnresolvedReason.UnknownHost, remoteUrl);
     }
 
     /// <summary>The connected/configured host of <paramref name="provider"/> (a

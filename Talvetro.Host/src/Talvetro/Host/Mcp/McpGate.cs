@@ -65,11 +65,11 @@ public sealed class McpGate
             return;
         }
 
-        var workspace = McpCapabilityCatalog.Describe(capability).Item1;
+        var capabilityName = McpCapabilityCatalog.Describe(capability).Name;
         var tierName = tier.ToString().ToLowerInvariant();
         throw new McpException(
-            $"Not permitted: this Talvetro has not granted the '{workspace}' capability's {tierName} tier to agents. " +
-            $"The user can grant it in Settings → Integrations → MCP server ({workspace} → {tierName}). " +
+            $"Not permitted: this Talvetro has not granted the '{capabilityName}' capability's {tierName} tier to agents. " +
+            $"The user can grant it in Settings → Integrations → MCP server ({capabilityName} → {tierName}). " +
             $"It covers: {McpCapabilityCatalog.Scope(capability, tier)}");
     }
 
