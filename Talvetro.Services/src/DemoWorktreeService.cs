@@ -44,8 +44,7 @@ public sealed class DemoWorktreeService : IWorktreeService
         {
             // seq is shared across all repos, so ids stay unique process-wide; "x4" gives hex such
             // as 1 → "0001", 26 → "001a".
-            var n = ++seq;
-            var id = n.ToString("x4");
+            var id = (++seq).ToString("x4");
 
             // Only letters and digits are kept, so "Agent-7!" becomes "agent7"; an empty or null
             // id falls back to "agent".

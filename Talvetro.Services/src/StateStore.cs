@@ -17,8 +17,7 @@ public sealed class StateStore : IStateStore
 
     public StateStore(IOptionsMonitor<TalvetroOptions> options)
     {
-        string stateDir = options.CurrentValue.StateDir;
-        stateFile = Path.Combine(stateDir, "state.json");
+        stateFile = Path.Combine(options.CurrentValue.StateDir, "state.json");
         Load();
         ClearStaleRunningMarkers();
     }

@@ -114,7 +114,7 @@ internal sealed class Server
         // A second open replaces the current core without touching the previous one; later
         // requests use only the newest connection string.
         core = new DbCore(args.Engine, args.ConnectionString);
-        return Response.Success(req.Id, new OpenResult(1));
+        return Response.Success(req.Id, new OpenResult(Protocol.Version));
     }
 
     private async Task<Response> DispatchAsync(Request req, CancellationToken ct)

@@ -20,10 +20,9 @@ public sealed class CreateFolderCommandHandler(
         // as a missing one does.
         var agent = (command.AgentId is not null ? agents.Get(command.AgentId) : null)
                     ?? agents.GetDefault();
-        var root  = agent.Root;
         // The agent root goes with the call so the folder service can work relative to that
         // agent's filesystem.
-        return Task.FromResult(folders.CreateFolder(command.Parent, command.Name, root));
+        return Task.FromResult(folders.CreateFolder(command.Parent, command.Name, agent.Root));
     }
 }
 
@@ -60,10 +59,9 @@ public sealed class ListFolderChildrenQueryHandler(
         // Breadcrumbs and children are both built from the canonical path, so the three fields of
         // the listing agree.
         var resolved = folders.Canonicalize(path, root);
-        var listing = new FolderListing(
+        return Task.FromResult(new FolderListing(
             CanonicalPath: resolved,
             Breadcrumbs: folders.Breadcrumbs(resolved, root),
-            Children: folders.ListChildren(resolved, root));
-        return Task.FromResult(listing);
+            Children: folders.ListChildren(resolved, root)));
     }
 }

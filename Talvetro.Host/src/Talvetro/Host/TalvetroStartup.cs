@@ -208,17 +208,7 @@ public static class TalvetroStartup
         builder.Services
             .AddMcpServer(options =>
             {
-                options.ServerInstructions = """
-                    This server (Talvetro) hosts the terminal session you are running in. Use it to keep the user
-                    oriented about what this session is doing:
-
-                    - As soon as you understand what the user is working on, call `set_session_description` with a
-                      short label (a few words), and update it whenever the focus of the work changes meaningfully.
-                    - Use `get_session_description`, `list_sessions`, and `get_workspace_info` for situational
-                      awareness of this session and its siblings in the same workspace.
-
-                    These tools only ever affect the calling session. If a call fails, just continue with your task.
-                    """;
+                options.ServerInstructions = McpServerInstructions.Text;
             })
             .WithHttpTransport()
             .WithTools<SessionTools>()
