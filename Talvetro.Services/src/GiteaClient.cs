@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Talvetro.Services;
 
 /// <summary>
-/// Real <see cref="IGiteaClient"/> (spec §3.5) — a thin HttpClient wrapper over Gitea's /api/v1.
+/// Real <see cref="IGiteaClient"/> — a thin HttpClient wrapper over Gitea's /api/v1.
 /// The token is applied per request (cross-host), so the registered client carries none.
 /// </summary>
 public sealed class GiteaClient : IGiteaClient
@@ -17,7 +17,7 @@ public sealed class GiteaClient : IGiteaClient
     // Bounded read for /continue: only the head of the file goes back to the client.
     private const int MaxFileTextBytes = 256 * 1024;
 
-    // Bounds on the everyday listings Phase 2c asks for each repository.
+    // Bounds on the everyday listings the Repo panel asks for each repository.
     private const int RunLimit = 20;
     private const int BranchLimit = 100;
     private const int IssueLimit = 50;
@@ -117,7 +117,7 @@ public sealed class GiteaClient : IGiteaClient
         return null;
     }
 
-    // MARK: Phase 2c — the per-repository industrialization panel's reads
+    // MARK: the per-repository panel's reads
 
     public async Task<IReadOnlyList<GiteaIssue>> ListIssuesAsync(string serverUrl, string token,
         string owner, string repo, string state, CancellationToken ct = default)
@@ -279,7 +279,7 @@ public sealed class GiteaClient : IGiteaClient
         return names;
     }
 
-    // MARK: Phase 2m — the fleet actions surface's follow-throughs
+    // MARK: the actions surface's follow-throughs
 
     public async Task<string?> GetDefaultBranchAsync(string serverUrl, string token,
         string owner, string repo, CancellationToken ct = default)
@@ -345,7 +345,7 @@ public sealed class GiteaClient : IGiteaClient
         throw new GiteaApiException($"Gitea workflow dispatch failed ({status}).", status, message);
     }
 
-    // MARK: Phase 2o — issue write-side
+    // MARK: issue write-side
 
     public async Task<GiteaIssue> CreateIssueAsync(string serverUrl, string token,
         string owner, string repo, string title, string body, CancellationToken ct = default)

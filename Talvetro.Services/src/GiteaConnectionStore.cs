@@ -6,7 +6,7 @@ namespace Talvetro.Services;
 
 /// <summary>
 /// Speichert die globale Gitea-Verbindung protected at rest bei
-/// <c>Paths.StateDir</c>/gitea.json — das PAT ist ein lang lebendes
+/// <c>TalvetroOptions.StateDir</c>/gitea.json — das PAT ist ein lang lebendes
 /// Maschinen-Credential und darf niemals im Klartext auf Platte liegen.
 /// </summary>
 public sealed class GiteaConnectionStore : IGiteaConnectionStore

@@ -59,7 +59,7 @@ public sealed class ListRepoRunJobsQueryHandler(
     }
 
     /// <summary>The GitLab pipeline DETAIL as a run header; fields the detail lacks
-    /// stay empty. EndedAt falls back to start+duration for a finished run whose
+    /// stay empty. CompletedAt falls back to start+duration for a finished run whose
     /// detail omits finished_at.</summary>
     private static RepoRun? DetailRun(GitLabPipelineDetail? detail) => detail is null ? null : new RepoRun(
         detail.Id, detail.Id, null, "", "", "", "", detail.Actor ?? "",
