@@ -191,11 +191,11 @@ public class TerminalView : ComponentBase, IAsyncDisposable
         attachedCols = snapshotCols;
         attachedRows = snapshotRows;
 
-        var isRestore = !OperatingSystem.IsWindows();
+        var convertEol = !OperatingSystem.IsWindows();
         // Mount returns the fitted client size; only its column count is compared with the PTY
         // size read just before, e.g. 80 fitted columns against a 120-column session sets
         // replayNarrower.
-        var fitted = await terminal.MountAsync(host, dotnetRef, DarkOnly, isRestore, ExternalLinksInNewTab);
+        var fitted = await terminal.MountAsync(host, dotnetRef, DarkOnly, convertEol, ExternalLinksInNewTab);
         // Only a width mismatch triggers the autowrap-off snapshot write.
         replayNarrower = fitted.Cols < snapshotCols;
         await terminal.InitKeyBarAsync(keybar);
@@ -232,8 +232,7 @@ public class TerminalView : ComponentBase, IAsyncDisposable
                     // The replay snapshot is wrapped in autowrap off/on
                     // when this client is narrower than the session.
                     var bytes = chunk.Span;
-                    var markerText = replayNarrower;
-                    if (markerText)
+                    if (replayNarrower)
                     {
                         // Layout is off-marker, snapshot, on-marker: for a 1000-byte snapshot the
                         // buffer is 5 + 1000 + 5 = 1010 bytes, with the snapshot at offset 5 and

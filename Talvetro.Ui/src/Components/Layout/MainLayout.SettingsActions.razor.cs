@@ -593,7 +593,7 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
         await InvokeAsync(StateHasChanged);
     }
 
-    private void ReloadShellAsync() => Nav.NavigateTo(Nav.Uri, forceLoad: true);
+    private void ReloadShell() => Nav.NavigateTo(Nav.Uri, forceLoad: true);
 
     /// <summary>
     /// Working wins over everything else: the loop returns as soon as one session for the folder is

@@ -643,12 +643,13 @@ public partial class SessionPage : ComponentBase, IDisposable
 
         var plan = PreviewClickPlanner.Plan(_previewSlots, folder, _activePreviewSlotId, port);
 
-        // The planner cannot know whether the slot is still assigned, so it asks for a probe and
-        // re-plans from the answer. After this, Kind is one of the three cases handled below.
+        // The planner cannot know whether a server still listens on the slot's port, so it asks
+        // for a probe and re-plans from the answer. After this, Kind is one of the three cases
+        // handled below.
         if (plan.Kind == PreviewClickKind.ProbeNeeded)
         {
-            var stillAssigned = await Dispatcher.SendAsync(new ProbePreviewSlotQuery(plan.SlotId!));
-            plan = PreviewClickPlanner.AfterProbe(plan.SlotId!, stillAssigned);
+            var live = await Dispatcher.SendAsync(new ProbePreviewSlotQuery(plan.SlotId!));
+            plan = PreviewClickPlanner.AfterProbe(plan.SlotId!, live);
         }
 
         try

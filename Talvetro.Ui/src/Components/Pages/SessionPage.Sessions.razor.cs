@@ -363,8 +363,8 @@ public partial class SessionPage : ComponentBase, IDisposable
         }
 
         // Re-attach the folder's still-running sessions.
-        var running2 = await this.Dispatcher.SendAsync(new ListFolderSessionsQuery(this.DecodedPath));
-        foreach (var r in running2)
+        var running = await this.Dispatcher.SendAsync(new ListFolderSessionsQuery(this.DecodedPath));
+        foreach (var r in running)
         {
             // A session whose agent is no longer listed still re-attaches, using its agent id as
             // the name and an empty exec.
