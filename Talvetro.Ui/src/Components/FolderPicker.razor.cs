@@ -21,7 +21,7 @@ namespace Talvetro.Ui.Components;
 /// navigator. Clicking <c>Open</c> (or selecting a repository) navigates to the
 /// session page with that folder and agent. The switch only appears when at least
 /// one provider is connected; with neither, it's the plain browser.
-/// Driven by <see cref="IFolderPicker"/>.
+/// Driven by <see cref="Talvetro.Ui.State.PickerState"/>.
 /// </summary>
 public class FolderPicker : ComponentBase
 {
@@ -34,7 +34,7 @@ public class FolderPicker : ComponentBase
     /// <summary>Which source the picker is showing. Workspace is always present.</summary>
     private enum PickerMode { Workspace, Gitea, GitLab }
 
-    /// <summary>Bound from the shell's <see cref="IFolderPicker"/>.</summary>
+    /// <summary>Bound from the shell's <see cref="Talvetro.Ui.State.PickerState"/>.</summary>
     [Parameter]
     public bool Open { get; set; }
 

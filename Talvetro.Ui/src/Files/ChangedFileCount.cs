@@ -3,8 +3,8 @@ using Talvetro.Services;
 namespace Talvetro.Ui.Files;
 
 /// <summary>
-/// Counts the distinct paths of a <c>git status</c> listing (F408) — Android's start-screen
-/// changed-file total. The output never dedupes: a staged file that is then edited again lists once per
+/// Counts the distinct paths of a <c>git status</c> listing — the changed-file
+/// total. The output never dedupes: a staged file that is then edited again lists once per
 /// half, so the header ("X changed files") reconciles with the rows below by the path, not by the line.
 /// Pure: the host caches the last status and counts here, keeping the xUnit test free of the host.
 /// </summary>

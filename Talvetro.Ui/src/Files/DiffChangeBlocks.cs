@@ -4,8 +4,8 @@ namespace Talvetro.Ui.Files;
 
 /// <summary>
 /// Finds the change blocks in a parsed unified diff: each maximal run of add/remove lines, reduced to
-/// the line where the run begins. Drives the change navigator's <c>◀ N af M ▶</c> and its zoom-to-block
-/// (Filskaerm prototype 2026-05-23). Pure (F419 verification rule) — the host holds the navigator state
+/// the line where the run begins. Drives the change navigator's <c>◀ N af M ▶</c> and its zoom-to-block.
+/// Pure — the host holds the navigator state
 /// and scrolls; the xUnit suite carries the rule. Context (<see cref="DiffLineKind.Context"/>) and empty
 /// formatting rows (<see cref="DiffLineKind.Hunk"/>) neither start nor join a block.
 /// </summary>
@@ -24,7 +24,7 @@ public static class DiffChangeBlocks
         for (var i = 0; i < lines.Count; i++)
         {
             var kind = lines[i].Kind;
-            // Only Add and Remove count as change lines; Context and Other both end a running
+            // Only Add and Remove count as change lines; Context and Hunk both end a running
             // block.
             var change = kind is DiffLineKind.Add or DiffLineKind.Remove;
             if (change && !inBlock)

@@ -4,7 +4,7 @@ namespace Talvetro.Ui.Preview;
 
 /// <summary>
 /// Decides what happens when the user clicks <c>Nyt forhåndsvisning</c>: when a port is already known
-/// it shows it at once; otherwise it probes the ports the folder's slots may hold (F364 / ADR-0059 D5).
+/// it shows it at once; otherwise it probes the ports the folder's slots may hold.
 /// Pure — the caller owns the IO and the SignalR invokes — so the single-click contract is unit-testable.
 /// </summary>
 public static class PreviewClickPlanner

@@ -1,6 +1,6 @@
 namespace Talvetro.Ui.State;
 
-// The SESSION status marker (agents.dock-status): whether the focused folder's toolbench
+// The SESSION status marker: whether the focused folder's toolbench
 // running its claiming agent currently has a session that may still be answering — worked,
 // or still idle (unanswered prompt). Fed by the client: AgentStatusHost's heartbeat for a
 // live process, the managed-session open for a web session; Off when the bench is no longer
@@ -14,8 +14,7 @@ public sealed class SessionStatusState
     // this process and another worktree, so the owner is part of every state transition.
     public string? Folder { get; private set; }
 
-    // "Where it's running" indicator for the session that owns this status (agents.
-    // agent-detection): its defining claiming agent's Name and executable. Set in the same
+    // "Where it's running" indicator for the session that owns this status: its defining claiming agent's Name and executable. Set in the same
     // transition as the status — the chip and the dock swap in one notification, so the
     // indicator can never disagree with the status — and cleared with it on Off. The session
     // is a toolbench's one process (switching folders within a repo relaunches it), so the

@@ -1,6 +1,6 @@
 namespace Talvetro.Ui.State;
 
-// Session cwd published by focused terminals (venv.focus), after shell-intercept unwinding.
+// Session cwd published by focused terminals, after shell-intercept unwinding.
 // The top-bar venv indicator recomputes against the open FolderContext when this changes or
 // the open page changes.
 public sealed class WorktreeFocusState

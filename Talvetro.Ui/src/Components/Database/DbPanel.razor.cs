@@ -10,13 +10,13 @@ using Microsoft.AspNetCore.Components.Web;
 namespace Talvetro.Ui.Components.Database;
 
 /// <summary>
-/// The Database dock panel — connection picker + schema tree, blueprint §4.4.
+/// The Database dock panel — connection picker + schema tree.
 ///
-/// Connections are temporary <em>per workspace</em> (§4.4.4): the picker shows
+/// Connections are temporary <em>per workspace</em>: the picker shows
 /// only the connections managed in Settings and enabled here, a workspace
 /// holds its engaged one across rail switches, and <see cref="OnManage"/> hands
 /// off to the Settings → Database pane. Every schema read goes through
-/// <see cref="DbService"/>'s single guarded read-only path. Collapse/expand
+/// <see cref="IDatabaseService"/>'s single guarded read-only path. Collapse/expand
 /// state is per workspace too — <c>App.razor</c> keeps this component alive
 /// across a rail switch.
 /// </summary>
@@ -50,8 +50,7 @@ public class DbPanel : ComponentBase, IDisposable
     /// </summary>
     private readonly HashSet<string> _expanded = new(StringComparer.Ordinal);
     /// <summary>Expanded-by-default nodes the user collapsed — the database
-    /// root and each schema group (blueprint §4.4 lists "sidebar schema
-    /// expand/collapse" as an interaction).</summary>
+    /// root and each schema group.</summary>
     private readonly HashSet<string> _collapsed = new(StringComparer.Ordinal);
 
     /// <summary>The workspace leaf — labels the locked default and the picker
@@ -405,7 +404,7 @@ public class DbPanel : ComponentBase, IDisposable
     private void OnDbChanged() { try { InvokeAsync(StateHasChanged); } catch (ObjectDisposedException) { } }
 
     /// <summary>Settings mutated the connection set (possibly for ANOTHER
-    /// workspace, §4.4.4) — re-resolve this workspace's picker list.</summary>
+    /// workspace) — re-resolve this workspace's picker list.</summary>
     private void OnConnectionsChanged() { try { InvokeAsync(LoadConnectionsAsync); } catch (ObjectDisposedException) { } }
 
     public void Dispose()
@@ -432,7 +431,7 @@ public class DbPanel : ComponentBase, IDisposable
     }
 
     /// <summary>Reloads this workspace's connections and resolves the engaged
-    /// one (blueprint §4.4.4) against the enabled set, dropping a stale id,
+    /// one against the enabled set, dropping a stale id,
     /// then reloads the schema — which reads nothing while none is
     /// engaged.</summary>
     private async Task LoadConnectionsAsync()
@@ -483,8 +482,8 @@ public class DbPanel : ComponentBase, IDisposable
         StateHasChanged();
     }
 
-    /// <summary>Engages a connection — explicit click only (blueprint
-    /// §4.4.2), per workspace.</summary>
+    /// <summary>Engages a connection — explicit click only, per
+    /// workspace.</summary>
     private async Task SelectAsync(string id)
     {
         // Picking closes the switcher before the schema load.
@@ -500,7 +499,7 @@ public class DbPanel : ComponentBase, IDisposable
     /// <summary>Opens/closes the inline engaged-connection switcher popover.</summary>
     private void ToggleMenu() => _menuOpen = !_menuOpen;
 
-    /// <summary>Hands off to Settings → Database (§4.4.1) — the CRUD lives
+    /// <summary>Hands off to Settings → Database — the CRUD lives
     /// there.</summary>
     private async Task Manage() => await OnManage.InvokeAsync();
 

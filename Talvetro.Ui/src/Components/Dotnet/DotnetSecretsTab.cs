@@ -75,7 +75,7 @@ public class DotnetSecretsTab : ComponentBase
         : "a project already carrying an id is never rewritten";
 
     /// <summary>
-    /// Any kind other than Executable or Test is shown as "lib".
+    /// Any kind other than Runnable or Test is shown as "lib".
     /// </summary>
     private static string Kind(DotnetProjectKind kind) => kind switch
     {

@@ -5,7 +5,7 @@ using Microsoft.JSInterop;
 namespace Talvetro.Ui.Components.Files;
 
 /// <summary>
-/// CodeMirror editor for a single opened file, driven directly via JS interop:
+/// Text-area editor (code-editor.js) for a single opened file, driven directly via JS interop:
 /// mount once, then read the live value back on Save instead of trying to keep
 /// a parallel C# string in sync.
 /// </summary>

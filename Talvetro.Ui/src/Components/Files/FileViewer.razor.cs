@@ -556,7 +556,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
         }
         else if (_view == "edit")
         {
-            // Monaco loads on demand (code-editor.js), so the file stays plain until Edit is used.
+            // The editor (code-editor.js) loads on demand, so the file stays plain until Edit is used.
             // History files are read-only, so they never reach this branch.
             b.OpenComponent<CodeEditor>(33);
             b.AddComponentParameter(34, "FileName", Path);
@@ -1223,7 +1223,7 @@ public class FileViewer : ComponentBase, IAsyncDisposable
         if (_editor is null || !_dirty) return;
         // Dirty is not cleared here. It comes back through OnEditorDirty when the editor reports
         // the restored text.
-        await _editor.SetValueAsync(_editText);   // the editor raises OnDirtyChanged(false) via the Monaco change handler
+        await _editor.SetValueAsync(_editText);   // the editor raises OnDirtyChanged(false) via the editor's change handler
     }
 
     private async Task ClearSavedFlashLater()

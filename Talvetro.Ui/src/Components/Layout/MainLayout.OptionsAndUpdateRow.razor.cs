@@ -20,7 +20,7 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
         new("sqlite", "SQLite"),
     ];
 
-    // PowerVault subdomain labels are DNS labels: lowercase alphanumerics + dashes, no
+    // Preview subdomain labels are DNS labels: lowercase alphanumerics + dashes, no
     // leading/trailing dash.
     private static readonly Regex PvDnsLabel =
         new(@"^[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?$", RegexOptions.Compiled);

@@ -280,7 +280,7 @@ public class UpdateBanner : ComponentBase, IDisposable
         _ = InvokeAsync(() =>
         {
             // Clears the dismissal only when the status moves away from the one dismissed, so
-            // repeated Changed events for the same status, such as Error firing again, keep the
+            // repeated Changed events for the same status, such as Failed firing again, keep the
             // banner hidden. The reset happens inside the dispatcher callback so it runs before
             // the re-render it feeds.
             if (dismissedAt is { } previous && Updater.State.Status != previous)
@@ -304,8 +304,8 @@ public class UpdateBanner : ComponentBase, IDisposable
     private void StartDownload() => _ = Updater.DownloadAsync();
 
     /// <summary>
-    /// Retry starts a fresh check instead of retrying the failed download. The Error dismissal then
-    /// clears as soon as the status leaves Error, for example when it moves to Checking.
+    /// Retry starts a fresh check instead of retrying the failed download. The Failed dismissal then
+    /// clears as soon as the status leaves Failed, for example when it moves to Checking.
     /// </summary>
     private void Retry() => _ = Updater.CheckAsync();
 

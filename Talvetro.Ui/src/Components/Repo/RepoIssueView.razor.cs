@@ -695,7 +695,7 @@ public class RepoIssueView : ComponentBase
 
     private void RenderRefusal(RenderTreeBuilder builder, RepoWriteFailure failure)
     {
-        // Any configuration kind other than TokenCannotWrite is reported as missing repository
+        // Any configuration kind other than ScopeRefused is reported as missing repository
         // access.
         var tokenCannotWrite = failure.Kind == RepoWriteFailureKind.ScopeRefused;
 
