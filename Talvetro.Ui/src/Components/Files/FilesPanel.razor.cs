@@ -1029,8 +1029,7 @@ public partial class FilesPanel : ComponentBase, IDisposable
     {
         if (showLoading)
             _log = null;
-        var log = await Dispatcher.SendAsync(new GetCommitLogQuery(Folder, HistoryLimit));
-        _log = log;
+        _log = await Dispatcher.SendAsync(new GetCommitLogQuery(Folder, HistoryLimit));
     }
 
     /// <summary>Workspace fs events re-read status — keep an open history view

@@ -532,8 +532,7 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
         WorktreeFocus.Changed += OnStatusChanged;
         UpdateCurrentRoute();
         await RefreshAsync();
-        var enabled = await Dispatcher.SendAsync(new GetMcpEnabledQuery());
-        _mcpEnabled = enabled;
+        _mcpEnabled = await Dispatcher.SendAsync(new GetMcpEnabledQuery());
         await LoadCapabilitiesAsync();
         _activityCts = new CancellationTokenSource();
         _ = PollActivityAsync(_activityCts.Token);

@@ -571,8 +571,7 @@ public partial class SessionPage : ComponentBase, IDisposable
         Db.CloseTable(_routedFolder);
         RepoUi.CloseIssue(_routedFolder);
 
-        var slots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
-        _previewSlots = slots;
+        _previewSlots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
         Preview.Open(_routedFolder);
     }
 
@@ -603,8 +602,7 @@ public partial class SessionPage : ComponentBase, IDisposable
         // This is cleared whether or not the bind won the race, so a request is attempted only
         // once.
         _autoClaimSlotId = null; // consume the once-only request
-        var slots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
-        _previewSlots = slots;
+        _previewSlots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
     }
 
     /// <summary>
@@ -638,8 +636,7 @@ public partial class SessionPage : ComponentBase, IDisposable
     /// </summary>
     private async Task OpenPreviewForPort(string folder, int port)
     {
-        var slots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
-        _previewSlots = slots;
+        _previewSlots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
 
         var plan = PreviewClickPlanner.Plan(_previewSlots, folder, _activePreviewSlotId, port);
 
@@ -677,8 +674,7 @@ public partial class SessionPage : ComponentBase, IDisposable
         catch (ArgumentException)
         {
             // Slot raced — re-read and fall back to the workspace's own existing slot on this port.
-            var fresh = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
-            _previewSlots = fresh;
+            _previewSlots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
             var own = _previewSlots.FirstOrDefault(s =>
                 string.Equals(s.BoundFolder, folder, StringComparison.Ordinal) && s.Port == port);
             if (own is not null) _activePreviewSlotId = own.Id;
@@ -709,8 +705,7 @@ public partial class SessionPage : ComponentBase, IDisposable
     private async Task ShowPreview()
     {
         Files.Close();
-        var slots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
-        _previewSlots = slots;
+        _previewSlots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
         Preview.Open(_routedFolder);
         // StateHasChanged is called directly, with no InvokeAsync, so this assumes the caller is
         // already on the renderer's context, as the UI-event callers here are.
@@ -724,8 +719,7 @@ public partial class SessionPage : ComponentBase, IDisposable
     private async Task AddAndClaimPreviewSlot()
     {
         var slot = await Dispatcher.SendAsync(new AddPreviewSlotCommand());
-        var slots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
-        _previewSlots = slots;
+        _previewSlots = await Dispatcher.SendAsync(new ListPreviewSlotsQuery());
         // Only the claim is marked here. The actual bind happens later through ClaimPreviewSlot,
         // unless ClosePreview clears this first.
         _autoClaimSlotId = slot.Id;

@@ -21,8 +21,7 @@ public partial class SessionPage : ComponentBase, IDisposable
         await this.Dispatcher.SendAsync(new ReleasePreviewSlotCommand(slotId));
         // Re-read the slot list after the release so the page shows the server's state rather than
         // patching the local list.
-        var fresh = await this.Dispatcher.SendAsync(new ListPreviewSlotsQuery());
-        _previewSlots = fresh;
+        _previewSlots = await this.Dispatcher.SendAsync(new ListPreviewSlotsQuery());
         // Compared against the slot id captured before the refresh; when the released slot was the
         // active one, selection falls to the first remaining slot bound to this folder, or null
         // when none is.
@@ -342,8 +341,7 @@ public partial class SessionPage : ComponentBase, IDisposable
             return;
         }
 
-        var allAgents = await this.Dispatcher.SendAsync(new ListAgentsQuery());
-        _agents = allAgents;
+        _agents = await this.Dispatcher.SendAsync(new ListAgentsQuery());
 
         var workspaceEnv = await this.Dispatcher.SendAsync(new GetWorkspaceEnvQuery(this.DecodedPath));
         _workspaceEnvCount = workspaceEnv.Count;
@@ -358,8 +356,7 @@ public partial class SessionPage : ComponentBase, IDisposable
         // Preview slots are only fetched when the feature is enabled.
         if (this.Options.CurrentValue.PreviewEnabled)
         {
-            var slots = await this.Dispatcher.SendAsync(new ListPreviewSlotsQuery());
-            _previewSlots = slots;
+            _previewSlots = await this.Dispatcher.SendAsync(new ListPreviewSlotsQuery());
         }
 
         // Re-attach the folder's still-running sessions.
