@@ -65,24 +65,35 @@ public sealed class SessionPageTests
         Assert.NotEqual(old.Id, Assert.Single(sessions.ListForFolder(folder)).SessionId);
     }
 
-    [Fact]
-    public async Task Picking_another_table_opens_it_in_a_fresh_grid_with_its_own_rows()
+    /// <summary>
+    /// Renders a session page for a new folder bound to a SQLite file made by <paramref name="sql"/>,
+    /// engages that connection and returns the page with a way to open a table in the grid.
+    /// </summary>
+    private static async Task<(IRenderedComponent<SessionPage> Page, Func<string, Task> OpenTable)> DbPageAsync(UiHost host, string sql)
     {
-        await using var host = new UiHost();
         var folder = Directory.CreateDirectory(Path.Combine(host.Dir.Path, "ws")).FullName;
-        var file = SqliteFile.Create(Path.Combine(host.Dir.Path, "app.db"),
-            "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT);INSERT INTO people VALUES (1,'ann'),(2,'bob');" +
-            "CREATE TABLE big(id INTEGER PRIMARY KEY, n INT);INSERT INTO big VALUES (7,70);");
+        var file = SqliteFile.Create(Path.Combine(host.Dir.Path, "app.db"), sql);
         var conn = await host.Get<IDispatcher>().SendAsync(new SaveDbConnectionCommand(
             new DbConnectionDraft(null, "App db", DbEngine.Sqlite, null, null, null, null, null, file, folder, true)));
         var db = host.Get<DbState>();
         var page = host.Context.Render<SessionPage>(p => p.Add(c => c.Path, Uri.EscapeDataString(folder)));
         page.WaitForAssertion(() => Assert.Single(page.FindAll(".tab")), Wait);
+        await page.InvokeAsync(() => db.SelectConnection(folder, conn.Id));
+        return (page, table => page.InvokeAsync(() => db.OpenTableFor(folder, new DbTableRef(null, table))));
+    }
+
+    [Fact]
+    public async Task Picking_another_table_opens_it_in_a_fresh_grid_with_its_own_rows()
+    {
+        await using var host = new UiHost();
+        var (page, openTable) = await DbPageAsync(host,
+            "CREATE TABLE people(id INTEGER PRIMARY KEY, name TEXT);INSERT INTO people VALUES (1,'ann'),(2,'bob');" +
+            "CREATE TABLE big(id INTEGER PRIMARY KEY, n INT);INSERT INTO big VALUES (7,70);");
         string[] Rows() => page.FindAll(".db-t tbody tr").Select(r => string.Join(":", r.QuerySelectorAll("td").Select(td => td.TextContent).Where(t => t != ""))).ToArray();
 
-        await page.InvokeAsync(() => { db.SelectConnection(folder, conn.Id); db.OpenTableFor(folder, new DbTableRef(null, "people")); });
+        await openTable("people");
         page.WaitForAssertion(() => Assert.Equal(["1:ann", "2:bob"], Rows()), Wait);
-        await page.InvokeAsync(() => db.OpenTableFor(folder, new DbTableRef(null, "big")));
+        await openTable("big");
         page.WaitForAssertion(() => Assert.Equal(["7:70"], Rows()), Wait);
     }
 
@@ -90,15 +101,9 @@ public sealed class SessionPageTests
     public async Task Deleting_the_only_row_of_the_last_page_shows_the_page_before()
     {
         await using var host = new UiHost();
-        var folder = Directory.CreateDirectory(Path.Combine(host.Dir.Path, "ws")).FullName;
-        var file = SqliteFile.Create(Path.Combine(host.Dir.Path, "app.db"), "CREATE TABLE big(id INTEGER PRIMARY KEY, n INT);" +
+        var (page, openTable) = await DbPageAsync(host, "CREATE TABLE big(id INTEGER PRIMARY KEY, n INT);" +
             "WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 51) INSERT INTO big SELECT x, x * 10 FROM c;");
-        var conn = await host.Get<IDispatcher>().SendAsync(new SaveDbConnectionCommand(
-            new DbConnectionDraft(null, "App db", DbEngine.Sqlite, null, null, null, null, null, file, folder, true)));
-        var db = host.Get<DbState>();
-        var page = host.Context.Render<SessionPage>(p => p.Add(c => c.Path, Uri.EscapeDataString(folder)));
-        page.WaitForAssertion(() => Assert.Single(page.FindAll(".tab")), Wait);
-        await page.InvokeAsync(() => { db.SelectConnection(folder, conn.Id); db.OpenTableFor(folder, new DbTableRef(null, "big")); });
+        await openTable("big");
 
         await UiHost.FireAsync(page, () => page.FindAll(".db-pbtn:not([disabled])").Single(), e => e.ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Equal("2 / 2", page.Find(".db-pnum").TextContent), Wait);

@@ -14,7 +14,8 @@ public sealed class SessionStatusState
     // this process and another worktree, so the owner is part of every state transition.
     public string? Folder { get; private set; }
 
-    // "Where it's running" indicator for the session that owns this status: its defining claiming agent's Name and executable. Set in the same
+    // "Where it's running" indicator for the session that owns this status: its defining
+    // claiming agent's Name and executable. Set in the same
     // transition as the status — the chip and the dock swap in one notification, so the
     // indicator can never disagree with the status — and cleared with it on Off. The session
     // is a toolbench's one process (switching folders within a repo relaunches it), so the
