@@ -2,6 +2,7 @@ using Bunit;
 using Microsoft.AspNetCore.Components.Web;
 using Talvetro.Tests.Support;
 using Talvetro.Ui.Components.Files;
+using Talvetro.Ui.State;
 
 namespace Talvetro.Tests.Ui;
 
@@ -74,5 +75,30 @@ public sealed class FilesPanelTests
         Assert.False(File.Exists(Path.Combine(repo, "notes.txt")));
         Assert.Equal("todo\n", File.ReadAllText(Path.Combine(repo, "todo.txt")));
         Assert.Empty(panel.FindAll(".fp-menu"));
+    }
+
+    [Fact]
+    public async Task Creating_a_file_over_unsaved_edits_asks_before_opening_it_for_editing()
+    {
+        await using var host = new UiHost();
+        var repo = Repo(host);
+        var files = host.Get<FilesState>();
+        files.Open(repo, "README.md", true);
+        files.SetEditorDirty(true);
+        var panel = host.Context.Render<FilesPanel>(p => p.Add(c => c.Folder, repo));
+        panel.WaitForAssertion(() => Assert.Contains("notes.txt", Rows(panel)), Wait);
+
+        await UiHost.FireAsync(panel, () => panel.Find(".fp-act[title='More…']"), e => e.ClickAsync(new()));
+        await UiHost.FireAsync(panel, () => panel.FindAll(".fp-mi").Single(b => b.TextContent.Trim() == "New file"), e => e.ClickAsync(new()));
+        await UiHost.FireAsync(panel, () => panel.Find(".trow input.tname-input"), e => e.InputAsync(new() { Value = "new.txt" }));
+        await UiHost.FireAsync(panel, () => panel.Find(".trow input.tname-input"), e => e.KeyDownAsync(new KeyboardEventArgs { Key = "Enter" }));
+
+        // The file is created, but the edited file stays open until the modal is answered.
+        panel.WaitForAssertion(() => Assert.Equal("Discard unsaved changes?", panel.Find(".modal-title").TextContent), Wait);
+        Assert.True(File.Exists(Path.Combine(repo, "new.txt")));
+        Assert.Equal(("README.md", true), (files.Path, files.EditorDirty));
+
+        await UiHost.FireAsync(panel, () => panel.FindAll(".modal button").Single(b => b.TextContent.Trim() == "Discard"), e => e.ClickAsync(new()));
+        Assert.Equal(("new.txt", true, false), (files.Path, files.OpenInEdit, files.EditorDirty));
     }
 }

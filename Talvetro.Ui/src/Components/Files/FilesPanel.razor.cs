@@ -68,6 +68,7 @@ public partial class FilesPanel : ComponentBase, IDisposable
     // editor edits to switch to another file.
     private FileNode? _deleteTarget;                                    // non-null → modal open
     private FileNode? _switchTarget;                                    // pending switch File → non-null opens the modal
+    private bool _switchToEdit;                                         // the pending switch opens in edit mode (a file just created)
     private (CommitInfo commit, GitFileStatus file)? _pendingHistoryOpen; // history file awaiting the unsaved-edits confirm
 
     // Header ⋮ overflow menu — create actions live here.
@@ -821,7 +822,12 @@ public partial class FilesPanel : ComponentBase, IDisposable
                 newPath = await Dispatcher.SendAsync(
                     new CreateFileNodeCommand(Folder, dir, name));
                 await LoadAsync();
-                Files.Open(Folder, newPath, true); // straight into editing — that's why you create a file
+                // Straight into editing — that's why you create a file — once unsaved edits in the
+                // viewer are kept or discarded in the confirmation modal.
+                if (Files.IsOpen && Files.EditorDirty)
+                    (_switchTarget, _switchToEdit) = (new FileNode(newPath, Path.GetFileName(newPath), false, []), true);
+                else
+                    Files.Open(Folder, newPath, true);
                 await Flash($"Created file “{Path.GetFileName(newPath)}”");
             }
         }
@@ -1005,12 +1011,13 @@ public partial class FilesPanel : ComponentBase, IDisposable
     private void ConfirmSwitch()
     {
         var target = _switchTarget;
-        _switchTarget = null;
+        var toEdit = _switchToEdit;
+        (_switchTarget, _switchToEdit) = (null, false);
         if (target is not null)
-            Files.Open(Folder, target.Path);
+            Files.Open(Folder, target.Path, toEdit);
     }
 
-    private void CancelSwitch() => _switchTarget = null;
+    private void CancelSwitch() => (_switchTarget, _switchToEdit) = (null, false);
 
     // ── history mode ───────────────────────────────────────────────
 
