@@ -1012,7 +1012,7 @@ public partial class FilesPanel : ComponentBase, IDisposable
     {
         var target = _switchTarget;
         var toEdit = _switchToEdit;
-        (_switchTarget, _switchToEdit) = (null, false);
+        CancelSwitch();
         if (target is not null)
             Files.Open(Folder, target.Path, toEdit);
     }
